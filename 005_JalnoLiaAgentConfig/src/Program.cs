@@ -124,7 +124,14 @@ class Program
         while (true)
         {
             Console.Write("\nEnter Registration Token: ");
-            registrationToken = Console.ReadLine()?.Trim() ?? string.Empty;
+            var line = Console.ReadLine();
+            // End of input ends the prompt instead of asking again.
+            if (line == null)
+            {
+                Console.WriteLine("\n❌ No registration token entered");
+                return 1;
+            }
+            registrationToken = line.Trim();
             if (string.IsNullOrWhiteSpace(registrationToken))
             {
                 Console.WriteLine("❌ Registration token cannot be empty. Please try again.");
@@ -401,6 +408,9 @@ class Program
     {
         try
         {
+            // Off Windows the OS says whether the process is privileged (root).
+            if (!OperatingSystem.IsWindows())
+                return Environment.IsPrivilegedProcess;
             var identity = WindowsIdentity.GetCurrent();
             var principal = new WindowsPrincipal(identity);
             return principal.IsInRole(WindowsBuiltInRole.Administrator);

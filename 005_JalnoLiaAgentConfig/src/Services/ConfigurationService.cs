@@ -8,11 +8,13 @@ using System.Collections.Generic;
 namespace JalnoLia.AgentConfig.Services;
 
 /// <summary>
-/// The file lives at a fixed ProgramData path, so writing it needs the rights checked in Main.
+/// The file lives in the machine's common application-data folder (ProgramData on Windows), so writing it needs the rights checked in Main.
 /// </summary>
 public class ConfigurationService
 {
-    private const string CONFIG_DIRECTORY = @"C:\ProgramData\JalnoLia\Agent";
+    private static readonly string CONFIG_DIRECTORY = OperatingSystem.IsWindows()
+        ? @"C:\ProgramData\JalnoLia\Agent"
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JalnoLia", "Agent");
     private const string CONFIG_FILE = "AgentConfig.json";
 
     /// <summary>
