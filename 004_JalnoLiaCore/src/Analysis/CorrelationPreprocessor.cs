@@ -33,10 +33,10 @@ public class CorrelationPreprocessor
         // Step 1: Filter noise — use domain-aware mode so we keep what matters
         var filterMode = localResult.Context?.Domain switch
         {
-            ResolvableQuestions.QuestionDomain.Performance => FilterMode.PerformanceScan,
-            ResolvableQuestions.QuestionDomain.ResourceExhaustion => FilterMode.PerformanceScan,
-            ResolvableQuestions.QuestionDomain.ApplicationCrash => FilterMode.ErrorFocus,
-            ResolvableQuestions.QuestionDomain.FileAccessDenied => FilterMode.ErrorFocus,
+            QuestionDomain.Performance => FilterMode.PerformanceScan,
+            QuestionDomain.ResourceExhaustion => FilterMode.PerformanceScan,
+            QuestionDomain.ApplicationCrash => FilterMode.ErrorFocus,
+            QuestionDomain.FileAccessDenied => FilterMode.ErrorFocus,
             _ => FilterMode.Standard
         };
         var filtered = _noiseFilter.FilterNoise(rawEvents, localResult.Context, filterMode);

@@ -54,7 +54,7 @@ public class DriverFailureStrategy : ICorrelationStrategy
             allEvents,
             TimeSpan.FromSeconds(2),
             TimeSpan.FromSeconds(1),
-            includeParentProcess: false);
+            sameProcessOnly: false);
     }
 
     public ChainAnalysis DetectAnomalies(

@@ -31,7 +31,7 @@ public class FileAccessDeniedStrategy : ICorrelationStrategy
             anchors, allEvents,
             before: TimeSpan.FromSeconds(2),
             after: TimeSpan.FromMilliseconds(500),
-            sameProcess: false);
+            sameProcessOnly: false);
     }
 
     public ChainAnalysis DetectAnomalies(EventChain expected, List<SystemEvent> actual, CorrelationContext context)

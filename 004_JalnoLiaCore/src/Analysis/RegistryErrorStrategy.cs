@@ -31,7 +31,7 @@ namespace JalnoLia.Core.Analysis
             // Looks one second before each failure and half a second after, and keeps security
             // events in the window.
             return StrategyHelpers.ExpandAroundAnchors(
-                anchors, allEvents, TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(500), allowSecurity: true);
+                anchors, allEvents, TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(500));
         }
 
         public ChainAnalysis DetectAnomalies(

@@ -32,7 +32,7 @@ public class ResourceExhaustionStrategy : ICorrelationStrategy
             anchors, allEvents,
             before: TimeSpan.FromSeconds(3),
             after: TimeSpan.FromSeconds(1),
-            sameProcess: false);
+            sameProcessOnly: false);
     }
 
     public ChainAnalysis DetectAnomalies(EventChain expected, List<SystemEvent> actual, CorrelationContext context)

@@ -57,7 +57,7 @@ public class UpdateFailureStrategy : ICorrelationStrategy
             allEvents,
             TimeSpan.FromSeconds(5),
             TimeSpan.FromSeconds(30),
-            includeParentProcess: false);
+            sameProcessOnly: false);
     }
 
     public ChainAnalysis DetectAnomalies(

@@ -1,9 +1,7 @@
 using Microsoft.Diagnostics.Tracing;
-using Microsoft.Diagnostics.Tracing.Etlx;
 using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
 using Microsoft.Diagnostics.Tracing.Session;
-using Microsoft.Diagnostics.Tracing.Parsers.Tpl;
 using Serilog;
 using JalnoLia.Core.Models;
 
@@ -609,7 +607,7 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
 
         if (_kernelConfig.EnableMemoryPageFaults)
         {
-            keywords |= KernelTraceEventParser.Keywords.MemoryPageFaults;
+            keywords |= KernelTraceEventParser.Keywords.Memory;
             enabledProviders.Add("MemoryPageFaults ⚠️HIGH_VOLUME");
         }
 

@@ -15,6 +15,18 @@ public sealed record ConnectionStep(
     string Outcome);
 
 /// <summary>
+/// One process's connection to one destination, with its steps in time order.
+/// </summary>
+public sealed record ConnectionStory(
+    string Destination,
+    int ProcessId,
+    string ProcessName,
+    DateTime FirstEventUtc,
+    DateTime LastEventUtc,
+    string Outcome,
+    IReadOnlyList<ConnectionStep> Steps);
+
+/// <summary>
 /// Reconstructs the full connection chain for a destination from raw events.
 /// Groups events of the same process touching the same IP / hostname / SNI
 /// and emits a Success / Partial / Fail story.

@@ -108,7 +108,7 @@ public sealed class AiInvestigationPlanner : IAiInvestigationPlanner
             }
             resolvedEnables.Add(new PlanProviderOp(
                 Guid: raw.Guid,
-                DisplayName: catalogEntry.Name,
+                Name: catalogEntry.Name,
                 KeywordsAny: raw.KeywordsAny,
                 Level: raw.Level
             ));

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using JalnoLia.Core.Llm;
 using JalnoLia.Core.Models;
 using JalnoLia.Core.Diagnostics;
 

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using JalnoLia.Core.Capture.Budget;
 using JalnoLia.Core.Capture.Profiles;
-using JalnoLia.Core.Capture.Sessions;
 
 namespace JalnoLia.Core.Capture.Dynamic;
 

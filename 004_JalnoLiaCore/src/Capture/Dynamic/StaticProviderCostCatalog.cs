@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using JalnoLia.Core.Capture.Budget;
 using JalnoLia.Core.Capture.Profiles;
 
 namespace JalnoLia.Core.Capture.Dynamic;

@@ -151,7 +151,7 @@ public sealed class WindowsDynamicCaptureEngine : IDynamicCaptureEngine, IAsyncD
                     Name: "Kernel (composite)",
                     KeywordsAny: (ulong)kernelKeywords,
                     Level: 5,
-                    ArmedAtUtc: _startedAtUtc,
+                    EnabledAtUtc: _startedAtUtc,
                     IsKernel: true));
             }
 
@@ -272,7 +272,7 @@ public sealed class WindowsDynamicCaptureEngine : IDynamicCaptureEngine, IAsyncD
             Name: spec.Name,
             KeywordsAny: spec.KeywordsAny,
             Level: spec.Level,
-            ArmedAtUtc: DateTime.UtcNow,
+            EnabledAtUtc: DateTime.UtcNow,
             IsKernel: false));
 
         _logger.Information(

@@ -33,7 +33,7 @@ public static class ProfileProviderResolver
         if (c.EnableDiskFileIO) keywords |= KernelTraceEventParser.Keywords.DiskFileIO;
         if (c.EnableDiskIOInit) keywords |= KernelTraceEventParser.Keywords.DiskIOInit;
         if (c.EnableVirtualAlloc) keywords |= KernelTraceEventParser.Keywords.VirtualAlloc;
-        if (c.EnableMemoryPageFaults) keywords |= KernelTraceEventParser.Keywords.MemoryPageFaults;
+        if (c.EnableMemoryPageFaults) keywords |= KernelTraceEventParser.Keywords.Memory;
         if (c.EnableMemoryHardFaults) keywords |= KernelTraceEventParser.Keywords.MemoryHardFaults;
         if (c.EnableContextSwitch) keywords |= KernelTraceEventParser.Keywords.ContextSwitch;
         if (c.EnableDispatcher) keywords |= KernelTraceEventParser.Keywords.Dispatcher;

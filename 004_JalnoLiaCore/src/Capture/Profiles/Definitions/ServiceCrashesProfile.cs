@@ -89,7 +89,7 @@ internal static class ServiceCrashesProfile
                 Name: "Microsoft-Windows-Services-Svchost",
                 KeywordsAny: unchecked((ulong)-1),
                 KeywordsAll: 0,
-                Level: TraceEventLevel.Informational),
+                Level: (int)TraceEventLevel.Informational),
 
             // Wininit: all keywords, Informational level floor.
             new ProviderSpec(
@@ -97,7 +97,7 @@ internal static class ServiceCrashesProfile
                 Name: "Microsoft-Windows-Wininit",
                 KeywordsAny: unchecked((ulong)-1),
                 KeywordsAll: 0,
-                Level: TraceEventLevel.Informational),
+                Level: (int)TraceEventLevel.Informational),
         ],
         EventFiltering = new EventFilteringConfig(),
     };
