@@ -972,6 +972,9 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
                 Result = GetResultFromEvent(data)
             };
             AttachEventLevel(evt, data);
+            // The value written travels in the metadata, where the security detectors read it.
+            if (SafePayloadString(data, "ValueName") is { } valueName) evt.Metadata["ValueName"] = valueName;
+            if (SafePayloadString(data, "ValueData") is { } valueData) evt.Metadata["ValueData"] = valueData;
 
             if (ShouldFilterEvent(evt)) return;
 
@@ -1014,6 +1017,9 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
             // Store image path in metadata
             if (!string.IsNullOrEmpty(imagePath))
                 evt.Metadata["ImagePath"] = imagePath;
+
+            if (data is ProcessTraceData process)
+                evt.Metadata["ParentProcessId"] = process.ParentID.ToString();
 
             if (ShouldFilterEvent(evt)) return;
 

@@ -270,10 +270,12 @@ public class BackupSabotageDetector
 
     private BehaviorAlert? AnalyzeProcessStart(SystemEvent evt)
     {
+        // TraceEvent's process names carry no extension; ".exe" is added to match the signatures.
         var procName = (evt.ProcessName ?? string.Empty).ToLowerInvariant();
-        // Details is preferred as the command line and Path is the fallback; both null gives an
-        // empty string, which matches no signature.
-        var cmdLine = (evt.Details ?? evt.Path ?? string.Empty).ToLowerInvariant();
+        if (procName.Length > 0 && !procName.EndsWith(".exe")) procName += ".exe";
+        // The capture engine's CommandLine metadata is preferred, then Details, then Path; all
+        // missing gives an empty string, which matches no signature.
+        var cmdLine = (evt.Metadata?.GetValueOrDefault("CommandLine") ?? evt.Details ?? evt.Path ?? string.Empty).ToLowerInvariant();
 
         foreach (var sig in CommandSignatures)
         {

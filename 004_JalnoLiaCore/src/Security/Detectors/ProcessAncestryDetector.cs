@@ -56,7 +56,9 @@ public class ProcessAncestryDetector
         if (string.Equals(evt.Operation, "Start", StringComparison.OrdinalIgnoreCase))
         {
             var pid = evt.ProcessId;
+            // TraceEvent's process names carry no extension; ".exe" is added to match the lists.
             var name = evt.ProcessName ?? string.Empty;
+            if (name.Length > 0 && !name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name += ".exe";
 
             // Parent PID is carried in the event metadata.
             var ppid = 0;

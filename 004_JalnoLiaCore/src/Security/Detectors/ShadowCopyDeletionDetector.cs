@@ -85,10 +85,12 @@ public class ShadowCopyDeletionDetector
         if (evt.Type != EventType.Process) return null;
         if (!string.Equals(evt.Operation, "Start", StringComparison.OrdinalIgnoreCase)) return null;
 
+        // TraceEvent's process names carry no extension; ".exe" is added to match the signatures.
         var name = (evt.ProcessName ?? string.Empty).ToLowerInvariant();
-        // Details is used as the command line. Path is used only when Details is null; an empty
-        // Details is not replaced.
-        var cmdLine = (evt.Details ?? evt.Path ?? string.Empty).ToLowerInvariant();
+        if (name.Length > 0 && !name.EndsWith(".exe")) name += ".exe";
+        // The capture engine's CommandLine metadata is used as the command line, then Details, then
+        // Path; an empty value is not replaced.
+        var cmdLine = (evt.Metadata?.GetValueOrDefault("CommandLine") ?? evt.Details ?? evt.Path ?? string.Empty).ToLowerInvariant();
 
         // The first matching signature wins, so list order decides which Description is reported.
         // "wmic shadowcopy delete" reports the first wmic entry, not the broader "shadow" one.

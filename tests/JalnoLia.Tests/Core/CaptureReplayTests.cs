@@ -1,0 +1,90 @@
+using System.Collections.Concurrent;
+using JalnoLia.Core.Capture;
+using JalnoLia.Core.Capture.Dynamic;
+using JalnoLia.Core.Capture.Profiles;
+using JalnoLia.Core.Dynamic;
+using JalnoLia.Core.Models;
+using static JalnoLia.Tests.EtwReplay;
+
+namespace JalnoLia.Tests.Core;
+
+[Collection("EtwReplay")]
+public class CaptureReplayTests
+{
+    private static readonly Serilog.ILogger Log = Serilog.Core.Logger.None;
+
+    [Fact]
+    public async Task ComprehensiveEngineTurnsKernelAndUserLinesIntoSystemEvents()
+    {
+        using var replay = new EtwReplay(
+            Line(Kernel, "ProcessStart", 10, 4321, "powershell", "{\"ParentID\":100,\"ImageFileName\":\"powershell.exe\",\"CommandLine\":\"powershell -enc AAA\"}"),
+            Line(Kernel, "FileIOCreate", 20, 4321, "powershell", "{\"FileName\":\"C:\\\\Users\\\\a\\\\doc.txt\",\"Status\":5}"),
+            Line(DnsClient, "QueryComplete", 30, 4321, "powershell", "{\"QueryName\":\"example.org\"}"));
+        var events = new ConcurrentQueue<SystemEvent>();
+        var engine = new ComprehensiveEtwCaptureEngine(Log, new KernelProviderConfig(), new UserModeProviderConfig(),
+            new EventFilteringConfig { MinimumEventLevel = 5 });
+        engine.EventCaptured += (_, e) => events.Enqueue(e);
+
+        await engine.StartAsync();
+        await Until(() => events.Count >= 3);
+        await engine.StopAsync();
+
+        var process = Assert.Single(events, e => e.Type == EventType.Process);
+        Assert.Equal("powershell -enc AAA", process.Metadata["CommandLine"]);
+        Assert.Equal("100", process.Metadata["ParentProcessId"]);
+        var file = Assert.Single(events, e => e.Type == EventType.FileSystem);
+        Assert.Equal(("Create", "ERROR_5"), (file.Operation, file.Result));
+        Assert.Contains(events, e => e.ProviderName == "UserMode:" + DnsClient && e.Operation == "QueryComplete");
+    }
+
+    [Fact]
+    public async Task DynamicEngineCountsEnabledProvidersWithinBudget()
+    {
+        var winInet = Guid.Parse("43d1a55c-76d6-4f7e-995c-64c711e5cafe");
+        using var replay = new EtwReplay(
+            Line(DnsClient, "Query/Start", 300, 1, "svc"),
+            Line(winInet.ToString(), "Request/Send", 320, 1, "svc"));
+        await using var engine = new WindowsDynamicCaptureEngine(Log);
+        var profile = ProfileCatalog.Baseline with { UserModeProviders = new UserModeProviderConfig() };
+
+        await engine.StartAsync(profile);
+        var enabledAtStart = engine.GetEnabledProviders().Count;
+        await engine.EnableProviderAsync(new ProviderSpec(winInet, "WinINet"));
+        await Until(() => engine.GetEvidenceSnapshot().TotalEvents >= 2);
+        await engine.DisableProviderAsync(winInet);
+
+        var snapshot = engine.GetEvidenceSnapshot();
+        Assert.Equal(2, snapshot.TotalEvents);
+        Assert.Contains(snapshot.Breakdown, b => b.ProviderName == "WinINet" && b.TaskName == "Request" && b.Opcode == "Send");
+        Assert.Equal(enabledAtStart, engine.GetEnabledProviders().Count);
+        Assert.True(engine.GetBudget().ProvidersHeadroom > 0);
+    }
+
+    [Fact]
+    public async Task SidecarSessionBreaksDownEventsAndRaisesVerdicts()
+    {
+        using var replay = new EtwReplay(
+            Line(DnsClient, "QueryComplete", 50, 77, "app", "{\"QueryName\":\"nohost.example\",\"QueryStatus\":\"DNS_ERROR_RCODE_NAME_ERROR\"}"),
+            Line(Kernel, "TcpIpConnect", 60, 77, "app", "{\"daddr\":\"10.0.0.1\",\"dport\":443}"));
+
+        var result = await SidecarProfileSession.RunAsync(ProfileCatalog.NetworkConnections, TimeSpan.FromSeconds(1), Log);
+
+        Assert.Equal(2, result.Breakdown.Sum(b => b.Count));
+        Assert.Contains(result.Verdicts, v => v.RuleName == "DnsNxdomain");
+    }
+
+    [Fact]
+    public void InventoryTiersTheProvidersTheRecordingNames()
+    {
+        var custom = Guid.NewGuid();
+        using var replay = new EtwReplay(
+            $"{{\"provider\":\"Contoso-Agent\",\"guid\":\"{custom}\",\"event\":\"Tick\"}}",
+            Line(DnsClient, "Query", 1, 1, "a"));
+
+        var inventory = ProviderInventoryCollector.Collect("agent-1", new HashSet<Guid> { custom });
+
+        Assert.Equal(2, inventory.TotalProviders);
+        Assert.Contains(inventory.Providers, p => p.Name == "Contoso-Agent" && p.Tier == ProviderTier.Tier2Featured);
+        Assert.Contains(inventory.Providers, p => p.Guid == Guid.Parse(DnsClient) && p.Tier == ProviderTier.Tier1Common);
+    }
+}
