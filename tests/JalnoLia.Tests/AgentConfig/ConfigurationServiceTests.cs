@@ -1,24 +1,28 @@
+using JalnoLia.AgentConfig.Models;
 using JalnoLia.AgentConfig.Services;
 
 namespace JalnoLia.Tests.AgentConfig;
 
 [Collection("AgentConfigFile")]
-public class ConfigurationServiceTests
+public class ConfigurationServiceTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
 {
     [Fact]
-    public void WrittenConfigurationIsReadBack()
+    public async Task RegistersWithAnIssuedTokenAndWritesTheConfigTheAgentReads()
     {
+        var (token, organizationId) = await cloud.IssueTokenAsync();
+        var api = new CloudApiClient(cloud.Endpoint);
         var service = new ConfigurationService();
         using var _ = new ConfigFileGuard();
-        var config = service.CreateConfiguration("agent-1", "org-1", "http://127.0.0.1:5999");
-        config.BearerToken = "bearer";
+        var request = new AgentTokenRegistrationRequest { AgentId = service.GenerateAgentId(), ServerName = "host", RegistrationToken = token };
 
+        var registered = await api.RegisterAgentWithTokenAsync(request);
+        var config = service.CreateConfiguration(request.AgentId, registered!.OrganizationId, cloud.Endpoint);
+        config.BearerToken = registered.BearerToken;
         Assert.True(service.WriteConfigurationFile(config));
-        var read = service.ReadConfigurationFile();
 
-        Assert.NotNull(read);
-        Assert.Equal("org-1", read!.OrganizationKey);
-        Assert.Equal("bearer", read.BearerToken);
-        Assert.Contains("JalnoLiaAgent", read.CriticalServices);
+        var read = service.ReadConfigurationFile()!;
+        Assert.Equal((organizationId, cloud.Endpoint), (read.OrganizationKey, read.ApiEndpoint));
+        Assert.StartsWith("brr_", read.BearerToken);
+        Assert.Null(await api.RegisterAgentWithTokenAsync(new AgentTokenRegistrationRequest { AgentId = "x", RegistrationToken = "etd_unknown" }));
     }
 }
