@@ -1,3 +1,4 @@
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Agent.Analysis;
@@ -13,7 +14,7 @@ public class FileAccessDeniedStrategy : ICorrelationStrategy
         // Matches any result containing "ACCESS", not only "DENIED", so the anchors may include
         // file events whose result merely mentions access.
         return events.Where(e =>
-            e.Type == EventType.FileIO &&
+            e.Type == EventType.FileSystem &&
             (e.Result?.Contains("DENIED") == true || e.Result?.Contains("ACCESS") == true))
             .ToList();
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Agent.Analysis;
@@ -63,7 +64,7 @@ public class ApplicationLaunchStrategy : ICorrelationStrategy
                 new()
                 {
                     Description = "Main executable loaded",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     ExpectedOperations = new[] { "Read", "Execute" },
                     TypicalDelay = TimeSpan.FromMilliseconds(10),
                     IsRequired = true,
@@ -72,7 +73,7 @@ public class ApplicationLaunchStrategy : ICorrelationStrategy
                 new()
                 {
                     Description = "DLL dependencies loaded",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     TypicalDelay = TimeSpan.FromMilliseconds(50),
                     IsRequired = false,
                     Priority = 2
@@ -80,7 +81,7 @@ public class ApplicationLaunchStrategy : ICorrelationStrategy
                 new()
                 {
                     Description = "Configuration files accessed",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     TypicalDelay = TimeSpan.FromMilliseconds(100),
                     IsRequired = false,
                     Priority = 3

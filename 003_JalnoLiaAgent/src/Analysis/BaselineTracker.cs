@@ -1,4 +1,5 @@
 using Serilog;
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 using ILogger = Serilog.ILogger;
 

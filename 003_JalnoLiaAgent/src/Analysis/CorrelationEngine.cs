@@ -1,6 +1,8 @@
 using CorrelationCtx = JalnoLia.Agent.Analysis.CorrelationContext;
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 using Serilog;
+using ILogger = Serilog.ILogger;
 using System.Text.RegularExpressions;
 
 namespace JalnoLia.Agent.Analysis;

@@ -1,3 +1,4 @@
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Agent.Analysis;
@@ -49,7 +50,7 @@ public class ApplicationCrashStrategy : ICorrelationStrategy
                 new ExpectedEvent 
                 { 
                     Description = "Errors or exceptions before termination",
-                    AcceptedTypes = new[] { EventType.File, EventType.Registry, EventType.Error },
+                    AcceptedTypes = new[] { EventType.FileSystem, EventType.Registry, EventType.ApplicationError },
                     IsRequired = false,
                     Priority = 1
                 },
@@ -170,7 +171,7 @@ public class DriverFailureStrategy : ICorrelationStrategy
                 new ExpectedEvent 
                 { 
                     Description = "Driver file (.sys) access",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     IsRequired = true,
                     Priority = 1
                 },
@@ -247,7 +248,7 @@ public class UpdateFailureStrategy : ICorrelationStrategy
                 new ExpectedEvent 
                 { 
                     Description = "Update service accessing update files",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     IsRequired = true,
                     Priority = 1
                 },
@@ -389,14 +390,14 @@ public class SecurityBlockStrategy : ICorrelationStrategy
                 new ExpectedEvent 
                 { 
                     Description = "Security scan of file",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     IsRequired = false,
                     Priority = 2
                 },
                 new ExpectedEvent
                 {
                     Description = "Access decision",
-                    AcceptedTypes = new[] { EventType.File, EventType.Process },
+                    AcceptedTypes = new[] { EventType.FileSystem, EventType.Process },
                     IsRequired = true,
                     Priority = 1
                 }

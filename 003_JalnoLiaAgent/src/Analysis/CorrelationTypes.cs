@@ -1,6 +1,7 @@
 // File: src/JalnoLia.Agent/Analysis/CorrelationTypes.cs
 // Purpose: Core correlation engine interface and types
 
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 using System.Collections.Generic;
 using System.Runtime.Versioning;
@@ -40,31 +41,6 @@ public enum QuestionDomain
     UpdateFailure,
     ResourceExhaustion,
     SecurityBlock
-}
-
-public enum EntityType
-{
-    ApplicationName,
-    ProcessName,
-    FilePath,
-    FileName,
-    ErrorCode,
-    ServiceName,
-    DriverName,
-    NetworkAddress,
-    RegistryPath,
-    Unknown
-}
-
-public enum DependencyNodeType
-{
-    Process,
-    DLL,
-    File,
-    RegistryKey,
-    NetworkEndpoint,
-    Service,
-    Driver
 }
 
 public enum TemporalPatternType

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using JalnoLia.Core.Analysis;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Agent.Analysis;
@@ -20,7 +21,7 @@ public class ShortcutLaunchStrategy : ICorrelationStrategy
     {
         // For shortcut launches, look for .lnk file access first
         var shortcutAccesses = events
-            .Where(e => e.Type == EventType.File &&
+            .Where(e => e.Type == EventType.FileSystem &&
                        (e.Path?.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ?? false) &&
                        ((e.ProcessName?.Contains("explorer", StringComparison.OrdinalIgnoreCase) ?? false) ||
                         (e.Operation?.Contains("Read", StringComparison.OrdinalIgnoreCase) ?? false)))
@@ -60,7 +61,7 @@ public class ShortcutLaunchStrategy : ICorrelationStrategy
                     // descriptions ("process creation", "Registry lookup", "executable file
                     // access"), so rewording them changes the diagnosis.
                     Description = "Explorer.exe reads .lnk file",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     ExpectedOperations = new[] { "Read", "Open", "Query" },
                     ExpectedProcesses = new[] { "explorer.exe" },
                     TypicalDelay = TimeSpan.FromMilliseconds(0),
@@ -89,7 +90,7 @@ public class ShortcutLaunchStrategy : ICorrelationStrategy
                 new()
                 {
                     Description = "Target executable file access",
-                    AcceptedTypes = new[] { EventType.File },
+                    AcceptedTypes = new[] { EventType.FileSystem },
                     ExpectedOperations = new[] { "Read", "Execute" },
                     TypicalDelay = TimeSpan.FromMilliseconds(50),
                     IsRequired = true,

@@ -1,6 +1,5 @@
 using JalnoLia.Agent.Models;
 using JalnoLia.Core.Models;
-using JalnoLia.Agent.Adapters;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using JalnoLia.Agent.Interfaces;
 using JalnoLia.Agent.Models;
 
 namespace JalnoLia.Agent.Services;
@@ -31,9 +30,9 @@ public class AgentConfigUpdate
     /// Every member is nullable so an update can carry only the sections it changes; a null section
     /// or flag means the update says nothing about that setting.
     /// </summary>
-    public JalnoLia.Agent.Models.KernelProviderConfig? KernelProviders { get; set; }
-    public JalnoLia.Agent.Models.UserModeProviderConfig? UserModeProviders { get; set; }
-    public JalnoLia.Agent.Models.EventFilteringConfig? EventFiltering { get; set; }
+    public JalnoLia.Core.Models.KernelProviderConfig? KernelProviders { get; set; }
+    public JalnoLia.Core.Models.UserModeProviderConfig? UserModeProviders { get; set; }
+    public JalnoLia.Core.Models.EventFilteringConfig? EventFiltering { get; set; }
     public bool? EnableEtwCollection { get; set; }
     public bool? DiagnosticMode { get; set; }
 }

@@ -1,4 +1,3 @@
-using JalnoLia.Agent.Interfaces;
 using JalnoLia.Agent.Models;
 using JalnoLia.Core.Capture;
 using JalnoLia.Core.Configuration;

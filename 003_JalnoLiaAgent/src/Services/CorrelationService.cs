@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Serilog;
 using JalnoLia.Agent.Analysis;
-using JalnoLia.Agent.Interfaces;
 using JalnoLia.Agent.Models;
 using JalnoLia.Core.Models;
 

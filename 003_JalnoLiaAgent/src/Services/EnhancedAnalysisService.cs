@@ -1,7 +1,6 @@
 using System.Net.Http.Json;
 using System.Text;
 using JalnoLia.Agent.Analysis;
-using JalnoLia.Core.Interfaces;
 using JalnoLia.Core.Models;
 using Microsoft.Extensions.Logging;
 
@@ -274,7 +273,7 @@ public class EnhancedAnalysisService
 
         // Include up to 50 notable events
         var sampledEvents = correlation.CorrelatedEvents
-            .Where(e => e.Result != "SUCCESS" || e.Type == EventType.ProcessStart || e.Path?.Contains(".lnk", StringComparison.OrdinalIgnoreCase) == true || e.Path?.Contains(".dll", StringComparison.OrdinalIgnoreCase) == true)
+            .Where(e => e.Result != "SUCCESS" || e.Type == EventType.Process || e.Path?.Contains(".lnk", StringComparison.OrdinalIgnoreCase) == true || e.Path?.Contains(".dll", StringComparison.OrdinalIgnoreCase) == true)
             .Take(50)
             .ToList();
 

@@ -1,3 +1,4 @@
+using JalnoLia.Agent.Models;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Agent.Services;
@@ -91,11 +92,11 @@ public static class EventAdapter
     private static EventCategory DetermineCategory(ETWEventData agentEvent)
     {
         if (!string.IsNullOrEmpty(agentEvent.FileName) || !string.IsNullOrEmpty(agentEvent.RegistryPath)) 
-            return EventCategory.FileOperation;
+            return EventCategory.Kernel;
         if (!string.IsNullOrEmpty(agentEvent.SourceAddress))
-            return EventCategory.FileOperation;
+            return EventCategory.Kernel;
         if (agentEvent.ProviderName?.Contains("Security") == true)
-            return EventCategory.AuthenticationActivity;
-        return EventCategory.FileOperation;
+            return EventCategory.Security;
+        return EventCategory.Kernel;
     }
 }

@@ -577,7 +577,7 @@ public class QueryProcessingService : BackgroundService
 
             case "resource_usage":
                 if (evt.Type == EventType.Process) score += 60;
-                if (evt.Type == EventType.File && IsIoOperation(evt.Operation)) score += 70;
+                if (evt.Type == EventType.FileSystem && IsIoOperation(evt.Operation)) score += 70;
                 if (evt.Type == EventType.Network) score += 70;
                 break;
 
@@ -594,20 +594,20 @@ public class QueryProcessingService : BackgroundService
                 break;
 
             case "file_access":
-                if (evt.Type == EventType.File) score += 120;
+                if (evt.Type == EventType.FileSystem) score += 120;
                 if (evt.Result?.Contains("DENIED", StringComparison.OrdinalIgnoreCase) == true || evt.Result?.Contains("ACCESS_DENIED", StringComparison.OrdinalIgnoreCase) == true)
                     score += 120;
                 break;
 
             case "performance":
                 if (evt.Type == EventType.Process) score += 50;
-                if (evt.Type == EventType.File && IsIoOperation(evt.Operation)) score += 60;
+                if (evt.Type == EventType.FileSystem && IsIoOperation(evt.Operation)) score += 60;
                 if (evt.Type == EventType.Network) score += 40;
                 break;
 
             case "startup":
                 if (evt.Type == EventType.Process && evt.Operation?.Contains("Start", StringComparison.OrdinalIgnoreCase) == true) score += 140;
-                if (evt.Type == EventType.File && evt.Path?.Contains("Startup", StringComparison.OrdinalIgnoreCase) == true) score += 80;
+                if (evt.Type == EventType.FileSystem && evt.Path?.Contains("Startup", StringComparison.OrdinalIgnoreCase) == true) score += 80;
                 break;
         }
 
@@ -705,10 +705,10 @@ public class QueryProcessingService : BackgroundService
         // HIGHEST: Events matching query type
         if (queryType == "process_list" && evt.Type == EventType.Process) return 25;
         if (queryType == "network" && evt.Type == EventType.Network) return 25;
-        if (queryType == "file_access" && evt.Type == EventType.File) return 25;
+        if (queryType == "file_access" && evt.Type == EventType.FileSystem) return 25;
 
         // MEDIUM: Broad useful event classes
-        if (evt.Type == EventType.File && !string.IsNullOrEmpty(evt.Path)) return 12;
+        if (evt.Type == EventType.FileSystem && !string.IsNullOrEmpty(evt.Path)) return 12;
         if (evt.Type == EventType.Network) return 8;
 
         return 0;

@@ -3,6 +3,7 @@ using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
 using Microsoft.Diagnostics.Tracing.Session;
 using Serilog;
+using JalnoLia.Core.Configuration;
 using JalnoLia.Core.Models;
 
 namespace JalnoLia.Core.Capture;
@@ -44,6 +45,31 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
         _kernelConfig = kernelConfig;
         _userModeConfig = userModeConfig;
         _filterConfig = filterConfig;
+    }
+
+    /// <summary>
+    /// Takes a monitor configuration: each kernel and user-mode setting is copied to the engine's
+    /// config property of the same name; the kernel FileIO, NetworkTCPIP and DiskIO switches take the
+    /// Etw section's FileSystem, Network and Disk. Filtering keeps its defaults.
+    /// </summary>
+    public ComprehensiveEtwCaptureEngine(ILogger logger, MonitorConfiguration configuration)
+        : this(logger, CopyByName(new KernelProviderConfig(), configuration.Etw),
+              CopyByName(new UserModeProviderConfig(), configuration.Providers), new EventFilteringConfig())
+    {
+        _kernelConfig.EnableFileIO = configuration.Etw.EnableFileSystem;
+        _kernelConfig.EnableNetworkTCPIP = configuration.Etw.EnableNetwork;
+        _kernelConfig.EnableDiskIO = configuration.Etw.EnableDisk;
+    }
+
+    private static T CopyByName<T>(T target, object source)
+    {
+        foreach (var property in typeof(T).GetProperties().Where(p => p.PropertyType == typeof(bool) && p.CanWrite))
+        {
+            var match = source.GetType().GetProperty(property.Name,
+                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+            if (match?.PropertyType == typeof(bool)) property.SetValue(target, match.GetValue(source));
+        }
+        return target;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken = default)
