@@ -21,6 +21,10 @@ public class ETWEventData
     public string? DestinationAddress { get; set; }
     public int? DestinationPort { get; set; }
     public Dictionary<string, object>? Properties { get; set; }
+
+    /// <summary>The captured event this was made from, so converting back loses nothing; never sent.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public JalnoLia.Core.Models.SystemEvent? Source { get; set; }
 }
 
 public class EventBatch

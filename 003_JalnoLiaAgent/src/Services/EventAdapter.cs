@@ -32,12 +32,16 @@ public static class EventAdapter
             SourcePort = coreEvent.SourcePort,
             DestinationAddress = coreEvent.DestinationIP,
             DestinationPort = coreEvent.DestinationPort,
-            Properties = coreEvent.Metadata.ToDictionary(k => k.Key, k => (object)k.Value)
+            Properties = coreEvent.Metadata.ToDictionary(k => k.Key, k => (object)k.Value),
+            Source = coreEvent
         };
     }
 
     public static SystemEvent ToSystemEvent(ETWEventData agentEvent)
     {
+        // An event still in this process converts back to the captured event itself.
+        if (agentEvent.Source != null) return agentEvent.Source;
+
         // Null process and thread ids become 0; null property values become empty strings, and a
         // null Properties map yields an empty Metadata dictionary.
         var coreEvent = new SystemEvent

@@ -1,4 +1,4 @@
-namespace JalnoLia.Tests.AgentConfig;
+namespace JalnoLia.Tests.AgentConfigTool;
 
 /// <summary>Keeps the machine's agent config file as it was before a test that writes it.</summary>
 public sealed class ConfigFileGuard : IDisposable

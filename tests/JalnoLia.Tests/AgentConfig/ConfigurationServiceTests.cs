@@ -1,7 +1,7 @@
 using JalnoLia.AgentConfig.Models;
 using JalnoLia.AgentConfig.Services;
 
-namespace JalnoLia.Tests.AgentConfig;
+namespace JalnoLia.Tests.AgentConfigTool;
 
 [Collection("AgentConfigFile")]
 public class ConfigurationServiceTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
