@@ -31,6 +31,7 @@ public static class Program
         builder.Services.AddSingleton<CoreCaptureWrapper>();
         builder.Services.AddSingleton<HealthMetricsCollector>();
         builder.Services.AddSingleton<SessionManager>();
+        builder.Services.AddSingleton<InteractiveSessionManager>();
         builder.Services.AddSingleton<QueryProcessingService>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<QueryProcessingService>());
         builder.Services.AddHostedService<AgentService>();

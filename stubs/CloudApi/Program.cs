@@ -18,6 +18,7 @@ var tokens = new ConcurrentDictionary<string, (string OrgId, string OrgName)>();
 var agents = new ConcurrentDictionary<string, string>();            // agent id -> organization id
 var queues = new ConcurrentDictionary<string, List<JsonObject>>();  // queue name -> pending items
 var received = new List<JsonObject>();
+var endedSessions = new ConcurrentDictionary<string, bool>();
 
 // Every agent route needs the agent's own id and the organization it was registered to.
 app.Use(async (context, next) =>
@@ -63,15 +64,24 @@ JsonObject Enqueue(string name, JsonNode? item, string idName)
     return obj;
 }
 
-IResult HandOut(string name)
+// Pending items are handed out once; a pending session stays until the agent reports on it.
+JsonArray Take(string name, bool keep = false)
 {
     var queue = Queue(name);
     lock (queue)
     {
         var items = new JsonArray(queue.Select(i => (JsonNode)i.DeepClone()).ToArray());
-        queue.Clear();
-        return Results.Text(items.ToJsonString(), "application/json");
+        if (!keep) queue.Clear();
+        return items;
     }
+}
+
+IResult HandOut(string name, bool keep = false) => Results.Text(Take(name, keep).ToJsonString(), "application/json");
+
+void Acknowledge(string sessionId)
+{
+    foreach (var (name, queue) in queues.Where(q => q.Key.StartsWith("sessions:")))
+        lock (queue) queue.RemoveAll(s => s["sessionId"]?.ToString() == sessionId);
 }
 
 static string Digest(string prompt)
@@ -102,16 +112,26 @@ app.MapPost("/api/agents/register", (HttpContext c) => Keep(c, "registration"));
 app.MapPost("/api/agents/heartbeat", (HttpContext c) => Keep(c, "heartbeat"));
 app.MapPost("/api/events/batch", (HttpContext c) => Keep(c, "batch"));
 app.MapPost("/api/events/correlated", (HttpContext c) => Keep(c, "correlated"));
-app.MapPost("/api/sessions/progress", (HttpContext c) => Keep(c, "session-progress"));
+app.MapPost("/api/sessions/progress", async (HttpContext c) =>
+{
+    var result = await Keep(c, "session-progress");
+    lock (received) Acknowledge(received[^1]["body"]?["sessionId"]?.ToString() ?? "");
+    return result;
+});
 app.MapPost("/api/sessions/completed", (HttpContext c) => Keep(c, "session-completed"));
 
-app.MapGet("/api/agents/{agentId}/sessions/pending", (string agentId) => HandOut($"sessions:{agentId}"));
+app.MapGet("/api/agents/{agentId}/sessions/pending", (string agentId) => HandOut($"sessions:{agentId}", keep: true));
 app.MapGet("/api/agents/{agentId}/commands/collection/pending", (string agentId) => HandOut($"collection:{agentId}"));
 app.MapPost("/api/agents/commands/{commandId}/ack", (HttpContext c, string commandId) => Keep(c, "collection-ack", commandId));
 app.MapGet("/api/agents/{agentId}/config/pending", (string agentId) => HandOut($"config:{agentId}"));
 app.MapPost("/api/agents/{agentId}/config/commands/{commandId}/ack", (HttpContext c, string commandId) => Keep(c, "config-ack", commandId));
 
-app.MapGet("/api/sessions/live/{sessionId}/queries/pending", (string sessionId) => HandOut($"queries:{sessionId}"));
+app.MapGet("/api/sessions/live/{sessionId}/queries/pending", (string sessionId) =>
+{
+    if (endedSessions.ContainsKey(sessionId)) return Results.BadRequest(new { error = "Session is not active" });
+    Acknowledge(sessionId);
+    return Results.Text(new JsonObject { ["queries"] = Take($"queries:{sessionId}") }.ToJsonString(), "application/json");
+});
 app.MapPost("/api/sessions/live/queries/{queryId}/processing", (HttpContext c, string queryId) => Keep(c, "query-processing", queryId));
 app.MapPost("/api/sessions/live/queries/{queryId}/response", (HttpContext c, string queryId) => Keep(c, "query-response", queryId));
 app.MapPost("/api/sessions/live/queries/{queryId}/failed", (HttpContext c, string queryId) => Keep(c, "query-failed", queryId));
@@ -170,6 +190,7 @@ app.MapPost("/stub/agents/{agentId}/sessions", async (HttpRequest r, string agen
 app.MapPost("/stub/agents/{agentId}/collection-commands", async (HttpRequest r, string agentId) => Enqueue($"collection:{agentId}", await Body(r), "commandId"));
 app.MapPost("/stub/agents/{agentId}/interactive-sessions", async (HttpRequest r, string agentId) => Enqueue($"interactive:{agentId}", await Body(r), "sessionId"));
 app.MapPost("/stub/sessions/{sessionId}/queries", async (HttpRequest r, string sessionId) => Enqueue($"queries:{sessionId}", await Body(r), "queryId"));
+app.MapPost("/stub/sessions/{sessionId}/end", (string sessionId) => Results.Ok(new { ended = endedSessions[sessionId] = true }));
 app.MapPost("/stub/sessions/{sessionId}/commands", async (HttpRequest r, string sessionId) => Enqueue($"session-commands:{sessionId}", await Body(r), "commandId"));
 app.MapPost("/stub/agents/{agentId}/config-commands", async (HttpRequest r, string agentId) =>
 {

@@ -244,6 +244,9 @@ public class LiveETWEvent
 public class PendingLiveSession
 {
     public string SessionId { get; set; } = string.Empty;
+
+    [System.Text.Json.Serialization.JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+    public SessionType Type { get; set; }
 }
 
 public class PendingLiveSessionsResponse

@@ -21,6 +21,7 @@ public class AgentService : BackgroundService
     private readonly SessionManager _sessionManager;
     private readonly HealthMetricsCollector _healthMetricsCollector;
     private readonly QueryProcessingService _queryProcessingService;
+    private readonly InteractiveSessionManager _interactiveSessions;
     private CoreCaptureWrapper _etwService;
     private CorrelationService? _correlationService; // Correlation engine for batch analysis
     private bool _isEtwActive = false;
@@ -40,7 +41,8 @@ public class AgentService : BackgroundService
         SessionManager sessionManager,
         HealthMetricsCollector healthMetricsCollector,
         QueryProcessingService queryProcessingService,
-        CoreCaptureWrapper etwService)
+        CoreCaptureWrapper etwService,
+        InteractiveSessionManager interactiveSessions)
     {
         _logger = logger;
         _config = config.Value;
@@ -50,6 +52,7 @@ public class AgentService : BackgroundService
         _healthMetricsCollector = healthMetricsCollector;
         _queryProcessingService = queryProcessingService;
         _etwService = etwService;
+        _interactiveSessions = interactiveSessions;
 
         _logger.LogInformation("AgentService created in {Mode} mode", _config.Mode);
     }
@@ -93,6 +96,7 @@ public class AgentService : BackgroundService
         var cleanupTask = RunCleanupLoopAsync(stoppingToken);
         var sessionPollTask = RunSessionPollLoopAsync(stoppingToken);
         var liveQueryTask = RunLiveQuerySessionLoopAsync(stoppingToken);
+        var interactiveTask = RunInteractiveSessionPollLoopAsync(stoppingToken);
 
         try
         {
@@ -102,7 +106,8 @@ public class AgentService : BackgroundService
                 heartbeatTask,
                 cleanupTask,
                 sessionPollTask,
-                liveQueryTask);
+                liveQueryTask,
+                interactiveTask);
         }
         catch (OperationCanceledException)
         {
@@ -547,6 +552,41 @@ public class AgentService : BackgroundService
         _logger.LogInformation("Session poll loop stopped");
     }
 
+    /// <summary>
+    /// Interactive session polling loop: starts the pending interactive sessions (with ETW collection),
+    /// then applies and acknowledges the commands of the active ones.
+    /// </summary>
+    private async Task RunInteractiveSessionPollLoopAsync(CancellationToken stoppingToken)
+    {
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            try
+            {
+                foreach (var session in await _apiClient.GetPendingInteractiveSessionsAsync())
+                {
+                    await StartEtwCollectionAsync(stoppingToken);
+                    await _interactiveSessions.StartInteractiveSessionAsync(session);
+                }
+
+                foreach (var session in _interactiveSessions.GetActiveSessions())
+                    foreach (var command in await _apiClient.GetPendingCommandsAsync(session.SessionId))
+                        if (await _interactiveSessions.ProcessCommandAsync(command))
+                            await _apiClient.AcknowledgeCommandAsync(command.CommandId);
+
+                await Task.Delay(TimeSpan.FromSeconds(5), stoppingToken);
+            }
+            catch (OperationCanceledException)
+            {
+                break;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error in interactive session poll loop");
+                await Task.Delay(TimeSpan.FromSeconds(30), stoppingToken);
+            }
+        }
+    }
+
     public override async Task StopAsync(CancellationToken cancellationToken)
     {
         _logger.LogInformation("ET Ducky Agent stopping gracefully...");
@@ -791,6 +831,7 @@ public class AgentService : BackgroundService
                                     "Auto-stopping collection after {Duration} minutes",
                                     command.DurationMinutes.Value);
                                 await StopEtwCollectionAsync();
+                                _queryProcessingService.ClearActiveSession();
                             }, stoppingToken);
                         }
                         break;
@@ -965,15 +1006,15 @@ public class AgentService : BackgroundService
 
             _logger.LogInformation("Retrieved {Count} events from ETW service", events.Count);
 
-            if (_correlationService == null)
+            // A live query correlates what was collected whatever the batch correlation settings are.
+            var correlationService = _correlationService ?? new CorrelationService(
+                Microsoft.Extensions.Logging.Abstractions.NullLogger<CorrelationService>.Instance, Microsoft.Extensions.Options.Options.Create(_config), Log.Logger);
+            var correlatedSummary = await correlationService.CorrelateEventsAsync(events, _config.AgentId, _config.ServerName, onDemand: true);
+            if (correlatedSummary == null)
             {
-                _logger.LogError("Correlation service not initialized");
-                await _apiClient.MarkQueryFailedAsync(query.QueryId, "Correlation service not available");
+                await _apiClient.MarkQueryFailedAsync(query.QueryId, "Correlation found nothing to summarize");
                 return;
             }
-
-            // Correlate events into summary
-            var correlatedSummary = await _correlationService.CorrelateEventsAsync(events, _config.AgentId, _config.ServerName);
 
             // Build readable summary for AI
             var correlationSummaryText = BuildCorrelationSummaryText(correlatedSummary);
@@ -1129,7 +1170,7 @@ Be direct and technical. The user is a system administrator or IT professional."
             var chain = summary.ChainAnalysis;
             text.AppendLine("### Event Chain Analysis:");
             text.AppendLine($"Chain: {chain.ChainName}");
-            text.AppendLine($"Completion: {chain.CompletionPercentage:P0} ({chain.FoundEventCount}/{chain.ExpectedEventCount} events)");
+            text.AppendLine($"Completion: {chain.CompletionPercentage:F0}% ({chain.FoundEventCount}/{chain.ExpectedEventCount} events)");
             
             if (chain.MissingSteps.Any())
             {
@@ -1167,7 +1208,7 @@ Be direct and technical. The user is a system administrator or IT professional."
             var baseline = summary.BaselineComparison;
             text.AppendLine("### Baseline Comparison:");
             text.AppendLine($"Entity: {baseline.EntityName}");
-            text.AppendLine($"Deviation: {baseline.DeviationPercentage:P0}");
+            text.AppendLine($"Deviation: {baseline.DeviationPercentage:F0}%");
             text.AppendLine($"Anomalous: {baseline.IsAnomalous}");
             
             if (!string.IsNullOrEmpty(baseline.AnomalyDescription))

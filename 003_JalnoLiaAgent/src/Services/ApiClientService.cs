@@ -492,7 +492,7 @@ public class ApiClientService
     /// <summary>
     /// Get pending commands for a session (command polling via API)
     /// </summary>
-    public async Task<List<CollectionCommand>> GetPendingCommandsAsync(string sessionId)
+    public async Task<List<SessionCollectionCommand>> GetPendingCommandsAsync(string sessionId)
     {
         try
         {
@@ -500,16 +500,16 @@ public class ApiClientService
 
             if (response.IsSuccessStatusCode)
             {
-                var commands = await response.Content.ReadFromJsonAsync<List<CollectionCommand>>();
-                return commands ?? new List<CollectionCommand>();
+                var commands = await response.Content.ReadFromJsonAsync<List<SessionCollectionCommand>>();
+                return commands ?? new List<SessionCollectionCommand>();
             }
 
-            return new List<CollectionCommand>();
+            return new List<SessionCollectionCommand>();
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to retrieve pending commands");
-            return new List<CollectionCommand>();
+            return new List<SessionCollectionCommand>();
         }
     }
 
@@ -643,7 +643,7 @@ public class ApiClientService
             {
                 // The wrapped shape is tried first. A JSON array in the body makes this throw
                 // JsonException, which the catch below turns into an empty list.
-                var wrappedResponse = System.Text.Json.JsonSerializer.Deserialize<PendingLiveSessionsResponse>(
+                var wrappedResponse = content.TrimStart().StartsWith('[') ? null : System.Text.Json.JsonSerializer.Deserialize<PendingLiveSessionsResponse>(
                     content,
                     new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
@@ -657,7 +657,7 @@ public class ApiClientService
                     content,
                     new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
-                return directList ?? new List<PendingLiveSession>();
+                return directList?.Where(s => s.Type == SessionType.LiveQuery).ToList() ?? new List<PendingLiveSession>();
             }
             catch (JsonException jsonEx)
             {
@@ -694,7 +694,7 @@ public class ApiClientService
                 if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
                 {
                     _logger.LogInformation("Session {SessionId} no longer active", sessionId);
-                    return null; // Return null to indicate session is no longer valid
+                    throw new SessionInactiveException(sessionId); // the live query loop ends the session
                 }
                 return null;
             }
@@ -706,7 +706,7 @@ public class ApiClientService
             // An empty queries array comes back as an empty list, not null.
             return queriesResponse?.Queries;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not SessionInactiveException)
         {
             _logger.LogError(ex, "Error getting pending queries for session {SessionId}", sessionId);
             return null;
@@ -842,3 +842,6 @@ public class ApiClientService
 
     #endregion
 }
+
+/// <summary>The server no longer knows a live session the agent is polling.</summary>
+public class SessionInactiveException(string sessionId) : Exception($"Live session {sessionId} is no longer active");

@@ -93,7 +93,7 @@ public class InteractiveSessionManager
                 {
                     // The parameter must be a List<string>; any other type throws
                     // InvalidCastException to the caller after the stamps above are already set.
-                    var providers = (List<string>)addProviders;
+                    var providers = Strings(addProviders);
                     // AddRange keeps duplicates, and Remove below removes one occurrence per
                     // listed name.
                     config.ActiveProviders.AddRange(providers);
@@ -104,7 +104,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.RemoveProviders:
                 if (command.Parameters.TryGetValue("providers", out var removeProviders))
                 {
-                    var providers = (List<string>)removeProviders;
+                    var providers = Strings(removeProviders);
                     foreach (var provider in providers)
                         config.ActiveProviders.Remove(provider);
                     _logger.LogInformation("Removed providers: {Providers}", string.Join(", ", providers));
@@ -114,7 +114,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.SetVerbosity:
                 if (command.Parameters.TryGetValue("level", out var level))
                 {
-                    config.EventLevel = Convert.ToInt32(level);
+                    config.EventLevel = Convert.ToInt32(Text(level));
                     _logger.LogInformation("Set verbosity to level {Level}", config.EventLevel);
                 }
                 break;
@@ -124,12 +124,12 @@ public class InteractiveSessionManager
                 // by ID only.
                 if (command.Parameters.TryGetValue("processId", out var pid))
                 {
-                    config.WatchProcessIds.Add(Convert.ToInt32(pid));
+                    config.WatchProcessIds.Add(Convert.ToInt32(Text(pid)));
                     _logger.LogInformation("Watching process ID {PID}", pid);
                 }
                 else if (command.Parameters.TryGetValue("processName", out var name))
                 {
-                    config.WatchProcessNames.Add((string)name);
+                    config.WatchProcessNames.Add(Text(name));
                     _logger.LogInformation("Watching process name {Name}", name);
                 }
                 break;
@@ -137,7 +137,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.UnwatchProcess:
                 if (command.Parameters.TryGetValue("processId", out var unwatchPid))
                 {
-                    config.WatchProcessIds.Remove(Convert.ToInt32(unwatchPid));
+                    config.WatchProcessIds.Remove(Convert.ToInt32(Text(unwatchPid)));
                     _logger.LogInformation("Stopped watching process ID {PID}", unwatchPid);
                 }
                 break;
@@ -146,7 +146,7 @@ public class InteractiveSessionManager
                 if (command.Parameters.TryGetValue("activityId", out var activityId))
                 {
                     // Guid.Parse throws FormatException for a string that is not a GUID.
-                    config.TrackActivityIds.Add(Guid.Parse((string)activityId));
+                    config.TrackActivityIds.Add(Guid.Parse(Text(activityId)));
                     _logger.LogInformation("Tracking activity ID {ActivityId}", activityId);
                 }
                 break;
@@ -154,7 +154,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.AddFilter:
                 if (command.Parameters.TryGetValue("keyword", out var keyword))
                 {
-                    config.KeywordFilters.Add((string)keyword);
+                    config.KeywordFilters.Add(Text(keyword));
                     _logger.LogInformation("Added keyword filter: {Keyword}", keyword);
                 }
                 break;
@@ -196,8 +196,8 @@ public class InteractiveSessionManager
             // Cancel the collection loop
             if (_sessionCancellations.TryRemove(sessionId, out var cts))
             {
-                // Cancelling stops both the collection loop and the streaming task, since both
-                // were started with this token.
+                // Cancelling stops the collection loop; the streaming task ends when the writer
+                // completes, after it has sent what is left.
                 cts.Cancel();
                 cts.Dispose();
             }
@@ -218,6 +218,12 @@ public class InteractiveSessionManager
     /// <summary>
     /// Get all active sessions.
     /// </summary>
+    // Command parameters arrive as JSON elements; these read them as the values the commands need.
+    private static List<string> Strings(object value) =>
+        value is System.Text.Json.JsonElement element ? System.Text.Json.JsonSerializer.Deserialize<List<string>>(element) ?? new() : (List<string>)value;
+
+    private static string Text(object value) => value.ToString() ?? string.Empty;
+
     public List<InteractiveTroubleshootingSession> GetActiveSessions()
     {
         // ToList returns a snapshot, so sessions ending later do not change the returned list.
@@ -369,7 +375,7 @@ public class InteractiveSessionManager
 
         try
         {
-            await foreach (var evt in eventReader.ReadAllAsync(cancellationToken))
+            await foreach (var evt in eventReader.ReadAllAsync())
             {
                 batchBuffer.Add(evt);
 

@@ -199,7 +199,8 @@ public class QueryProcessingService : BackgroundService
 
             if (response.IsSuccessStatusCode)
             {
-                var queries = await response.Content.ReadFromJsonAsync<List<PendingQueryDto>>(stoppingToken);
+                var queries = (await response.Content.ReadFromJsonAsync<PendingQueriesResponse>(stoppingToken))?.Queries?
+                    .Select(q => new PendingQueryDto { QueryId = q.QueryId, Query = q.Question }).ToList();
                 _logger.LogInformation("POLL: Deserialized {Count} queries", queries?.Count ?? 0);
 
                 if (queries != null && queries.Count > 0)

@@ -41,11 +41,12 @@ public sealed class AgentHost : IAsyncDisposable
         return agent;
     }
 
-    public static async Task<JsonNode> ArrivedAsync(CloudApiServer cloud, string kind, string agentId, Func<JsonNode, bool>? match = null, int seconds = 30)
+    /// <summary>The body of the first record of that kind from the agent (and with that id, if given) to arrive.</summary>
+    public static async Task<JsonNode> ArrivedAsync(CloudApiServer cloud, string kind, string agentId, string? id = null, int seconds = 60)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; await Task.Delay(200))
         {
-            var hit = (await cloud.ReceivedAsync(kind)).FirstOrDefault(r => r!["agentId"]!.ToString() == agentId && (match?.Invoke(r!["body"]!) ?? true));
+            var hit = (await cloud.ReceivedAsync(kind)).FirstOrDefault(r => r!["agentId"]!.ToString() == agentId && (id == null || r["id"]?.ToString() == id));
             if (hit != null) return hit["body"]!;
         }
         throw new TimeoutException($"No {kind} arrived from {agentId}.");

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using JalnoLia.Agent.Models;
 using JalnoLia.Agent.Services;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -38,12 +39,12 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
         await using var agent = await AgentHost.StartAsync(cloud, c => c.Mode = AgentMode.FullMonitoring);
 
         await AgentHost.ArrivedAsync(cloud, "registration", agent.Config.AgentId);
-        var batch = await AgentHost.ArrivedAsync(cloud, "batch", agent.Config.AgentId,
-            b => b.AsArray().Any(x => x!["Events"]!.AsArray().Any(e => e!["CommandLine"]?.ToString() == "cmd.exe /c whoami")));
+        JsonNode? Sent() => cloud.ReceivedAsync("batch").Result.Where(r => r!["agentId"]!.ToString() == agent.Config.AgentId)
+            .SelectMany(r => r!["body"]!.AsArray()).SelectMany(b => b!["Events"]!.AsArray())
+            .FirstOrDefault(e => e!["CommandLine"]?.ToString() == "cmd.exe /c whoami");
+        await EtwReplay.Until(() => Sent() != null, 30);
 
-        var events = batch.AsArray().SelectMany(b => b!["Events"]!.AsArray()).ToList();
-        Assert.Equal("cmd", events.First(e => e!["CommandLine"]?.ToString() == "cmd.exe /c whoami")!["ProcessName"]!.ToString());
-        await EtwReplay.Until(() => agent.Get<BufferService>().GetStatsAsync().Result.SentBatches > 0);
+        Assert.Equal("cmd", Sent()!["ProcessName"]!.ToString());
         await Task.Delay(1100);
         Assert.True(await agent.Get<BufferService>().CleanupOldEventsAsync(0) > 0);
     }
