@@ -68,4 +68,41 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
         Assert.NotEmpty(summary[0]!["keyEvents"]!.AsArray());
         Assert.Empty(await cloud.ReceivedAsync("batch").ContinueWith(t => t.Result.Where(r => r!["agentId"]!.ToString() == agent.Config.AgentId)));
     }
+
+    [Fact]
+    public async Task HeartbeatMetricsAreThisMachinesFiguresServicesAndEventLog()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "log", "Application"));
+        File.WriteAllText(Path.Combine(folder, "JalnoLiaAgent"), "sleep 30\nAutomatic\nJalnoLia Agent\n");
+        File.WriteAllText(Path.Combine(folder, "log", "Application", "1.json"),
+            $"{{\"timeGenerated\":\"{DateTime.Now:s}\",\"source\":\"MyApp\",\"instanceId\":1000,\"message\":\"MyApp crashed\",\"entryType\":\"Error\"}}");
+        Environment.SetEnvironmentVariable("JALNOLIA_SERVICES_DIR", folder);
+        Environment.SetEnvironmentVariable("JALNOLIA_EVENTLOG_DIR", Path.Combine(folder, "log"));
+        try
+        {
+            await using var agent = await AgentHost.StartAsync(cloud, c =>
+            {
+                c.CollectProcessMetrics = c.CollectServiceMetrics = c.CollectEventLogMetrics = true;
+                c.CriticalServices = ["JalnoLiaAgent"];
+            }, run: false);
+            var collector = agent.Get<HealthMetricsCollector>();
+
+            await Task.Delay(500);
+            var metrics = await collector.CollectMetricsAsync();
+
+            Assert.InRange(metrics.Cpu.UsagePercent, 0.0001f, 100f);
+            Assert.True(metrics.Memory.AvailableMB > 0 && metrics.Memory.CommittedMB > 0 && metrics.Memory.UsedMB > 0);
+            Assert.True(metrics.Network.TotalBytesReceived >= 0 && metrics.Processes!.TotalProcesses > 1);
+            Assert.Equal(("JalnoLia Agent", "Stopped"), (metrics.Services!.CriticalServices.Single().DisplayName, metrics.Services.CriticalServices.Single().Status));
+            Assert.Equal(1, metrics.EventLogs!.ErrorsLast1Hour);
+            Assert.Equal("MyApp crashed", metrics.EventLogs.RecentErrors.Single().Message);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JALNOLIA_SERVICES_DIR", null);
+            Environment.SetEnvironmentVariable("JALNOLIA_EVENTLOG_DIR", null);
+            Directory.Delete(folder, true);
+        }
+    }
 }
