@@ -6,8 +6,5 @@ internal static class ApplicationConfiguration
         // created, or the call fails for that process.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        // Per-monitor v2 scaling keeps forms sharp when moved between monitors with different DPI
-        // settings.
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

@@ -119,10 +119,10 @@ public sealed class BaselineProbe
             }
 
             return new Result(
-                TrimmedMean(createSamples[..createCount]),
-                TrimmedMean(readSamples[..readCount]),
-                TrimmedMean(writeSamples[..writeCount]),
-                TrimmedMean(deleteSamples[..deleteCount]));
+                TrimmedMean(createSamples.Take(createCount).ToArray()),
+                TrimmedMean(readSamples.Take(readCount).ToArray()),
+                TrimmedMean(writeSamples.Take(writeCount).ToArray()),
+                TrimmedMean(deleteSamples.Take(deleteCount).ToArray()));
         }
         finally
         {

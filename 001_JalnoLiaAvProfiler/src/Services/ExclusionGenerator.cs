@@ -68,7 +68,7 @@ public static class ExclusionGenerator
     public static IReadOnlyList<ExclusionRecommendation> Generate(
         IReadOnlyList<HotEntry> hotPaths,
         IReadOnlyList<HotEntry> hotProcesses,
-        IReadOnlySet<VendorKey> activeVendors,
+        ISet<VendorKey> activeVendors,
         int topN = 10)
     {
         var results = new List<ExclusionRecommendation>();
@@ -85,17 +85,17 @@ public static class ExclusionGenerator
             // Process recommendations carry no safety warning, since only the fixed dev-tool list
             // reaches this point.
             results.Add(new ExclusionRecommendation(
-                Value: proc.Key,
-                IsProcess: true,
+                Target: proc.Key,
+                PreferProcess: true,
                 TotalLatencyMicroseconds: proc.TotalLatencyMicroseconds,
                 BaselineMultiplier: proc.BaselineMultiplier,
-                Justification:
+                Rationale:
                     $"{proc.Key} is a known development tool whose I/O is " +
                     $"running at {proc.BaselineMultiplier:F1}x baseline " +
                     $"latency. A process-level exclusion is safer than " +
                     $"excluding all the directories it touches.",
-                SafetyWarning: null,
-                CommandsByVendor: BuildCommandsForProcess(proc.Key, activeVendors)));
+                SafetyNote: null,
+                Commands: BuildCommandsForProcess(proc.Key, activeVendors)));
 
             // Checked after adding, so the result never exceeds topN; with topN of 0 or less one
             // entry is still returned.
@@ -119,16 +119,16 @@ public static class ExclusionGenerator
             // decides.
             var safety = SafetyCheck(path.Key);
             results.Add(new ExclusionRecommendation(
-                Value: path.Key,
-                IsProcess: false,
+                Target: path.Key,
+                PreferProcess: false,
                 TotalLatencyMicroseconds: path.TotalLatencyMicroseconds,
                 BaselineMultiplier: path.BaselineMultiplier,
-                Justification:
+                Rationale:
                     $"I/O against this directory ran at {path.BaselineMultiplier:F1}x baseline latency " +
                     $"across {path.EventCount} operations during the " +
                     $"capture window.",
-                SafetyWarning: safety,
-                CommandsByVendor: BuildCommandsForPath(path.Key, activeVendors)));
+                SafetyNote: safety,
+                Commands: BuildCommandsForPath(path.Key, activeVendors)));
 
             // Counts process entries already added, so topN caps the combined list.
             if (results.Count >= topN)
@@ -181,7 +181,7 @@ public static class ExclusionGenerator
     /// </summary>
     private static IReadOnlyDictionary<VendorKey, string> BuildCommandsForPath(
         string path,
-        IReadOnlySet<VendorKey> vendors)
+        ISet<VendorKey> vendors)
     {
         var result = new Dictionary<VendorKey, string>();
 
@@ -213,7 +213,7 @@ public static class ExclusionGenerator
                 $"# Sophos Central → Endpoint → Policies → Threat Protection →\n" +
                 $"# Settings → Scanning Exclusions → Add Exclusion\n" +
                 $"# Exclusion Type: File or folder (Windows)\n" +
-                $"# Value: {path}";
+                $"# Target: {path}";
 
         // Only vendors present in the set get an entry; an empty set yields an empty dictionary.
         if (vendors.Contains(VendorKey.Generic))
@@ -225,7 +225,7 @@ public static class ExclusionGenerator
 
     private static IReadOnlyDictionary<VendorKey, string> BuildCommandsForProcess(
         string processName,
-        IReadOnlySet<VendorKey> vendors)
+        ISet<VendorKey> vendors)
     {
         var result = new Dictionary<VendorKey, string>();
 
@@ -240,7 +240,7 @@ public static class ExclusionGenerator
                 $"# CrowdStrike Falcon: process exclusions are configured per-policy.\n" +
                 $"# Falcon Console → Endpoint Security → Policies → (your policy) →\n" +
                 $"# Exclusions → ML Exclusions → Add\n" +
-                $"# Value: **\\{processName}";
+                $"# Target: **\\{processName}";
 
         if (vendors.Contains(VendorKey.SentinelOne))
             result[VendorKey.SentinelOne] =
@@ -254,7 +254,7 @@ public static class ExclusionGenerator
             result[VendorKey.Sophos] =
                 "# Sophos Central → Endpoint → Policies → Threat Protection →\n" +
                 "# Exclusions → Add → Exclusion Type: Process\n" +
-                "# Value: <full-path-to>\\" + processName;
+                "# Target: <full-path-to>\\" + processName;
 
         if (vendors.Contains(VendorKey.Generic))
             result[VendorKey.Generic] =

@@ -85,7 +85,7 @@ public static class HotEntryAggregator
     /// to the appropriate IRP-type baseline. This lets us answer "how much
     /// of this slowness is normal?" rather than just "how slow is it?"
     /// </summary>
-    private static double ExpectedBaselineMean(List<IrpLatencyEvent> samples, BaselineProbe.Result baseline)
+    internal static double ExpectedBaselineMean(List<IrpLatencyEvent> samples, BaselineProbe.Result baseline)
     {
         if (samples.Count == 0)
             return 0;

@@ -22,6 +22,7 @@ public sealed class IrpLatencyCapture : IDisposable
     /// </summary>
     private readonly ConcurrentDictionary<ulong, PendingIrp> _pending = new();
     private DateTime _lastReap = DateTime.UtcNow;
+    private double _latestEventMsec;
 
     public IrpLatencyCapture(ProcessTracker tracker, CaptureSession session)
     {
@@ -89,6 +90,7 @@ public sealed class IrpLatencyCapture : IDisposable
         // ── The single latency-bearing event ──────────────────────────────────
         kernel.FileIOOperationEnd += data =>
         {
+            _latestEventMsec = Math.Max(_latestEventMsec, data.TimeStampRelativeMSec);
             ulong irpPtr = data.IrpPtr;
             // End events without a stashed start (untracked, or started before capture) are
             // ignored here.
@@ -107,12 +109,12 @@ public sealed class IrpLatencyCapture : IDisposable
                               ?? FallbackProcessName(pending.ProcessId);
 
             var evt = new IrpLatencyEvent(
-                Timestamp: DateTime.UtcNow,
+                TimestampUtc: DateTime.UtcNow,
                 ProcessId: pending.ProcessId,
                 ProcessName: procName,
-                Op: pending.Op,
+                Operation: pending.Op,
                 Path: PathNormalizer.ToDisplayPath(pending.Path),
-                LatencyUsec: (long)(latencyMsec * 1000.0),
+                DurationMicroseconds: (long)(latencyMsec * 1000.0),
                 NtStatus: (uint)data.NtStatus);
 
             _session.Record(evt);
@@ -141,10 +143,9 @@ public sealed class IrpLatencyCapture : IDisposable
 
     private void ReapStale()
     {
-        double sessionEndRel = _etwSession?.Source.SessionEndTimeRelativeMSec ?? 0;
-        // Entries that started more than 60,000 ms before the latest event time are removed; with
-        // no session the cutoff is negative and nothing is removed.
-        double cutoff = sessionEndRel - 60_000; // anything still pending after 60s is stale
+        // Entries that started more than 60,000 ms before the latest event time are removed; before
+        // any event the cutoff is negative and nothing is removed.
+        double cutoff = _latestEventMsec - 60_000; // anything still pending after 60s is stale
         foreach (var kv in _pending)
         {
             if (kv.Value.StartMsec < cutoff)
