@@ -71,14 +71,14 @@ public sealed class CaptureSession
     /// Safe to call while the session is still running.
     /// </summary>
     public DrainedSnapshot Drain() => new(
-        DnsEvents:    DrainQueue(_dns),
-        TcpEvents:    DrainQueue(_tcp),
-        TlsEvents:    DrainQueue(_tls),
-        CertEvents:   DrainQueue(_cert),
-        HttpEvents:   DrainQueue(_http),
-        AadEvents:    DrainQueue(_aad),
-        AuthEvents:   DrainQueue(_auth),
-        WfpEvents:    DrainQueue(_wfp)
+        Dns: DrainQueue(_dns),
+        Tcp: DrainQueue(_tcp),
+        Tls: DrainQueue(_tls),
+        Cert: DrainQueue(_cert),
+        Http: DrainQueue(_http),
+        Aad: DrainQueue(_aad),
+        Auth: DrainQueue(_auth),
+        Wfp: DrainQueue(_wfp)
     );
 
     // ------------------------------------------------------------------

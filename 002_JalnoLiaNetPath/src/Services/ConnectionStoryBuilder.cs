@@ -51,8 +51,8 @@ public static class ConnectionStoryBuilder
                     $"{t.DestAddress}:{t.DestPort}",
                     t.Outcome == "Connected" ? "OK" : "Fail", t.DurationMicroseconds));
             foreach (var ts in b.Tls)
-                steps.Add(new StoryStep(ts.TimestampUtc, EventSource.Capi2, "TLS handshake",
-                    $"{(string.IsNullOrEmpty(ts.ServerName) ? "(no SNI)" : ts.ServerName)} {ts.ProtocolVersion} {ts.CipherSuite}".Trim(),
+                steps.Add(new StoryStep(ts.TimestampUtc, EventSource.Schannel, "TLS handshake",
+                    $"{(string.IsNullOrEmpty(ts.ServerName) ? "(no SNI)" : ts.ServerName)} {ts.ProtocolVersion} {ts.CipherSuite} {ts.AlertDescription}".Trim(),
                     ts.Outcome == "Completed" ? "OK" : "Fail", 0));
             foreach (var c in b.Cert)
                 steps.Add(new StoryStep(c.TimestampUtc, EventSource.Capi2, "Cert chain",

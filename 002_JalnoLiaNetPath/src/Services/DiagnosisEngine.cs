@@ -87,7 +87,7 @@ public static class DiagnosisEngine
         // Detail for the failed step is like:
         //   'api.example.com' → FAIL (NXDOMAIN)
         var step = st.Steps
-            .Where(s => s.Source == EventSource.Dns && s.Outcome == "Fail")
+            .Where(s => s.Source == EventSource.DnsClient && s.Outcome == "Fail")
             .ToList();
         // With no failed DNS step the rule has nothing to say; SERVFAIL-style failures without an
         // explicit Fail outcome are left to DnsServFail.
@@ -109,7 +109,7 @@ public static class DiagnosisEngine
             Suggestion: "Check spelling. If correct, the wrong resolver is being used — " +
                         "for internal hosts on a VPN, verify NRPT (Name Resolution " +
                         "Policy Table) is routing the request to the corporate DNS server.",
-            RuleId: nameof(DnsResolutionFailed));
+            RuleName: nameof(DnsResolutionFailed));
     }
 
     /// <summary>
@@ -120,7 +120,7 @@ public static class DiagnosisEngine
     {
         // LastOrDefault returns null when no step matches, which is the only case in which this
         // rule returns nothing.
-        var step = st.Steps.LastOrDefault(s => s.Source == EventSource.Dns &&
+        var step = st.Steps.LastOrDefault(s => s.Source == EventSource.DnsClient &&
                                                s.Detail.Contains("ServerFailure", StringComparison.OrdinalIgnoreCase));
         if (step is null) return null;
         return new DiagnosisVerdict(
@@ -132,7 +132,7 @@ public static class DiagnosisEngine
             Suggestion: "Try a different resolver. `Resolve-DnsName <host> -Server 8.8.8.8` " +
                         "in PowerShell will bypass the local resolver and confirm whether " +
                         "the name itself resolves anywhere.",
-            RuleId: nameof(DnsServFail));
+            RuleName: nameof(DnsServFail));
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public static class DiagnosisEngine
 
         // A failed DNS lookup already explains the story; leave it to the
         // DNS rules.
-        var anyLater = st.Steps.Any(s => s.Source == EventSource.Dns &&
+        var anyLater = st.Steps.Any(s => s.Source == EventSource.DnsClient &&
                                          s.Outcome == "Fail");
         // Any failed DNS step anywhere in the story suppresses this rule, so a DNS failure and a
         // TCP failure are never both reported as separate causes.
@@ -167,7 +167,7 @@ public static class DiagnosisEngine
             Suggestion: "Try `Test-NetConnection -ComputerName <host> -Port <port>` to " +
                         "confirm. Check Firewall tab for any WFP drops on the same " +
                         "destination — they'll name the rule that fired.",
-            RuleId: nameof(TcpConnectFailed));
+            RuleName: nameof(TcpConnectFailed));
     }
 
     /// <summary>
@@ -193,7 +193,7 @@ public static class DiagnosisEngine
             Suggestion: "Confirm with your network team whether TLS inspection is enabled. " +
                         "If yes, the inspection-proxy's root CA needs to be added to the " +
                         "local machine's Trusted Root store (usually via GPO).",
-            RuleId: nameof(TlsUntrustedRoot));
+            RuleName: nameof(TlsUntrustedRoot));
     }
 
     /// <summary>
@@ -214,7 +214,7 @@ public static class DiagnosisEngine
                          "trust.",
             Suggestion: "Cross-reference with the Cert chain step — it should show which " +
                         "cert in the chain failed validation.",
-            RuleId: nameof(TlsUnknownCa));
+            RuleName: nameof(TlsUnknownCa));
     }
 
     /// <summary>
@@ -237,7 +237,7 @@ public static class DiagnosisEngine
                         "HKLM\\SYSTEM\\CurrentControlSet\\Control\\SecurityProviders\\SCHANNEL\\Protocols " +
                         "for any version that's been disabled. If you control the server, " +
                         "verify it offers TLS 1.2+.",
-            RuleId: nameof(TlsProtocolVersion));
+            RuleName: nameof(TlsProtocolVersion));
     }
 
     /// <summary>
@@ -265,7 +265,7 @@ public static class DiagnosisEngine
                         "Conditional Access tab shows which policy fired and why. " +
                         "Either bring the device into compliance or update the policy " +
                         "exclusions.",
-            RuleId: nameof(AadConditionalAccess));
+            RuleName: nameof(AadConditionalAccess));
     }
 
     /// <summary>
@@ -288,7 +288,7 @@ public static class DiagnosisEngine
                          "Specific cause is in the AADSTS code in the step detail.",
             Suggestion: "Verify the account state in Azure AD admin centre. If a service " +
                         "principal, check the client-secret / certificate expiry.",
-            RuleId: nameof(AadInvalidGrant));
+            RuleName: nameof(AadInvalidGrant));
     }
 
     /// <summary>
@@ -308,7 +308,7 @@ public static class DiagnosisEngine
             Suggestion: "Run `setspn -L <service-account>` on a DC to see what SPNs " +
                         "the account has. The target SPN from the step detail must " +
                         "appear there.",
-            RuleId: nameof(KerberosSpnUnknown));
+            RuleName: nameof(KerberosSpnUnknown));
     }
 
     /// <summary>
@@ -331,7 +331,7 @@ public static class DiagnosisEngine
                          "problem if the client didn't follow up with a successful " +
                          "AS-REP shortly after.",
             Suggestion: null,
-            RuleId: nameof(KerberosPreauthRequired));
+            RuleName: nameof(KerberosPreauthRequired));
     }
 
     /// <summary>
@@ -359,7 +359,7 @@ public static class DiagnosisEngine
                         "succeeded. If no follow-up appears, the client gave up — " +
                         "investigate why (missing creds, NTLM/Kerberos failure in the " +
                         "Auth tab, etc.).",
-            RuleId: nameof(Http401WwwAuthenticate));
+            RuleName: nameof(Http401WwwAuthenticate));
     }
 
     private static DiagnosisVerdict? Http403ServiceForbidden(ConnectionStory st)
@@ -381,6 +381,6 @@ public static class DiagnosisEngine
                         "services (Azure AD, Microsoft Graph, Office 365) put a " +
                         "structured error code in `x-ms-diagnostics` that identifies " +
                         "the exact policy.",
-            RuleId: nameof(Http403ServiceForbidden));
+            RuleName: nameof(Http403ServiceForbidden));
     }
 }

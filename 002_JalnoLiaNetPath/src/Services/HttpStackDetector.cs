@@ -147,12 +147,12 @@ public static class HttpStackDetector
         "Chromium (Vivaldi)" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Chromium ships its own HTTP stack (NetworkService). ETW sees the " +
                 "DNS / TCP / TLS that Chromium asked the kernel for, but not the " +
                 "HTTP request/response details happening inside Chromium itself.",
-            SuggestedSource: "Chromium NetLog (built-in, no install)",
-            SuggestedSteps:
+            RecommendedTool: "Chromium NetLog (built-in, no install)",
+            Instructions:
                 "1. Open a new tab in the browser and navigate to:\n" +
                 "        chrome://net-export/        (Chrome)\n" +
                 "        edge://net-export/          (Edge)\n" +
@@ -169,12 +169,12 @@ public static class HttpStackDetector
         "Chromium (Electron)" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Electron apps embed Chromium and use its NetworkService for HTTP. " +
                 "ETW captures the network layer but not the HTTP stack inside the " +
                 "Electron process.",
-            SuggestedSource: "Electron DevTools or remote debugging",
-            SuggestedSteps:
+            RecommendedTool: "Electron DevTools or remote debugging",
+            Instructions:
                 "1. Launch the app with the Electron debug flag:\n" +
                 "        '<app>.exe' --remote-debugging-port=9222\n" +
                 "   (Some Electron apps disable this in production; check the vendor docs.)\n" +
@@ -187,11 +187,11 @@ public static class HttpStackDetector
         "Firefox (LibreWolf)" or "Firefox" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Firefox uses its own HTTP stack (Necko). ETW sees DNS / TCP / TLS " +
                 "but not the HTTP layer inside Firefox.",
-            SuggestedSource: "Firefox built-in HTTP logging",
-            SuggestedSteps:
+            RecommendedTool: "Firefox built-in HTTP logging",
+            Instructions:
                 "1. Open about:networking#logging in Firefox.\n" +
                 "2. Set the log modules string to:\n" +
                 "        timestamp,sync,nsHttp:5,cache2:5,nsSocketTransport:5,nsHostResolver:5\n" +
@@ -204,12 +204,12 @@ public static class HttpStackDetector
         "Java" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Java apps use the JVM's own HTTP stack (HttpURLConnection or one of " +
                 "the many third-party clients). ETW sees the network layer but not " +
                 "Java-internal HTTP details.",
-            SuggestedSource: "JVM SSL/HTTP debug flags",
-            SuggestedSteps:
+            RecommendedTool: "JVM SSL/HTTP debug flags",
+            Instructions:
                 "Restart the Java process with these system properties to log HTTP and TLS:\n" +
                 "        -Djavax.net.debug=ssl:handshake\n" +
                 "        -Djava.util.logging.config.file=<your logging config>\n" +
@@ -221,11 +221,11 @@ public static class HttpStackDetector
         "Python" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Python's `requests`, `urllib3`, `httpx`, and `aiohttp` all ship their " +
                 "own HTTP stacks. ETW sees the network layer but not request-level details.",
-            SuggestedSource: "Python HTTP library debug logging",
-            SuggestedSteps:
+            RecommendedTool: "Python HTTP library debug logging",
+            Instructions:
                 "Add to your Python entry point before any HTTP call:\n" +
                 "        import logging, http.client\n" +
                 "        http.client.HTTPConnection.debuglevel = 1\n" +
@@ -236,11 +236,11 @@ public static class HttpStackDetector
         "Node.js" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "Node.js uses libuv + its own HTTP parser. ETW sees the kernel network " +
                 "layer but not Node's HTTP semantics.",
-            SuggestedSource: "Node debug environment variables",
-            SuggestedSteps:
+            RecommendedTool: "Node debug environment variables",
+            Instructions:
                 "Restart Node with:\n" +
                 "        set NODE_DEBUG=http,tls,net,dns\n" +
                 "        node yourapp.js\n" +
@@ -250,10 +250,10 @@ public static class HttpStackDetector
         "curl/wget" => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "curl/wget use their own HTTP stack. Easy to debug directly.",
-            SuggestedSource: "Built-in verbose flags",
-            SuggestedSteps:
+            RecommendedTool: "Built-in verbose flags",
+            Instructions:
                 "Re-run the failing command with:\n" +
                 "        curl -v --trace-ascii trace.txt <url>\n" +
                 "        wget --debug --verbose <url>\n" +
@@ -262,10 +262,10 @@ public static class HttpStackDetector
         _ => new EscalationHint(
             ProcessName: processName,
             DetectedStack: stack,
-            Explanation:
+            Reason:
                 "This runtime ships its own HTTP stack. ETW can't see inside it.",
-            SuggestedSource: "A man-in-the-middle proxy (Fiddler, mitmproxy)",
-            SuggestedSteps:
+            RecommendedTool: "A man-in-the-middle proxy (Fiddler, mitmproxy)",
+            Instructions:
                 "Set up Fiddler Classic or mitmproxy as the system proxy, install its\n" +
                 "root CA into the local machine trust store, then reproduce. The proxy\n" +
                 "will decrypt the TLS and show full request/response detail.\n" +

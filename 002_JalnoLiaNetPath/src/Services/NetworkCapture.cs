@@ -268,7 +268,7 @@ public sealed class NetworkCapture : IDisposable
             : results.Split(';', StringSplitOptions.RemoveEmptyEntries);
 
         _session.Record(new DnsEvent(DateTime.UtcNow, ev.ProcessID, name,
-            qType, status, answers, DurationMicros: 0));
+            qType, status, answers, DurationMicroseconds: 0));
     }
 
     private void DispatchTls(TraceEvent ev)
