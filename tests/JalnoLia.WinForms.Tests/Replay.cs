@@ -10,7 +10,7 @@ public sealed class Replay : IDisposable
 
     public Replay(string sample)
     {
-        Environment.SetEnvironmentVariable("JALNOLIA_ETW_REPLAY", Path.Combine(Stubs, "TraceEvent", "samples", sample));
+        Environment.SetEnvironmentVariable("JALNOLIA_ETW_REPLAY", Path.IsPathRooted(sample) ? sample : Path.Combine(Stubs, "TraceEvent", "samples", sample));
         Environment.SetEnvironmentVariable("JALNOLIA_FLTMC_FILTERS", Path.Combine(Stubs, "fltmc-filters.txt"));
         Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
     }

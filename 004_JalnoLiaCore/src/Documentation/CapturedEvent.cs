@@ -1,5 +1,3 @@
-using JalnoLia.Core.Configuration;
-
 namespace JalnoLia.Core.Documentation;
 
 /// <summary>

@@ -17,7 +17,7 @@ public static class KbScreenshotInjector
             var figureBlock = $"\n![Figure {idx}]({url})\n";
             // Case-insensitive, since the model may change the marker's case; every occurrence is
             // replaced.
-            var replaced = content.Replace(marker, figureBlock, StringComparison.OrdinalIgnoreCase);
+            var replaced = Regex.Replace(content, Regex.Escape(marker), _ => figureBlock, RegexOptions.IgnoreCase);
             if (replaced == content)
             {
                 // The offset is only for the caption; 0 is used when originals is missing or too
