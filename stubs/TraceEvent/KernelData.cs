@@ -12,10 +12,10 @@ public sealed class ProcessTraceData : TraceEvent
 public sealed class FileIOCreateTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public string FileName => Text("FileName"); }
 public sealed class FileIOReadWriteTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public string FileName => Text("FileName"); }
 public sealed class FileIOSimpleOpTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public string FileName => Text("FileName"); }
-public sealed class FileIOInfoTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public string FileName => Text("FileName"); }
-public sealed class FileIONameTraceData : TraceEvent { public string FileName => Text("FileName"); }
-public sealed class FileIODirEnumTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public string FileName => Text("FileName"); }
 public sealed class FileIOOpEndTraceData : TraceEvent { public ulong IrpPtr => (ulong)Number("IrpPtr"); public int NtStatus => (int)Number("NtStatus"); }
+public sealed class FileIOInfoTraceData : TraceEvent { }
+public sealed class FileIONameTraceData : TraceEvent { }
+public sealed class FileIODirEnumTraceData : TraceEvent { }
 
 public sealed class RegistryTraceData : TraceEvent { }
 public sealed class ThreadTraceData : TraceEvent { }
@@ -26,57 +26,10 @@ public sealed class MemoryHardFaultTraceData : TraceEvent { }
 public sealed class VirtualAllocTraceData : TraceEvent { }
 public sealed class CSwitchTraceData : TraceEvent { }
 public sealed class TcpIpFailTraceData : TraceEvent { }
+public sealed class TcpIpSendTraceData : TraceEvent { }
+public sealed class UdpIpTraceData : TraceEvent { }
 
-public sealed class TcpIpConnectTraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
-
-public sealed class TcpIpV6ConnectTraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
-
-public sealed class TcpIpTraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
-
-public sealed class TcpIpV6TraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
-
-public sealed class TcpIpSendTraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
-
-public sealed class UdpIpTraceData : TraceEvent
-{
-    public System.Net.IPAddress daddr => Address("daddr");
-    public System.Net.IPAddress saddr => Address("saddr");
-    public int dport => (int)Number("dport");
-    public int sport => (int)Number("sport");
-    public int size => (int)Number("size");
-}
+public sealed class TcpIpConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
+public sealed class TcpIpV6ConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
+public sealed class TcpIpTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
+public sealed class TcpIpV6TraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
