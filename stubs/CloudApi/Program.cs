@@ -41,14 +41,18 @@ async Task<JsonNode?> Body(HttpRequest request)
     return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
 }
 
+JsonNode? Record(string kind, string agentId, string? id, JsonNode? body)
+{
+    lock (received) received.Add(new JsonObject { ["kind"] = kind, ["id"] = id, ["agentId"] = agentId, ["at"] = DateTime.UtcNow, ["body"] = body });
+    return body;
+}
+
+async Task<JsonNode?> KeepBody(HttpContext context, string kind, string? id = null) =>
+    Record(kind, context.Request.Headers["X-Agent-Id"].ToString(), id, await Body(context.Request));
+
 async Task<IResult> Keep(HttpContext context, string kind, string? id = null)
 {
-    var entry = new JsonObject
-    {
-        ["kind"] = kind, ["id"] = id, ["agentId"] = context.Request.Headers["X-Agent-Id"].ToString(),
-        ["at"] = DateTime.UtcNow, ["body"] = await Body(context.Request)
-    };
-    lock (received) received.Add(entry);
+    await KeepBody(context, kind, id);
     return Results.Ok(new { received = true });
 }
 
@@ -104,7 +108,7 @@ app.MapPost("/api/agents/register-with-token", async (HttpRequest request) =>
     if (!tokens.TryGetValue(token, out var org) || agentId.Length == 0)
         return Results.Json(new { success = false, error = "Invalid or expired registration token" }, statusCode: 401);
     agents[agentId] = org.OrgId;
-    lock (received) received.Add(new JsonObject { ["kind"] = "token-registration", ["agentId"] = agentId, ["at"] = DateTime.UtcNow, ["body"] = body });
+    Record("token-registration", agentId, null, body);
     return Results.Ok(new { success = true, organizationId = org.OrgId, organizationName = org.OrgName, bearerToken = "brr_" + Guid.NewGuid().ToString("N") });
 });
 
@@ -114,9 +118,8 @@ app.MapPost("/api/events/batch", (HttpContext c) => Keep(c, "batch"));
 app.MapPost("/api/events/correlated", (HttpContext c) => Keep(c, "correlated"));
 app.MapPost("/api/sessions/progress", async (HttpContext c) =>
 {
-    var result = await Keep(c, "session-progress");
-    lock (received) Acknowledge(received[^1]["body"]?["sessionId"]?.ToString() ?? "");
-    return result;
+    Acknowledge((await KeepBody(c, "session-progress"))?["sessionId"]?.ToString() ?? "");
+    return Results.Ok(new { received = true });
 });
 app.MapPost("/api/sessions/completed", (HttpContext c) => Keep(c, "session-completed"));
 
