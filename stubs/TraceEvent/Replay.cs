@@ -34,13 +34,30 @@ internal sealed class ReplayLine
 
     public string EventName => Opcode.Length > 0 ? Task + "/" + Opcode : Task;
 
-    /// <summary>The lines of the replay file, or none when the variable names no file.</summary>
+    private static readonly object CacheLock = new();
+    private static (string Path, DateTime Written, List<ReplayLine> Lines)? _cache;
+
+    /// <summary>
+    /// The lines of the replay file, or none when the variable names no file. A file is parsed once
+    /// until it changes; the lines are never modified after that.
+    /// </summary>
     public static List<ReplayLine> Load()
     {
         var path = Environment.GetEnvironmentVariable("JALNOLIA_ETW_REPLAY");
+        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return new List<ReplayLine>();
+        var written = File.GetLastWriteTimeUtc(path);
+        lock (CacheLock)
+        {
+            if (_cache is { } cached && cached.Path == path && cached.Written == written) return cached.Lines;
+            _cache = (path, written, Parse(File.ReadAllLines(path)));
+            return _cache.Value.Lines;
+        }
+    }
+
+    private static List<ReplayLine> Parse(string[] texts)
+    {
         var lines = new List<ReplayLine>();
-        if (string.IsNullOrEmpty(path) || !File.Exists(path)) return lines;
-        foreach (var text in File.ReadAllLines(path))
+        foreach (var text in texts)
             if (text.Trim().Length > 0) lines.Add(Parse(text));
         var guids = lines.Where(l => l.Guid != Guid.Empty).GroupBy(l => l.Provider, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First().Guid, StringComparer.OrdinalIgnoreCase);
