@@ -93,7 +93,7 @@ namespace JalnoLia.Core.Analysis
                         Description = "Explorer.exe reads .lnk file",
                         AcceptedTypes = new[] { EventType.FileSystem },
                         ExpectedOperations = new[] { "Read", "Open", "Query" },
-                        ExpectedProcesses = new[] { "explorer.exe" },
+                        ExpectedProcesses = new[] { "explorer" },
                         TypicalDelay = TimeSpan.FromMilliseconds(0),
                         IsRequired = true,
                         Priority = 1
@@ -103,7 +103,7 @@ namespace JalnoLia.Core.Analysis
                         Description = "Registry lookup for file association/app path",
                         AcceptedTypes = new[] { EventType.Registry },
                         ExpectedOperations = new[] { "Open", "Query", "QueryValue" },
-                        ExpectedProcesses = new[] { "explorer.exe" },
+                        ExpectedProcesses = new[] { "explorer" },
                         TypicalDelay = TimeSpan.FromMilliseconds(10),
                         IsRequired = true,
                         Priority = 1

@@ -1541,9 +1541,9 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
 
             // Convert.ToInt32 throws OverflowException for unsigned values above int.MaxValue, and
             // those fall to "UNKNOWN". Values that fit are shown in hex: 5 gives "ERROR_5" and 255
-            // gives "ERROR_FF".
+            // gives "ERROR_FF". STATUS_ACCESS_DENIED (0xC0000022) is named as the analysis reads it.
             int statusCode = Convert.ToInt32(status);
-            return statusCode == 0 ? "SUCCESS" : $"ERROR_{statusCode:X}";
+            return statusCode == 0 ? "SUCCESS" : statusCode == unchecked((int)0xC0000022) ? "ACCESS_DENIED" : $"ERROR_{statusCode:X}";
         }
         catch
         {

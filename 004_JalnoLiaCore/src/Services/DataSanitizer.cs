@@ -170,7 +170,7 @@ public class DataSanitizer
             ProcessName = evt.ProcessName,
             ProcessId = evt.ProcessId,
             Operation = evt.Operation,
-            Path = SanitizePath(evt.Path),
+            Path = evt.Type == EventType.Registry ? SanitizeRegistryPath(evt.Path) : SanitizePath(evt.Path),
             SourceIP = SanitizeIpAddress(evt.SourceIP),
             SourcePort = evt.SourcePort,
             DestinationIP = SanitizeIpAddress(evt.DestinationIP),

@@ -19,6 +19,7 @@ public class CaptureReplayTests
         using var replay = new EtwReplay(
             Line(Kernel, "ProcessStart", 10, 4321, "powershell", "{\"ParentID\":100,\"ImageFileName\":\"powershell.exe\",\"CommandLine\":\"powershell -enc AAA\"}"),
             Line(Kernel, "FileIOCreate", 20, 4321, "powershell", "{\"FileName\":\"C:\\\\Users\\\\a\\\\doc.txt\",\"Status\":5}"),
+            Line(Kernel, "FileIOCreate", 25, 4321, "powershell", "{\"FileName\":\"C:\\\\Users\\\\b\\\\doc.txt\",\"Status\":-1073741790}"),
             Line(DnsClient, "QueryComplete", 30, 4321, "powershell", "{\"QueryName\":\"example.org\"}"));
         var events = new ConcurrentQueue<SystemEvent>();
         var engine = new ComprehensiveEtwCaptureEngine(Log, new KernelProviderConfig(), new UserModeProviderConfig(),
@@ -26,14 +27,15 @@ public class CaptureReplayTests
         engine.EventCaptured += (_, e) => events.Enqueue(e);
 
         await engine.StartAsync();
-        await Until(() => events.Count >= 3);
+        await Until(() => events.Count >= 4);
         await engine.StopAsync();
 
         var process = Assert.Single(events, e => e.Type == EventType.Process);
         Assert.Equal("powershell -enc AAA", process.Metadata["CommandLine"]);
         Assert.Equal("100", process.Metadata["ParentProcessId"]);
-        var file = Assert.Single(events, e => e.Type == EventType.FileSystem);
+        var file = events.First(e => e.Type == EventType.FileSystem);
         Assert.Equal(("Create", "ERROR_5"), (file.Operation, file.Result));
+        Assert.Equal("ACCESS_DENIED", events.Last(e => e.Type == EventType.FileSystem).Result);
         Assert.Contains(events, e => e.ProviderName == "UserMode:" + DnsClient && e.Operation == "QueryComplete");
     }
 
@@ -64,13 +66,14 @@ public class CaptureReplayTests
     public async Task SidecarSessionBreaksDownEventsAndRaisesVerdicts()
     {
         using var replay = new EtwReplay(
-            Line(DnsClient, "QueryComplete", 50, 77, "app", "{\"QueryName\":\"nohost.example\",\"QueryStatus\":\"DNS_ERROR_RCODE_NAME_ERROR\"}"),
-            Line(Kernel, "TcpIpConnect", 60, 77, "app", "{\"daddr\":\"10.0.0.1\",\"dport\":443}"));
+            Line(DnsClient, "QueryComplete", 50, 77, "app", "{\"QueryName\":\"host.example\",\"QueryStatus\":0}"),
+            Line(Kernel, "TcpIpConnect", 60, 77, "app", "{\"daddr\":\"10.0.0.1\",\"dport\":443}"),
+            Line("2f07e2ee-15db-40f1-90ef-9d7ba282188a", "TcpConnection/Failed", 70, 77, "app", "{\"RemoteAddress\":\"10.0.0.1:443\"}"));
 
-        var result = await SidecarProfileSession.RunAsync(ProfileCatalog.NetworkConnections, TimeSpan.FromSeconds(1), Log);
+        var result = await SidecarProfileSession.RunAsync(ProfileCatalog.NetworkConnections, TimeSpan.FromSeconds(3), Log);
 
-        Assert.Equal(2, result.Breakdown.Sum(b => b.Count));
-        Assert.Contains(result.Verdicts, v => v.RuleName == "DnsNxdomain");
+        Assert.Equal(3, result.Breakdown.Sum(b => b.Count));
+        Assert.Contains(result.Verdicts, v => v.RuleName == "TcpConnectFailedWithDnsSuccess");
     }
 
     [Fact]

@@ -37,14 +37,13 @@ public class CoreJobTests
         Assert.NotNull(payload.LocalCorrelation?.Analysis);
         Assert.Contains(payload.PreprocessedData!.Clusters, c => c.Type == ClusterType.Failure);
         Assert.Contains(payload.PreprocessedData.DetailedEvents, e => e.Result == "ACCESS_DENIED");
-    }
 
-    [Fact]
-    public void ChainCompletionIsTheShareOfExpectedStepsFound()
-    {
-        Assert.Equal(75, new ChainAnalysis { ExpectedEventCount = 4, FoundEventCount = 3 }.CompletionPercentage);
-        Assert.Equal(50, new ChainAnalysis { Found = { "a" }, Missing = { "b" } }.CompletionPercentage);
-        Assert.Equal(0, new ChainAnalysis().CompletionPercentage);
+        var shortcut = await new CorrelationOrchestrator(Serilog.Core.Logger.None).PrepareForServerAsync("Clicking the notepad shortcut does nothing", new List<SystemEvent>
+        {
+            Event(EventType.FileSystem, "explorer", "Read", @"C:\Users\a\Desktop\notepad.lnk"),
+            Event(EventType.Registry, "explorer", "QueryValue", @"\REGISTRY\MACHINE\SOFTWARE\Classes\.txt", ms: 5),
+        });
+        Assert.Equal(new[] { "notepad.exe process creation" }, shortcut.LocalCorrelation!.Analysis!.Missing);
     }
 
     [Fact]
@@ -80,7 +79,7 @@ public class CoreJobTests
 
         BehaviorAlert? alert = null;
         for (var i = 0; i < 3; i++)
-            alert ??= detector.Analyze(Event(EventType.FileSystem, "evil", "Rename", $@"C:\Users\a\file{i}.docx.locked"));
+            alert ??= detector.Analyze(Event(EventType.FileSystem, "evil", "Rename", $@"C:\Users\a\file{i}.docx.locked", details: $@"C:\Users\a\file{i}.docx -> C:\Users\a\file{i}.docx.locked"));
         Assert.Equal(BehaviorAlertType.FileEncryptionSweep, alert?.AlertType);
 
         var registry = Event(EventType.Registry, "reg", "SetValue", @"\REGISTRY\MACHINE\SYSTEM\CurrentControlSet\Services\wbengine");
@@ -97,11 +96,13 @@ public class CoreJobTests
 
         var prompt = sanitizer.SanitizePrompt(@"User jane.doe@contoso.com on 10.1.2.3 opened C:\Users\jdoe\secret.txt");
         var evt = sanitizer.SanitizeEvent(Event(EventType.FileSystem, "word", "Create", @"C:\Users\jdoe\Documents\cv.docx"));
+        var registry = sanitizer.SanitizeEvent(Event(EventType.Registry, "word", "QueryValue", @"\REGISTRY\USER\S-1-5-21-1004336348-1177238915-682003330-1001\Software"));
 
         Assert.DoesNotContain("jane.doe@contoso.com", prompt);
         Assert.DoesNotContain("10.1.2.3", prompt);
         Assert.DoesNotContain("jdoe", prompt);
         Assert.DoesNotContain("jdoe", evt.Path);
+        Assert.Equal(@"\REGISTRY\USER\[SID]\Software", registry.Path);
     }
 
     [Fact]

@@ -70,7 +70,7 @@ public static class ProfileProviderResolver
         if (u.EnableDNSClient) specs.Add(Named(WellKnownProviders.DNSClient, "DNS Client"));
         if (u.EnableWinHTTP) specs.Add(Named(WellKnownProviders.WinHTTP, "WinHTTP"));
         if (u.EnableWinINet) specs.Add(Named(WellKnownProviders.WinINet, "WinINet"));
-        if (u.EnableTCPIP) specs.Add(Named(WellKnownProviders.TCPIP, "TCP/IP"));
+        if (u.EnableTCPIP) specs.Add(Named(WellKnownProviders.TCPIP, "TCPIP"));
         if (u.EnableWinsock) specs.Add(Named(WellKnownProviders.Winsock, "Winsock"));
         if (u.EnableNCM) specs.Add(Named(WellKnownProviders.NCM, "NCM"));
         if (u.EnableDHCPClient) specs.Add(Named(WellKnownProviders.DHCPClient, "DHCP Client"));

@@ -49,8 +49,8 @@ public class FileEncryptionTracker
         if (evt.Type != EventType.FileSystem) return null;
         if (!string.Equals(evt.Operation, "Rename", StringComparison.OrdinalIgnoreCase)) return null;
 
-        // Only events whose Details or Path yield both extensions are counted; an event with
-        // neither is dropped on the next line.
+        // Only events whose Details yield both extensions are counted. A path-only event comes
+        // back with a null old extension and is dropped on the next line.
         var (oldExt, newExt) = ExtractExtensions(evt.Path, evt.Details);
         if (oldExt is null || newExt is null) return null;
         // Path.GetExtension returns "" for a name with no extension. So "report" ->
@@ -129,7 +129,7 @@ public class FileEncryptionTracker
     /// <summary>
     /// Best-effort split of a rename event into old/new extensions. Prefers the
     /// <c>Details</c> field formatted as "old -> new", falling back to a
-    /// null-delimited pair and finally to the target path's extensions.
+    /// null-delimited pair and finally to the new path extension.
     /// </summary>
     private static (string? oldExt, string? newExt) ExtractExtensions(string? path, string? details)
     {
@@ -154,9 +154,8 @@ public class FileEncryptionTracker
             }
         }
 
-        // With no parseable Details the path is the rename target, as the capture engine gives it:
-        // the old extension is the one an appended extension hides ("a.docx.locked" -> ".docx").
-        return path is null ? (null, null) : (Path.GetExtension(Path.GetFileNameWithoutExtension(path)), Path.GetExtension(path));
+        // With no parseable Details the old extension is null, so Analyze ignores the event.
+        return (null, path is null ? null : Path.GetExtension(path));
     }
 
     private readonly record struct RenameEntry(DateTime Ts, string OldExt, string NewExt);
