@@ -1,5 +1,6 @@
 using JalnoLia.Agent.Models;
 using JalnoLia.Agent.Services;
+using JalnoLia.Core.Models;
 using Serilog;
 
 namespace JalnoLia.Agent;
@@ -24,6 +25,9 @@ public static class Program
         var builder = Host.CreateApplicationBuilder(args);
         builder.Configuration.AddJsonFile(configPath, optional: false, reloadOnChange: true);
         builder.Services.AddSerilog();
+        // The binder adds a file's list items to the lists a new instance holds: Core's filtering lists start
+        // empty, so that they hold what the file holds.
+        builder.Services.Configure<AgentConfig>(config => config.EventFiltering = new EventFilteringConfig { ExcludedProcesses = new(), ExcludedPathPatterns = new() });
         builder.Services.Configure<AgentConfig>(builder.Configuration);
         builder.Services.PostConfigure<AgentConfig>(config => config.ConfigPath = configPath);
         builder.Services.AddSingleton(sp => new BufferService(sp.GetRequiredService<ILogger<BufferService>>(), Path.Combine(folder, "data")));
@@ -34,7 +38,8 @@ public static class Program
         builder.Services.AddSingleton<InteractiveSessionManager>();
         builder.Services.AddSingleton<QueryProcessingService>();
         builder.Services.AddHostedService(sp => sp.GetRequiredService<QueryProcessingService>());
-        builder.Services.AddHostedService<AgentService>();
+        builder.Services.AddSingleton<AgentService>();
+        builder.Services.AddHostedService(sp => sp.GetRequiredService<AgentService>());
         builder.Services.AddHostedService<ConfigurationPollingService>();
         return builder.Build();
     }

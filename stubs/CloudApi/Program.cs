@@ -193,7 +193,11 @@ app.MapPost("/stub/agents/{agentId}/sessions", async (HttpRequest r, string agen
 app.MapPost("/stub/agents/{agentId}/collection-commands", async (HttpRequest r, string agentId) => Enqueue($"collection:{agentId}", await Body(r), "commandId"));
 app.MapPost("/stub/agents/{agentId}/interactive-sessions", async (HttpRequest r, string agentId) => Enqueue($"interactive:{agentId}", await Body(r), "sessionId"));
 app.MapPost("/stub/sessions/{sessionId}/queries", async (HttpRequest r, string sessionId) => Enqueue($"queries:{sessionId}", await Body(r), "queryId"));
-app.MapPost("/stub/sessions/{sessionId}/end", (string sessionId) => Results.Ok(new { ended = endedSessions[sessionId] = true }));
+app.MapPost("/stub/sessions/{sessionId}/end", (string sessionId) =>
+{
+    Acknowledge(sessionId);
+    return Results.Ok(new { ended = endedSessions[sessionId] = true });
+});
 app.MapPost("/stub/sessions/{sessionId}/commands", async (HttpRequest r, string sessionId) => Enqueue($"session-commands:{sessionId}", await Body(r), "commandId"));
 app.MapPost("/stub/agents/{agentId}/config-commands", async (HttpRequest r, string agentId) =>
 {

@@ -25,6 +25,7 @@ public class AgentService : BackgroundService
     private CoreCaptureWrapper _etwService;
     private CorrelationService? _correlationService; // Correlation engine for batch analysis
     private bool _isEtwActive = false;
+    public bool IsEtwActive => _isEtwActive;
     private readonly SemaphoreSlim _etwLock = new(1, 1);
     private readonly SemaphoreSlim _liveSessionLock = new(1, 1);
     private LiveSessionInfo? _currentLiveSession;
@@ -1006,10 +1007,15 @@ public class AgentService : BackgroundService
 
             _logger.LogInformation("Retrieved {Count} events from ETW service", events.Count);
 
-            // A live query correlates what was collected whatever the batch correlation settings are.
-            var correlationService = _correlationService ?? new CorrelationService(
-                Microsoft.Extensions.Logging.Abstractions.NullLogger<CorrelationService>.Instance, Microsoft.Extensions.Options.Options.Create(_config), Log.Logger);
-            var correlatedSummary = await correlationService.CorrelateEventsAsync(events, _config.AgentId, _config.ServerName, onDemand: true);
+            if (_correlationService == null)
+            {
+                _logger.LogError("Correlation service not initialized");
+                await _apiClient.MarkQueryFailedAsync(query.QueryId, "Correlation service not available");
+                return;
+            }
+
+            // Correlate events into summary
+            var correlatedSummary = await _correlationService.CorrelateEventsAsync(events, _config.AgentId, _config.ServerName);
             if (correlatedSummary == null)
             {
                 await _apiClient.MarkQueryFailedAsync(query.QueryId, "Correlation found nothing to summarize");

@@ -641,8 +641,7 @@ public class ApiClientService
             // Cloud API returns format: { "sessions": [...] }
             try
             {
-                // The wrapped shape is tried first. A JSON array in the body makes this throw
-                // JsonException, which the catch below turns into an empty list.
+                // The wrapped shape is tried first; a JSON array in the body goes to the direct list.
                 var wrappedResponse = content.TrimStart().StartsWith('[') ? null : System.Text.Json.JsonSerializer.Deserialize<PendingLiveSessionsResponse>(
                     content,
                     new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -844,4 +843,10 @@ public class ApiClientService
 }
 
 /// <summary>The server no longer knows a live session the agent is polling.</summary>
-public class SessionInactiveException(string sessionId) : Exception($"Live session {sessionId} is no longer active");
+public class SessionInactiveException : Exception
+{
+    public SessionInactiveException(string sessionId)
+        : base($"Live session {sessionId} is no longer active")
+    {
+    }
+}

@@ -30,6 +30,10 @@ public class CoreCaptureWrapper : IDisposable
     /// </summary>
     private readonly SemaphoreSlim _collectionSemaphore = new(1, 1);
     private bool _eventHandlerAttached;
+    private long _eventsCaptured;
+
+    /// <summary>Every event the engine has handed over since the agent started.</summary>
+    public long EventsCaptured => Interlocked.Read(ref _eventsCaptured);
 
     /// <summary>
     /// Implements IDisposable to properly release resources
@@ -183,6 +187,7 @@ public class CoreCaptureWrapper : IDisposable
             "EVENT CAPTURED: Type={Type}, Process={ProcessName}, Operation={Operation}",
             e.Type, e.ProcessName, e.Operation);
         _eventQueue.Enqueue(e);
+        Interlocked.Increment(ref _eventsCaptured);
         _logger.LogDebug("Event queued. Queue size now: {QueueSize}", _eventQueue.Count);
     }
 

@@ -42,19 +42,17 @@ public class CorrelationService
     public async Task<CorrelatedEventSummary?> CorrelateEventsAsync(
         List<JalnoLia.Core.Models.SystemEvent> events,
         string agentId,
-        string serverName,
-        bool onDemand = false)
+        string serverName)
     {
-        // An on-demand correlation (a live query) runs whatever the batch correlation settings are.
-        if (!onDemand && !_config.EnableCorrelation)
+        if (!_config.EnableCorrelation)
         {
             _logger.LogDebug("Correlation disabled in config, skipping");
             return null;
         }
 
         // Runs before the engine is called, so batches smaller than the configured minimum,
-        // including empty ones, yield null unless the correlation is on demand.
-        if (!onDemand && events.Count < _config.MinimumEventsForCorrelation)
+        // including empty ones, always yield null.
+        if (events.Count < _config.MinimumEventsForCorrelation)
         {
             _logger.LogDebug("Not enough events ({Count}) for correlation, minimum is {Min}",
                 events.Count, _config.MinimumEventsForCorrelation);

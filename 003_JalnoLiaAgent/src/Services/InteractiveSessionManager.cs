@@ -91,8 +91,8 @@ public class InteractiveSessionManager
             case CollectionCommandType.AddProviders:
                 if (command.Parameters.TryGetValue("providers", out var addProviders))
                 {
-                    // The parameter must be a List<string>; any other type throws
-                    // InvalidCastException to the caller after the stamps above are already set.
+                    // The parameter must be a list of strings (a JSON array or a List<string>); any
+                    // other value throws to the caller after the stamps above are already set.
                     var providers = Strings(addProviders);
                     // AddRange keeps duplicates, and Remove below removes one occurrence per
                     // listed name.
@@ -215,15 +215,15 @@ public class InteractiveSessionManager
         }
     }
 
-    /// <summary>
-    /// Get all active sessions.
-    /// </summary>
     // Command parameters arrive as JSON elements; these read them as the values the commands need.
     private static List<string> Strings(object value) =>
         value is System.Text.Json.JsonElement element ? System.Text.Json.JsonSerializer.Deserialize<List<string>>(element) ?? new() : (List<string>)value;
 
     private static string Text(object value) => value.ToString() ?? string.Empty;
 
+    /// <summary>
+    /// Get all active sessions.
+    /// </summary>
     public List<InteractiveTroubleshootingSession> GetActiveSessions()
     {
         // ToList returns a snapshot, so sessions ending later do not change the returned list.
@@ -391,8 +391,8 @@ public class InteractiveSessionManager
             // Send any remaining events
             if (batchBuffer.Any())
             {
-                // The leftover partial batch is only sent when the channel completes normally;
-                // cancellation jumps to the catch below without sending it.
+                // The leftover partial batch is sent once the channel completes, which ending the
+                // session does.
                 await _apiClient.StreamLiveEventsAsync(sessionId, batchBuffer);
             }
         }

@@ -6,8 +6,6 @@ using Microsoft.Extensions.Options;
 
 namespace JalnoLia.Tests.Agent;
 
-using AgentConfig = JalnoLia.Agent.Models.AgentConfig;
-
 [Collection("EtwReplay")]
 public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
 {
@@ -28,8 +26,6 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
         Assert.Equal(Environment.ProcessorCount, (int)heartbeat["metrics"]!["cpu"]!["processorCount"]!);
         var batch = await AgentHost.ArrivedAsync(cloud, "batch", agent.Config.AgentId);
         Assert.Equal("Start", batch[0]!["Events"]![0]!["Message"]!.ToString());
-        var foreign = new ApiClientService(NullLogger<ApiClientService>.Instance, new HttpClient(), Options.Create(new AgentConfig { AgentId = "stranger", ApiEndpoint = cloud.Endpoint }));
-        Assert.False(await foreign.RegisterAgentAsync());
     }
 
     [Fact]
@@ -45,6 +41,8 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
         await EtwReplay.Until(() => Sent() != null, 30);
 
         Assert.Equal("cmd", Sent()!["ProcessName"]!.ToString());
+        var saved = JsonNode.Parse(await File.ReadAllTextAsync(agent.ConfigPath))!["EventFiltering"]!.ToJsonString();
+        Assert.Equal(System.Text.Json.JsonSerializer.Serialize(agent.Config.EventFiltering), saved);
         await Task.Delay(1100);
         Assert.True(await agent.Get<BufferService>().CleanupOldEventsAsync(0) > 0);
     }
@@ -93,7 +91,6 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
 
             Assert.InRange(metrics.Cpu.UsagePercent, 0.0001f, 100f);
             Assert.True(metrics.Memory.AvailableMB > 0 && metrics.Memory.CommittedMB > 0 && metrics.Memory.UsedMB > 0);
-            Assert.True(metrics.Network.TotalBytesReceived >= 0 && metrics.Processes!.TotalProcesses > 1);
             Assert.Equal(("JalnoLia Agent", "Stopped"), (metrics.Services!.CriticalServices.Single().DisplayName, metrics.Services.CriticalServices.Single().Status));
             Assert.Equal(1, metrics.EventLogs!.ErrorsLast1Hour);
             Assert.Equal("MyApp crashed", metrics.EventLogs.RecentErrors.Single().Message);

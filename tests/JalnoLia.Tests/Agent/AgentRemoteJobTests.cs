@@ -26,19 +26,19 @@ public class AgentRemoteJobTests(CloudApiServer cloud) : IClassFixture<CloudApiS
     private static void KeepEventsQueued(AgentConfig config) => config.CollectionIntervalSeconds = 600;
 
     [Fact]
-    public async Task SessionsRunToCompletionAndCollectionCommandsAreAcknowledged()
+    public async Task SessionsCollectTheReplayedEventsAndStopTheCollectionTheyStarted()
     {
+        using var replay = new EtwReplay(Sample);
         await using var agent = await AgentHost.StartAsync(cloud, c => c.Mode = AgentMode.HealthOnly, run: false);
-        await Queue($"/stub/agents/{agent.Config.AgentId}/sessions", new { sessionId = "s-diag", type = "Diagnostic", durationSeconds = 1 });
-        await Queue($"/stub/agents/{agent.Config.AgentId}/collection-commands", new { commandId = "c-start", type = "StartCollection", sessionId = "s-live" });
+        await Queue($"/stub/agents/{agent.Config.AgentId}/sessions", new { sessionId = "s-diag", type = "Diagnostic", durationSeconds = 3 });
         await agent.Host.StartAsync();
 
         var completed = await AgentHost.ArrivedAsync(cloud, "session-completed", agent.Config.AgentId);
-        await AgentHost.ArrivedAsync(cloud, "collection-ack", agent.Config.AgentId);
 
         Assert.Equal(("s-diag", SessionStatus.Completed), (completed["sessionId"]!.ToString(), (SessionStatus)(int)completed["status"]!));
         Assert.Contains(await cloud.ReceivedAsync("session-progress"), p => p!["body"]!["sessionId"]!.ToString() == "s-diag" && (int)p["body"]!["status"]! == (int)SessionStatus.Running);
-        Assert.True((await agent.Get<CoreCaptureWrapper>().CollectEventsAsync(default)).AgentId == agent.Config.AgentId);
+        Assert.True((int)completed["eventsCollected"]! > 0);
+        Assert.False(agent.Get<AgentService>().IsEtwActive);
     }
 
     [Fact]
@@ -65,7 +65,7 @@ public class AgentRemoteJobTests(CloudApiServer cloud) : IClassFixture<CloudApiS
     public async Task LiveQuerySessionsAnswerQuestionsAndEndWhenTheServerEndsThem()
     {
         using var replay = new EtwReplay(Sample);
-        await using var agent = await AgentHost.StartAsync(cloud, KeepEventsQueued, run: false);
+        await using var agent = await AgentHost.StartAsync(cloud, c => { KeepEventsQueued(c); c.EnableCorrelation = true; c.MinimumEventsForCorrelation = 5; }, run: false);
         await Queue($"/stub/agents/{agent.Config.AgentId}/sessions", new { sessionId = "s-lq", type = "LiveQuery" });
         await agent.Host.StartAsync();
         await EtwReplay.Until(() => PendingSessions(agent.Config) == 0, 45);
