@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace System.Diagnostics;
 
-public enum EventLogEntryType { Error = 1, Warning = 2, Information = 4, SuccessAudit = 8, FailureAudit = 16 }
+public enum EventLogEntryType { Error = 1, Warning = 2, Information = 4 }
 
 public class EventLogEntry
 {
@@ -24,9 +24,9 @@ public class EventLog : IDisposable
         Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
     };
 
-    public EventLog(string logName) => Log = logName;
+    private readonly string _log;
 
-    public string Log { get; }
+    public EventLog(string logName) => _log = logName;
 
     public EventLogEntry[] Entries
     {
@@ -35,7 +35,7 @@ public class EventLog : IDisposable
             var root = Environment.GetEnvironmentVariable("JALNOLIA_EVENTLOG_DIR") is { Length: > 0 } dir
                 ? dir
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JalnoLia", "EventLog");
-            var folder = Path.Combine(root, Log);
+            var folder = Path.Combine(root, _log);
             return Directory.Exists(folder)
                 ? Directory.GetFiles(folder, "*.json").Order()
                     .Select(f => JsonSerializer.Deserialize<EventLogEntry>(File.ReadAllText(f), Options)!).ToArray()

@@ -7,18 +7,16 @@ using System.Diagnostics;
 
 namespace System.ServiceProcess;
 
-public enum ServiceControllerStatus
-{
-    Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, ContinuePending = 5, PausePending = 6, Paused = 7
-}
+public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4 }
 
-public enum ServiceStartMode { Boot = 0, System = 1, Automatic = 2, Manual = 3, Disabled = 4 }
+// Automatic is what the code reads; Manual and Disabled are the other start types a service file may name.
+public enum ServiceStartMode { Automatic = 2, Manual = 3, Disabled = 4 }
 
 public class ServiceController : IDisposable
 {
     public ServiceController(string name) => ServiceName = name;
 
-    public static string Folder =>
+    private static string Folder =>
         Environment.GetEnvironmentVariable("JALNOLIA_SERVICES_DIR") is { Length: > 0 } dir
             ? dir
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JalnoLia", "Services");

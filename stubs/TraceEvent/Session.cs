@@ -13,10 +13,11 @@ public class TraceEventSession : IDisposable
     private static readonly Dictionary<string, TraceEventSession> Open = new();
     private readonly HashSet<Guid> _providers = new();
     private bool _kernel;
+    private readonly string _sessionName;
 
     public TraceEventSession(string sessionName, TraceEventSessionOptions options = TraceEventSessionOptions.Create)
     {
-        SessionName = sessionName;
+        _sessionName = sessionName;
         Source = new ETWTraceEventSource(this);
         TraceEventSession? existing;
         lock (Open) Open.TryGetValue(sessionName, out existing);
@@ -24,7 +25,6 @@ public class TraceEventSession : IDisposable
         lock (Open) Open[sessionName] = this;
     }
 
-    public string SessionName { get; }
     public ETWTraceEventSource Source { get; }
     public int BufferSizeMB { get; set; }
     public bool StopOnDispose { get; set; } = true;
@@ -55,7 +55,7 @@ public class TraceEventSession : IDisposable
     {
         Source.StopProcessing();
         lock (Open)
-            if (Open.TryGetValue(SessionName, out var current) && current == this) Open.Remove(SessionName);
+            if (Open.TryGetValue(_sessionName, out var current) && current == this) Open.Remove(_sessionName);
         return true;
     }
 

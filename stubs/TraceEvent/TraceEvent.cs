@@ -1,6 +1,5 @@
 // Stand-in for Windows ETW (Microsoft.Diagnostics.Tracing.TraceEvent) off Windows: the event, its source
 // and the levels. Replay.cs describes the recording it replays.
-using System.Text;
 using Microsoft.Diagnostics.Tracing.Parsers;
 
 namespace Microsoft.Diagnostics.Tracing;
@@ -30,13 +29,6 @@ public class TraceEvent
     public string FormattedMessage => string.Join(", ", Line.Payload.Select(p => $"{p.Key}={p.Value}"));
 
     public object? PayloadByName(string propertyName) => Line.Payload.TryGetValue(propertyName, out var value) ? value : null;
-
-    public override string ToString()
-    {
-        var sb = new StringBuilder($"<Event MSec=\"{TimeStampRelativeMSec:F4}\" PID=\"{ProcessID}\" PName=\"{ProcessName}\" TID=\"{ThreadID}\" EventName=\"{EventName}\" ProviderName=\"{ProviderName}\"");
-        foreach (var field in Line.Payload) sb.Append($" {field.Key}=\"{field.Value}\"");
-        return sb.Append("/>").ToString();
-    }
 
     internal string Text(string name) => PayloadByName(name)?.ToString() ?? "";
 
@@ -74,9 +66,6 @@ public class ETWTraceEventSource
     public KernelTraceEventParser Kernel { get; } = new();
     public DynamicTraceEventParser Dynamic { get; } = new();
     public event Action<TraceEvent>? AllEvents;
-
-    /// <summary>Wall-clock milliseconds since processing began, as a live session reports.</summary>
-    public double SessionEndTimeRelativeMSec => (DateTime.Now - _start).TotalMilliseconds;
 
     public bool Process()
     {

@@ -48,6 +48,8 @@ public static class PathNormalizer
         try
         {
             var dir = Path.GetDirectoryName(path);
+            // Mono gives the folder of a Windows path with '/' separators; it keeps the path's own.
+            if (dir != null && path.IndexOf('\\') >= 0) dir = dir.Replace(Path.DirectorySeparatorChar, '\\');
             // A root such as C:\ has no parent, so the path itself is returned instead of an empty
             // string.
             return string.IsNullOrEmpty(dir) ? path : dir;

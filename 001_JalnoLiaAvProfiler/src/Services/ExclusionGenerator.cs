@@ -213,7 +213,7 @@ public static class ExclusionGenerator
                 $"# Sophos Central → Endpoint → Policies → Threat Protection →\n" +
                 $"# Settings → Scanning Exclusions → Add Exclusion\n" +
                 $"# Exclusion Type: File or folder (Windows)\n" +
-                $"# Target: {path}";
+                $"# Value: {path}";
 
         // Only vendors present in the set get an entry; an empty set yields an empty dictionary.
         if (vendors.Contains(VendorKey.Generic))
@@ -240,7 +240,7 @@ public static class ExclusionGenerator
                 $"# CrowdStrike Falcon: process exclusions are configured per-policy.\n" +
                 $"# Falcon Console → Endpoint Security → Policies → (your policy) →\n" +
                 $"# Exclusions → ML Exclusions → Add\n" +
-                $"# Target: **\\{processName}";
+                $"# Value: **\\{processName}";
 
         if (vendors.Contains(VendorKey.SentinelOne))
             result[VendorKey.SentinelOne] =
@@ -254,7 +254,7 @@ public static class ExclusionGenerator
             result[VendorKey.Sophos] =
                 "# Sophos Central → Endpoint → Policies → Threat Protection →\n" +
                 "# Exclusions → Add → Exclusion Type: Process\n" +
-                "# Target: <full-path-to>\\" + processName;
+                "# Value: <full-path-to>\\" + processName;
 
         if (vendors.Contains(VendorKey.Generic))
             result[VendorKey.Generic] =

@@ -7,14 +7,14 @@ namespace JalnoLia.WinForms.Tests.AvProfiler;
 [Collection("Replay")]
 public class AvProfilerTests
 {
-    private static MainForm CapturedForm(string filter)
+    private static MainForm CapturedForm(string filter, int events = 72)
     {
         var form = new MainForm();
         _ = form.Handle;
         form.Filter.Text = filter;
         form.Description.Text = "slow build";
         form.StartCapture();
-        Replay.Until(() => form.Session?.EventsCaptured >= 72);
+        Replay.Until(() => form.Session?.EventsCaptured >= events);
         form.StopCapture();
         return form;
     }
@@ -37,15 +37,18 @@ public class AvProfilerTests
     }
 
     [Fact]
-    public void BlankFilterCapturesSystemWideAndInvalidFilterIsRefused()
+    public void BlankFilterCapturesSystemWideWithSafetyNotesAndInvalidFilterIsRefused()
     {
         using var replay = new Replay("avprofiler.jsonl");
-        using var wide = CapturedForm("");
+        using var wide = CapturedForm("", 80);
         using var invalid = new MainForm();
         invalid.Filter.Text = "(msbuild";
         invalid.StartCapture();
+        string SafetyNote(string folder) => wide.Recommendations.Items.Cast<ListViewItem>().Single(i => i.Text == folder).SubItems[5].Text;
 
-        Assert.Equal(72, wide.Summary!.EventsCaptured);
+        Assert.Equal(80, wide.Summary!.EventsCaptured);
+        Assert.StartsWith("DO NOT EXCLUDE", SafetyNote(@"C:\Windows\System32"));
+        Assert.StartsWith("REVIEW BEFORE APPLYING", SafetyNote(@"C:\Users\alex\Downloads"));
         Assert.StartsWith("Could not start: ", invalid.Status.Text);
         Assert.Null(invalid.Session);
     }
@@ -75,19 +78,18 @@ public class AvProfilerTests
     }
 
     [Fact]
-    public void RecommendationsPreferDevToolProcessesAndWarnOnSystemPaths()
+    public void RecommendationsPreferDevToolProcessesAndPathsAtThreeTimesBaseline()
     {
         HotEntry H(string key, double multiplier) => new(key, 10, 50_000, 5_000, 9_000, multiplier);
         var vendors = VendorMapper.ActiveVendors(new[] { new MinifilterInfo("CSAgent", 1, 321410, "CrowdStrike") });
 
         var recommendations = ExclusionGenerator.Generate(
-            new[] { H(@"C:\Windows\System32", 10), H(@"D:\build\obj", 2) },
+            new[] { H(@"D:\src\obj", 10), H(@"D:\build\obj", 2) },
             new[] { H("msbuild.exe", 5), H("winword.exe", 50) },
             vendors);
 
-        Assert.Equal(new[] { "msbuild.exe", @"C:\Windows\System32" }, recommendations.Select(r => r.Target));
+        Assert.Equal(new[] { "msbuild.exe", @"D:\src\obj" }, recommendations.Select(r => r.Target));
         Assert.True(recommendations[0].PreferProcess);
-        Assert.NotNull(recommendations[1].SafetyNote);
         Assert.Contains(VendorKey.CrowdStrike, recommendations[0].Commands.Keys);
     }
 

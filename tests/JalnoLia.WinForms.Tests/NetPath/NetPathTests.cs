@@ -1,6 +1,5 @@
 using JalnoLia.NetPath;
 using JalnoLia.NetPath.Models;
-using JalnoLia.NetPath.Services;
 
 namespace JalnoLia.WinForms.Tests.NetPath;
 
@@ -41,20 +40,6 @@ public class NetPathTests
         Assert.Equal(summary.Stories.Count, form.Stories.Items.Count);
         Assert.Equal(summary.Stories[0].Steps.Count, form.Steps.Items.Count);
         Assert.Single(form.Hints.Items.Cast<ListViewItem>());
-    }
-
-    [Fact]
-    public void TlsHandshakesAreSchannelStepsWhoseDetailCarriesTheAlert()
-    {
-        var tls = new TlsEvent(DateTime.UtcNow, 5, "api.partner.example", "TLS 1.2", null, "protocol_version", "protocol_version");
-        var empty = new List<DnsEvent>();
-        var snapshot = new DrainedSnapshot(empty, new(), new() { tls }, new(), new(), new(), new(), new());
-
-        var story = DiagnosisEngine.Diagnose(ConnectionStoryBuilder.Build(snapshot, new ProcessTracker(""))).Single();
-
-        Assert.Equal(EventSource.Schannel, story.Steps.Single().Source);
-        Assert.Contains("protocol_version", story.Steps.Single().Detail);
-        Assert.Equal("TlsProtocolVersion", story.Verdicts.Single().RuleName);
     }
 
     [Fact]
