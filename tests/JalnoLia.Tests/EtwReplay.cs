@@ -1,3 +1,7 @@
+using System.Collections.Concurrent;
+using JalnoLia.Core.Capture;
+using JalnoLia.Core.Models;
+
 namespace JalnoLia.Tests;
 
 /// <summary>
@@ -24,6 +28,20 @@ public sealed class EtwReplay : IDisposable
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(seconds); !condition() && DateTime.UtcNow < deadline;)
             await Task.Delay(50);
+    }
+
+    /// <summary>The events the comprehensive capture engine turns the recording into, once it has <paramref name="count"/>.</summary>
+    public static async Task<List<SystemEvent>> CaptureAsync(int count)
+    {
+        var events = new ConcurrentQueue<SystemEvent>();
+        var engine = new ComprehensiveEtwCaptureEngine(Serilog.Core.Logger.None, new KernelProviderConfig(), new UserModeProviderConfig(),
+            new EventFilteringConfig { MinimumEventLevel = 5 });
+        engine.EventCaptured += (_, e) => events.Enqueue(e);
+
+        await engine.StartAsync();
+        await Until(() => events.Count >= count);
+        await engine.StopAsync();
+        return events.ToList();
     }
 
     public void Dispose()

@@ -8,10 +8,12 @@ namespace JalnoLia.Core.Models
     /// </summary>
     public class SystemEvent
     {
+        private static long _lastId;
+
         /// <summary>
         /// Unique identifier for the event
         /// </summary>
-        public long Id { get; set; }
+        public long Id { get; set; } = Interlocked.Increment(ref _lastId);
 
         /// <summary>
         /// UTC timestamp when the event occurred

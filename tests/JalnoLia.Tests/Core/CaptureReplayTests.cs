@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using JalnoLia.Core.Capture;
 using JalnoLia.Core.Capture.Dynamic;
 using JalnoLia.Core.Capture.Profiles;
@@ -21,14 +20,7 @@ public class CaptureReplayTests
             Line(Kernel, "FileIOCreate", 20, 4321, "powershell", "{\"FileName\":\"C:\\\\Users\\\\a\\\\doc.txt\",\"Status\":5}"),
             Line(Kernel, "FileIOCreate", 25, 4321, "powershell", "{\"FileName\":\"C:\\\\Users\\\\b\\\\doc.txt\",\"Status\":-1073741790}"),
             Line(DnsClient, "QueryComplete", 30, 4321, "powershell", "{\"QueryName\":\"example.org\"}"));
-        var events = new ConcurrentQueue<SystemEvent>();
-        var engine = new ComprehensiveEtwCaptureEngine(Log, new KernelProviderConfig(), new UserModeProviderConfig(),
-            new EventFilteringConfig { MinimumEventLevel = 5 });
-        engine.EventCaptured += (_, e) => events.Enqueue(e);
-
-        await engine.StartAsync();
-        await Until(() => events.Count >= 4);
-        await engine.StopAsync();
+        var events = await CaptureAsync(4);
 
         var process = Assert.Single(events, e => e.Type == EventType.Process);
         Assert.Equal("powershell -enc AAA", process.Metadata["CommandLine"]);

@@ -7,16 +7,18 @@ using JalnoLia.Core.Models;
 using JalnoLia.Core.Security;
 using JalnoLia.Core.Services;
 using Microsoft.Diagnostics.Tracing.Parsers;
+using static JalnoLia.Tests.EtwReplay;
 
 namespace JalnoLia.Tests.Core;
 
+[Collection("EtwReplay")]
 public class CoreJobTests
 {
     private static readonly DateTime T0 = new(2026, 12, 1, 9, 0, 0, DateTimeKind.Utc);
 
     private static SystemEvent Event(EventType type, string process, string operation, string? path = null, string result = "SUCCESS", int ms = 0, string? provider = null, string? details = null) => new()
     {
-        Id = Random.Shared.NextInt64(), Timestamp = T0.AddMilliseconds(ms), Type = type, ProcessId = 42, ProcessName = process,
+        Timestamp = T0.AddMilliseconds(ms), Type = type, ProcessId = 42, ProcessName = process,
         Operation = operation, Path = path, Result = result, ProviderName = provider, Details = details
     };
 
@@ -38,11 +40,12 @@ public class CoreJobTests
         Assert.Contains(payload.PreprocessedData!.Clusters, c => c.Type == ClusterType.Failure);
         Assert.Contains(payload.PreprocessedData.DetailedEvents, e => e.Result == "ACCESS_DENIED");
 
-        var shortcut = await new CorrelationOrchestrator(Serilog.Core.Logger.None).PrepareForServerAsync("Clicking the notepad shortcut does nothing", new List<SystemEvent>
-        {
-            Event(EventType.FileSystem, "explorer", "Read", @"C:\Users\a\Desktop\notepad.lnk"),
-            Event(EventType.Registry, "explorer", "QueryValue", @"\REGISTRY\MACHINE\SOFTWARE\Classes\.txt", ms: 5),
-        });
+        List<SystemEvent> captured;
+        using (new EtwReplay(
+            Line(Kernel, "FileIORead", 10, 4120, "explorer", "{\"FileName\":\"C:\\\\Users\\\\a\\\\Desktop\\\\notepad.lnk\"}"),
+            Line(Kernel, "RegistryQueryValue", 15, 4120, "explorer", "{\"KeyName\":\"\\\\REGISTRY\\\\MACHINE\\\\SOFTWARE\\\\Classes\\\\.txt\"}")))
+            captured = await CaptureAsync(2);
+        var shortcut = await new CorrelationOrchestrator(Serilog.Core.Logger.None).PrepareForServerAsync("Clicking the notepad shortcut does nothing", captured);
         Assert.Equal(new[] { "notepad.exe process creation" }, shortcut.LocalCorrelation!.Analysis!.Missing);
     }
 
