@@ -29,7 +29,7 @@ public sealed class TcpIpFailTraceData : TraceEvent { }
 public sealed class TcpIpSendTraceData : TraceEvent { }
 public sealed class UdpIpTraceData : TraceEvent { }
 
-public sealed class TcpIpConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
-public sealed class TcpIpV6ConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
-public sealed class TcpIpTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
-public sealed class TcpIpV6TraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); }
+public sealed class TcpIpConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); public int sport => (int)Number("sport"); }
+public sealed class TcpIpV6ConnectTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); public int sport => (int)Number("sport"); }
+public sealed class TcpIpTraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); public int sport => (int)Number("sport"); }
+public sealed class TcpIpV6TraceData : TraceEvent { public System.Net.IPAddress daddr => Address("daddr"); public int dport => (int)Number("dport"); public int sport => (int)Number("sport"); }

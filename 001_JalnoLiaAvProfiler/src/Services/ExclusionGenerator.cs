@@ -185,11 +185,10 @@ public static class ExclusionGenerator
     {
         var result = new Dictionary<VendorKey, string>();
 
-        // The path is placed inside single quotes unescaped, so a path containing a quote yields a
-        // command that will not parse as intended.
+        // The path is placed inside single quotes with each quote doubled, as PowerShell reads it.
         if (vendors.Contains(VendorKey.Defender))
             result[VendorKey.Defender] =
-                $"# Run in elevated PowerShell:\nAdd-MpPreference -ExclusionPath '{path}'";
+                $"# Run in elevated PowerShell:\nAdd-MpPreference -ExclusionPath '{path.Replace("'", "''")}'";
 
         // The trailing "\**" glob extends the pattern to everything beneath the directory.
         if (vendors.Contains(VendorKey.CrowdStrike))
@@ -232,7 +231,7 @@ public static class ExclusionGenerator
         if (vendors.Contains(VendorKey.Defender))
             result[VendorKey.Defender] =
                 "# Run in elevated PowerShell:\n" +
-                "Add-MpPreference -ExclusionProcess '" + processName + "'";
+                "Add-MpPreference -ExclusionProcess '" + processName.Replace("'", "''") + "'";
 
         // The "**\" prefix matches the image name under any directory.
         if (vendors.Contains(VendorKey.CrowdStrike))

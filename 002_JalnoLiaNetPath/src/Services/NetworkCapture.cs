@@ -111,12 +111,12 @@ public sealed class NetworkCapture : IDisposable
         // events already queued for that PID are then dropped.
         k.ProcessStop += d => _tracker.OnProcessExit((int)d.ProcessID);
 
-        // Remember the TCP connect start time keyed by (pid, remote) so the disconnect event
-        // can compute the connection duration.
+        // Remember the TCP connect start time keyed by (pid, local port, remote) so the disconnect
+        // event can compute the connection duration, even for concurrent connections to one remote.
         k.TcpIpConnect += d =>
         {
             if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            string key = $"{d.ProcessID}|{d.daddr}:{d.dport}";
+            string key = $"{d.ProcessID}|{d.sport}|{d.daddr}:{d.dport}";
             _pendingTcp[key] = new PendingTcp((int)d.ProcessID, d.daddr.ToString(),
                 (int)d.dport, d.TimeStampRelativeMSec);
         };
@@ -125,10 +125,10 @@ public sealed class NetworkCapture : IDisposable
         k.TcpIpConnectIPV6 += d =>
         {
             if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            // IPv6 addresses are bracketed, as in "42|[::1]:443", so the colons in the address
+            // IPv6 addresses are bracketed, as in "42|50001|[::1]:443", so the colons in the address
             // cannot be confused with the port separator. The disconnect handler has to pass the
             // bracketed form to get the same key.
-            string key = $"{d.ProcessID}|[{d.daddr}]:{d.dport}";
+            string key = $"{d.ProcessID}|{d.sport}|[{d.daddr}]:{d.dport}";
             _pendingTcp[key] = new PendingTcp((int)d.ProcessID, "[" + d.daddr + "]",
                 (int)d.dport, d.TimeStampRelativeMSec);
         };
@@ -136,13 +136,13 @@ public sealed class NetworkCapture : IDisposable
         k.TcpIpDisconnect += d =>
         {
             if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            CompleteTcp((int)d.ProcessID, d.daddr.ToString(), (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
+            CompleteTcp((int)d.ProcessID, d.sport, d.daddr.ToString(), (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
         };
 
         k.TcpIpDisconnectIPV6 += d =>
         {
             if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            CompleteTcp((int)d.ProcessID, "[" + d.daddr + "]", (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
+            CompleteTcp((int)d.ProcessID, d.sport, "[" + d.daddr + "]", (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
         };
 
         // TCPIP failure event — connection refused / timeout / unreachable.
@@ -153,13 +153,13 @@ public sealed class NetworkCapture : IDisposable
         };
 
         // The WFP provider is enabled on the kernel session, so its events arrive on this source
-        // rather than on the user session's dynamic handler. Exceptions are swallowed so one bad
-        // event does not stop kernel dispatch.
+        // rather than on the user session's dynamic handler, and are filtered by tracked PID here.
+        // Exceptions are swallowed so one bad event does not stop kernel dispatch.
         _kernelSession.Source.Dynamic.All += ev =>
         {
             try
             {
-                if (ev.ProviderGuid == Wfp) DispatchWfp(ev);
+                if (ev.ProviderGuid == Wfp && _tracker.IsTracked(ev.ProcessID)) DispatchWfp(ev);
             }
             catch { }
         };
@@ -169,9 +169,9 @@ public sealed class NetworkCapture : IDisposable
     /// Finalizes a pending TCP connection as a successful-connect (<see cref="TcpEvent.Outcome"/> =
     /// "Connected") and emits a lifecycle event. Events without a pending entry use the fallback outcome.
     /// </summary>
-    private void CompleteTcp(int pid, string addr, int port, double endMsec, string outcomeFallback)
+    private void CompleteTcp(int pid, int localPort, string addr, int port, double endMsec, string outcomeFallback)
     {
-        string key = $"{pid}|{addr}:{port}";
+        string key = $"{pid}|{localPort}|{addr}:{port}";
         if (_pendingTcp.TryRemove(key, out var pending))
         {
             // Timestamps are relative milliseconds. If a connect arrives at 100.0 ms and the

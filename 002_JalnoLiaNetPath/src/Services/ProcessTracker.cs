@@ -68,7 +68,7 @@ public sealed class ProcessTracker
     /// <summary>Register a new process start; tracks it if the image matches or its parent is tracked.</summary>
     public void OnProcessStart(int pid, int parentPid, string imageFileName)
     {
-        if (_trackEverything) return;
+        if (_trackEverything) { _tracked[pid] = ExtractBasename(imageFileName); return; }
         string basename = ExtractBasename(imageFileName);
         bool matches = _imageRegex?.IsMatch(basename) == true;
         // A child is tracked only if its parent is tracked when the start event arrives. If the

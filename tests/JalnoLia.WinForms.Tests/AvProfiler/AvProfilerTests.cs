@@ -84,13 +84,14 @@ public class AvProfilerTests
         var vendors = VendorMapper.ActiveVendors(new[] { new MinifilterInfo("CSAgent", 1, 321410, "CrowdStrike") });
 
         var recommendations = ExclusionGenerator.Generate(
-            new[] { H(@"D:\src\obj", 10), H(@"D:\build\obj", 2) },
+            new[] { H(@"D:\src\kim's obj", 10), H(@"D:\build\obj", 2) },
             new[] { H("msbuild.exe", 5), H("winword.exe", 50) },
             vendors);
 
-        Assert.Equal(new[] { "msbuild.exe", @"D:\src\obj" }, recommendations.Select(r => r.Target));
+        Assert.Equal(new[] { "msbuild.exe", @"D:\src\kim's obj" }, recommendations.Select(r => r.Target));
         Assert.True(recommendations[0].PreferProcess);
         Assert.Contains(VendorKey.CrowdStrike, recommendations[0].Commands.Keys);
+        Assert.EndsWith(@"-ExclusionPath 'D:\src\kim''s obj'", recommendations[1].Commands[VendorKey.Defender]);
     }
 
     [Fact]

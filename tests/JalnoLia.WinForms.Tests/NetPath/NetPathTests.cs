@@ -13,7 +13,7 @@ public class NetPathTests
         form.Filter.Text = filter;
         form.Description.Text = "Outlook and the LOB app fail";
         form.StartCapture();
-        Replay.Until(() => form.Session?.EventsCaptured >= 17);
+        Replay.Until(() => form.Session?.EventsCaptured >= 18);
         form.StopCapture();
         return form;
     }
