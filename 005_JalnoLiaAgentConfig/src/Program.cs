@@ -58,8 +58,12 @@ class Program
             {
                 Console.WriteLine($"\nStack Trace:\n{ex.StackTrace}");
             }
-            Console.WriteLine("\nPress any key to exit...");
-            Console.ReadKey();
+            // Only wait if interactive
+            if (options.NoWait != true)
+            {
+                Console.WriteLine("\nPress any key to exit...");
+                Console.ReadKey();
+            }
             return 1;
         }
     }

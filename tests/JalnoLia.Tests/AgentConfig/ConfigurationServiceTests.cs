@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using JalnoLia.AgentConfig.Models;
 using JalnoLia.AgentConfig.Services;
 
@@ -24,5 +25,17 @@ public class ConfigurationServiceTests(CloudApiServer cloud) : IClassFixture<Clo
         Assert.Equal((organizationId, cloud.Endpoint), (read.OrganizationKey, read.ApiEndpoint));
         Assert.StartsWith("brr_", read.BearerToken);
         Assert.Null(await api.RegisterAgentWithTokenAsync(new AgentTokenRegistrationRequest { AgentId = "x", RegistrationToken = "etd_unknown" }));
+    }
+
+    [Fact]
+    public void SilentRunThatFailsEndsWithoutWaitingForAKey()
+    {
+        var dll = System.IO.Path.Combine(AppContext.BaseDirectory, "JalnoLia.AgentConfig.dll");
+        using var tool = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --silent --reg-token etd_x --api-endpoint 127.0.0.1:5080") { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        var output = tool.StandardOutput.ReadToEnd();
+        tool.WaitForExit();
+
+        Assert.Equal(1, tool.ExitCode);
+        Assert.Contains("FATAL ERROR: Invalid URI", output);
     }
 }
