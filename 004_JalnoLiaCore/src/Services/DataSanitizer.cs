@@ -16,7 +16,7 @@ public class DataSanitizer
     // Compiled regex patterns for performance
     private static readonly Regex EmailPattern = new(@"[a-zA-Z0-9._%+\-]+@[a-zA-Z0-9.\-]+\.[a-zA-Z]{2,}", RegexOptions.Compiled);
     private static readonly Regex IPv4Pattern = new(@"\b(?:(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\.){3}(?:25[0-5]|2[0-4]\d|[01]?\d\d?)\b", RegexOptions.Compiled);
-    private static readonly Regex IPv6Pattern = new(@"(?i)\b(?:[0-9a-f]{1,4}:){2,7}[0-9a-f]{1,4}\b", RegexOptions.Compiled);
+    private static readonly Regex IPv6Pattern = new(@"(?i)(?<![0-9a-f:])(?:(?:[0-9a-f]{1,4}:){7}[0-9a-f]{1,4}|(?:[0-9a-f]{1,4}(?::[0-9a-f]{1,4}){0,6})?::[0-9a-f]{1,4}(?::[0-9a-f]{1,4}){0,6})(?![0-9a-f:])", RegexOptions.Compiled);
     private static readonly Regex SidPattern = new(@"\bS-1-\d+-\d+(?:-\d+){1,15}\b", RegexOptions.Compiled);
     private static readonly Regex UncPathPattern = new(@"\\\\[^\s\\]+\\[^\s]+", RegexOptions.Compiled);
     private static readonly Regex SsnPattern = new(@"\b\d{3}-\d{2}-\d{4}\b", RegexOptions.Compiled);
@@ -24,7 +24,7 @@ public class DataSanitizer
     private static readonly Regex PhonePattern = new(
         @"\b(?:\+?1[-.\s]?)?(?:\(?\d{3}\)?[-.\s]?)?\d{3}[-.\s]?\d{4}\b", RegexOptions.Compiled);
     private static readonly Regex DomainUserPattern = new(
-        @"\b[A-Za-z][A-Za-z0-9\-]{0,14}\\[A-Za-z][A-Za-z0-9._\-]{0,63}\b", RegexOptions.Compiled);
+        @"(?<![\w\\])[A-Za-z][A-Za-z0-9\-]{0,14}\\[A-Za-z][A-Za-z0-9._\-]{0,63}\b(?!\\)", RegexOptions.Compiled);
     private static readonly Regex UserProfilePathPattern = new(@"(?i)(?:[A-Z]:)?\\Users\\([^\\]+)", RegexOptions.Compiled);
     private static readonly Regex EnvUserPattern = new(@"(?i)%USERPROFILE%|%APPDATA%|%LOCALAPPDATA%|%HOMEPATH%", RegexOptions.Compiled);
     private static readonly Regex RegistrySidPathPattern = new(
@@ -34,9 +34,9 @@ public class DataSanitizer
     private static readonly Regex MacAddressPattern = new(@"\b(?:[0-9A-Fa-f]{2}[:\-]){5}[0-9A-Fa-f]{2}\b", RegexOptions.Compiled);
 
     // Hostname-in-URL pattern: matches hostname from URL paths or UNC, but NOT IP addresses
-    // Matches: http://HOSTNAME/, \\HOSTNAME\share
+    // Matches: http://HOSTNAME/, http://host.example.com/, \\HOSTNAME\share
     private static readonly Regex HostnameInUrlPattern = new(
-        @"(?i)(?:https?://|\\\\)([a-zA-Z][a-zA-Z0-9\-]{0,62})(?:[:/\\]|$)", RegexOptions.Compiled);
+        @"(?i)(?:https?://|\\\\)([a-zA-Z][a-zA-Z0-9\-]{0,62}(?:\.[a-zA-Z0-9\-]{1,63})*)(?:[:/\\]|$)", RegexOptions.Compiled);
 
     // Well-known system accounts that should not be flagged
     private static readonly HashSet<string> SystemAccounts = new(StringComparer.OrdinalIgnoreCase)
@@ -194,7 +194,7 @@ public class DataSanitizer
                 // Context-aware metadata sanitization
                 if (key.Equals("CommandLine", StringComparison.OrdinalIgnoreCase))
                 {
-                    sanitized.Metadata[key] = SanitizeCommandLine(value) ?? string.Empty;
+                    sanitized.Metadata[key] = SanitizePrompt(SanitizeCommandLine(value) ?? string.Empty);
                 }
                 else if (key.Equals("UserName", StringComparison.OrdinalIgnoreCase))
                 {
@@ -239,8 +239,8 @@ public class DataSanitizer
     {
         if (string.IsNullOrEmpty(path)) return path;
         
-        // Don't sanitize system paths
-        if (SystemPaths.Any(sp => path.Contains(sp, StringComparison.OrdinalIgnoreCase))) return path;
+        // Don't sanitize system paths, unless they lie under a user profile
+        if (SystemPaths.Any(sp => path.Contains(sp, StringComparison.OrdinalIgnoreCase)) && !UserProfilePathPattern.IsMatch(path)) return path;
         
         if (_options.ScrubUserProfilePaths)
         {
@@ -350,7 +350,7 @@ public class DataSanitizer
         }
 
         // Enhanced credential scrubbing for command lines (covers flags and assignments)
-        sanitized = Regex.Replace(sanitized, @"(?i)(?:(?:\/|--?)(?:password|passwd|pwd|pass|key|secret|token|apikey|api[_-]?key|credential))\s*[:=]\s*\S+", "[CREDENTIAL_REDACTED]");
+        sanitized = Regex.Replace(sanitized, @"(?i)(?:(?:\/|--?)(?:password|passwd|pwd|pass|key|secret|token|apikey|api[_-]?key|credential))(?:\s*[:=]\s*|\s+)\S+", "[CREDENTIAL_REDACTED]");
         
         // Also scrub emails if configured
         if (_options.ScrubEmails)

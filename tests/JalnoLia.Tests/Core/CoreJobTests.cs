@@ -100,12 +100,20 @@ public class CoreJobTests
         var prompt = sanitizer.SanitizePrompt(@"User jane.doe@contoso.com on 10.1.2.3 opened C:\Users\jdoe\secret.txt");
         var evt = sanitizer.SanitizeEvent(Event(EventType.FileSystem, "word", "Create", @"C:\Users\jdoe\Documents\cv.docx"));
         var registry = sanitizer.SanitizeEvent(Event(EventType.Registry, "word", "QueryValue", @"\REGISTRY\USER\S-1-5-21-1004336348-1177238915-682003330-1001\Software"));
+        var text = sanitizer.SanitizePrompt(@"At 12:34:56 fe80::1c2:3 dropped C:\Temp\build\out.txt for CORP\alice, MAC 00:1a:2b:3c:4d:5e, see https://files.contoso.com/x");
+        var cache = sanitizer.SanitizeEvent(Event(EventType.FileSystem, "edge", "Create", @"C:\Users\jdoe\AppData\Local\Microsoft\Windows\INetCache\a.dat"));
+        var start = Event(EventType.Process, "tool", "Start", "tool.exe");
+        start.Metadata["CommandLine"] = "tool.exe --password hunter2 --server 203.0.113.5";
+        var commandLine = sanitizer.SanitizeEvent(start).Metadata["CommandLine"];
 
         Assert.DoesNotContain("jane.doe@contoso.com", prompt);
         Assert.DoesNotContain("10.1.2.3", prompt);
         Assert.DoesNotContain("jdoe", prompt);
         Assert.DoesNotContain("jdoe", evt.Path);
         Assert.Equal(@"\REGISTRY\USER\[SID]\Software", registry.Path);
+        Assert.Equal(@"At 12:34:56 [IPv6_REDACTED] dropped C:\Temp\build\out.txt for CORP\[USER], MAC [MAC_REDACTED], see https://[HOST]/x", text);
+        Assert.DoesNotContain("jdoe", cache.Path);
+        Assert.Equal("tool.exe [CREDENTIAL_REDACTED] --server [IP_REDACTED]", commandLine);
     }
 
     [Fact]
