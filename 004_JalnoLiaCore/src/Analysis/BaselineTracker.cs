@@ -16,6 +16,7 @@ public class BaselineTracker
     private readonly Dictionary<string, BaselineData> _baselines = new();
     private static readonly HttpClient _httpClient = new();
     private readonly string _localFallbackPath;
+    private readonly Task _loading;
 
     public BaselineTracker(ILogger logger, string? apiBaseUrl = null)
     {
@@ -23,13 +24,14 @@ public class BaselineTracker
         _localFallbackPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "JalnoLia", "baselines.json");
-        // The load is fired without being awaited, so a comparison made right after construction
-        // can find no baseline yet; load failures are logged inside and never surface here.
-        _ = LoadBaselinesAsync();
+        // The load starts here and comparing or recording waits for it, so neither runs alongside
+        // it; load failures are logged inside and never surface here.
+        _loading = LoadBaselinesAsync();
     }
 
     public async Task<BaselineComparison?> CompareToBaselineAsync(string entityName, List<SystemEvent> events)
     {
+        await _loading;
         // Keys are lower-cased both here and when recording, so "Chrome" and "chrome" share one
         // baseline.
         if (!_baselines.TryGetValue(entityName.ToLower(), out var baseline))
@@ -88,6 +90,7 @@ public class BaselineTracker
     /// </summary>
     public async Task RecordLaunchAsync(string entityName, List<SystemEvent> events)
     {
+        await _loading;
         // Lower-cased to match the lookup in CompareToBaselineAsync.
         var key = entityName.ToLower();
         if (!_baselines.ContainsKey(key))
@@ -163,8 +166,7 @@ public class BaselineTracker
                 var loaded = JsonSerializer.Deserialize<Dictionary<string, BaselineData>>(json);
                 if (loaded != null)
                 {
-                    // Loaded entries overwrite in-memory ones with the same key, so a launch
-                    // recorded before loading finished can be replaced.
+                    // Loading ends before any launch is recorded, so no recorded entry is replaced.
                     foreach (var (key, value) in loaded)
                         _baselines[key] = value;
                     _logger.Information("Loaded {Count} baselines from {Path}",

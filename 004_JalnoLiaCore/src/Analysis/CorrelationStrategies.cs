@@ -113,6 +113,7 @@ namespace JalnoLia.Core.Analysis
                         Description = $"{targetName}.exe process creation",
                         AcceptedTypes = new[] { EventType.Process },
                         ExpectedOperations = new[] { "Start" },
+                        ExpectedProcesses = context.PrimaryEntity == null ? null : new[] { context.PrimaryEntity },
                         TypicalDelay = TimeSpan.FromMilliseconds(100),
                         IsRequired = true,
                         Priority = 1

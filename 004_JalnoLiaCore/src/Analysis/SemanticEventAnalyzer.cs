@@ -316,7 +316,7 @@ public class CausalityDetector
                     Type = cluster.Type,
                     Timestamp = cluster.KeyEvents.Min(e => e.Timestamp),
                     Success = !cluster.KeyEvents.Any(e => e.Result != "SUCCESS"),
-                    KeyEvent = cluster.KeyEvents.First()
+                    KeyEvent = cluster.KeyEvents.FirstOrDefault(e => e.Result != "SUCCESS") ?? cluster.KeyEvents.First()
                 });
             }
         }
@@ -333,8 +333,7 @@ public class CausalityDetector
             {
                 chain.LastSuccessfulStage = chain.Stages[breakIndex - 1].Name;
             }
-            // FailureReason comes from the stage's first key event, which is not necessarily the
-            // failing one. It can be "SUCCESS" when a later event in the same cluster failed.
+            // FailureReason comes from the stage's key event, its first failing one.
             chain.FailureReason = breakPoint.KeyEvent.Result;
         }
 

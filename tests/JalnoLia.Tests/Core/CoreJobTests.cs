@@ -43,8 +43,9 @@ public class CoreJobTests
         List<SystemEvent> captured;
         using (new EtwReplay(
             Line(Kernel, "FileIORead", 10, 4120, "explorer", "{\"FileName\":\"C:\\\\Users\\\\a\\\\Desktop\\\\notepad.lnk\"}"),
-            Line(Kernel, "RegistryQueryValue", 15, 4120, "explorer", "{\"KeyName\":\"\\\\REGISTRY\\\\MACHINE\\\\SOFTWARE\\\\Classes\\\\.txt\"}")))
-            captured = await CaptureAsync(2);
+            Line(Kernel, "RegistryQueryValue", 15, 4120, "explorer", "{\"KeyName\":\"\\\\REGISTRY\\\\MACHINE\\\\SOFTWARE\\\\Classes\\\\.txt\"}"),
+            Line(Kernel, "ProcessStart", 20, 4200, "svchost", "{\"ParentID\":700,\"ImageFileName\":\"svchost.exe\"}")))
+            captured = await CaptureAsync(3);
         var shortcut = await new CorrelationOrchestrator(Serilog.Core.Logger.None).PrepareForServerAsync("Clicking the notepad shortcut does nothing", captured);
         Assert.Equal(new[] { "notepad.exe process creation" }, shortcut.LocalCorrelation!.Analysis!.Missing);
     }
@@ -138,6 +139,14 @@ public class CoreJobTests
         budget.CheckEnable(first, "First", false);
         budget.RecordEnabled(new EnabledProviderInfo(first, "First", ulong.MaxValue, 4, DateTime.UtcNow, false));
         var refused = Assert.Throws<BudgetExceededException>(() => budget.CheckEnable(Guid.NewGuid(), "Second", false));
+        var probe = new BudgetEnforcer(new BudgetCaps { GlobalMaxAggregateEventsPerSecond = 0 }, new StaticProviderCostCatalog());
+        string HostLoad() => Assert.Throws<BudgetExceededException>(() => probe.CheckEnable(Guid.NewGuid(), "Probe", false)).Message;
+        var hostLoad = HostLoad();
+        var other = new BudgetEnforcer(BudgetCaps.Defaults, new StaticProviderCostCatalog());
+        other.RecordEnabled(new EnabledProviderInfo(first, "Other", ulong.MaxValue, 4, DateTime.UtcNow, false));
+        other.ReportEventRate(100);
+        other.RecordDisabled(first);
+        Assert.Equal(hostLoad, HostLoad());
         budget.RecordDisabled(first);
 
         Assert.Equal(BudgetExceededReason.TooManyProviders, refused.Reason);

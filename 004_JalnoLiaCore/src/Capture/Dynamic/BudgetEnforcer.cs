@@ -200,6 +200,7 @@ public sealed class BudgetEnforcer
     public void RecordDisabled(Guid providerGuid)
     {
         EnabledProviderInfo? removed = null;
+        double removedRate = 0;
         lock (_lock)
         {
             // Removes only the first match; enabling the same GUID twice needs two disables to
@@ -212,18 +213,19 @@ public sealed class BudgetEnforcer
             var bytes = _costs.GetEstimatedBufferBytes(providerGuid);
             // The clamp at zero matters after ReportEventRate has replaced the estimate with a
             // lower measured rate, which can make the subtraction go negative.
+            var rateBefore = _currentRate;
             _currentRate = Math.Max(0, _currentRate - eventRate);
+            removedRate = rateBefore - _currentRate;
             _estimatedBufferBytes = Math.Max(0, _estimatedBufferBytes - bytes);
         }
 
         // Reached only when an entry was removed, because the early return above exits first; the
-        // global total is then adjusted outside the session lock.
+        // global total is then lowered outside the session lock by what the session total lost.
         if (removed is not null)
         {
-            var eventRate = _costs.GetEstimatedEventsPerSecond(providerGuid);
             lock (s_globalLock)
             {
-                s_globalEventsPerSecond = Math.Max(0, s_globalEventsPerSecond - eventRate);
+                s_globalEventsPerSecond = Math.Max(0, s_globalEventsPerSecond - removedRate);
             }
         }
     }
