@@ -34,6 +34,11 @@ public class TraceEventSession : IDisposable
         lock (Open) return Open.TryGetValue(sessionName, out var session) ? session : null;
     }
 
+    public static List<string> GetActiveSessionNames()
+    {
+        lock (Open) return Open.Keys.ToList();
+    }
+
     public bool EnableKernelProvider(KernelTraceEventParser.Keywords flags, KernelTraceEventParser.Keywords stackCapture = KernelTraceEventParser.Keywords.None)
     {
         _kernel = true;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -52,8 +53,9 @@ public static class SidecarProfileSession
         var procCounts = new ConcurrentDictionary<int, ProcessAgg>();
         var ruleBuffer = new ConcurrentQueue<SystemEvent>();
         long ruleBufferCount = 0;
-        // Unique per run so two concurrent invocations do not collide on session names.
-        var runSuffix = Guid.NewGuid().ToString("N")[..6];
+        // Unique per run so two concurrent invocations do not collide on session names; the process
+        // id lets a later run tell a crashed run's leftovers from a live run's sessions.
+        var runSuffix = $"{Environment.ProcessId}_{Guid.NewGuid().ToString("N")[..6]}";
         var kernelSessionName = $"JalnoLia_Sidecar_{runSuffix}_K";
         var userSessionName = $"JalnoLia_Sidecar_{runSuffix}_U";
         TraceEventSession? kernelSession = null;
@@ -67,6 +69,10 @@ public static class SidecarProfileSession
             // avoids "already running" failures. No-op when there is nothing to clear.
             TryDisposeStaleSession(kernelSessionName);
             TryDisposeStaleSession(userSessionName);
+            // Sessions of runs whose process is gone are cleared too, so they do not accumulate.
+            foreach (var name in TraceEventSession.GetActiveSessionNames())
+                if (name.StartsWith("JalnoLia_Sidecar_") && int.TryParse(name.Split('_')[2], out var pid) && !IsRunning(pid))
+                    TryDisposeStaleSession(name);
 
             var kernelKeywords = ProfileProviderResolver.ResolveKernelKeywords(profile.KernelProviders);
             var userProviders = ProfileProviderResolver.ResolveUserModeProviders(profile);
@@ -260,15 +266,22 @@ public static class SidecarProfileSession
         {
             // GetActiveSession opens the session as a handle on success, so it must be
             // disposed too — otherwise the VM accumulates one leaked handle per call.
-            // The ?. form disposes the probe handle (nothing to clear) or the stale
-            // session we need to evict; either way the handle does not leak.
-            TraceEventSession.GetActiveSession(name)?.Dispose();
+            // An attached session does not stop on dispose, so the stale one is stopped first;
+            // the probe handle is disposed either way and does not leak.
+            using var stale = TraceEventSession.GetActiveSession(name);
+            stale?.Stop(true);
         }
         catch
         {
             // Absent, inaccessible, or the TraceEvent version lacks the API — either
             // way the normal start path reports the real failure with full context.
         }
+    }
+
+    private static bool IsRunning(int pid)
+    {
+        try { using var process = Process.GetProcessById(pid); return !process.HasExited; }
+        catch { return false; }
     }
 
     /// <summary>Tallies one event into the shared count dictionary. Counting only — no buffering.</summary>

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace JalnoLia.Core.Dynamic;
 
 /// <summary>
@@ -8,7 +10,7 @@ namespace JalnoLia.Core.Dynamic;
 /// </summary>
 /// <remarks>
 /// <para>Rules shipped today (matched against reported issue + ticket title, both
-/// lower-cased substring scans, scored by per-rule keyword count):</para>
+/// lower-cased scans for keywords that start a word, scored by per-rule keyword count):</para>
 /// <list type="bullet">
 /// <item><description><b>boot-diagnostics</b> — boot/startup/logon wording.</description></item>
 /// <item><description><b>network-connections</b> — DNS/TCPIP/HTTP wording.</description></item>
@@ -53,11 +55,11 @@ public sealed class StaticKeywordProfileSelector : IProfileSelector
         var haystack = ((context.ReportedIssue ?? string.Empty) + " " + (context.TicketTitle ?? string.Empty)).ToLowerInvariant();
 
         // Score is the number of distinct keywords found times the rule weight. For example, "dns"
-        // and "tcp" both present give 2 × 3 = 6. Matches are plain substrings, so "ip" also hits
-        // inside "zip" or "script", and "io" hits inside "connection", which lets short keywords
-        // inflate a rule's score.
+        // and "tcp" both present give 2 × 3 = 6. A keyword must start a word, so "crash" hits in
+        // "crashes" but "ip" does not hit inside "script", nor "io" inside "connection".
+        bool Hit(string keyword) => Regex.IsMatch(haystack, "(?<![a-z0-9])" + Regex.Escape(keyword));
         var scored = Rules
-            .Select(r => (Rule: r, Score: r.Keywords.Count(k => haystack.Contains(k)) * r.WeightedScore))
+            .Select(r => (Rule: r, Score: r.Keywords.Count(Hit) * r.WeightedScore))
             .Where(s => s.Score > 0)
             .OrderByDescending(s => s.Score)
             .ToList();
@@ -77,7 +79,7 @@ public sealed class StaticKeywordProfileSelector : IProfileSelector
 
         var top = scored[0];
         var matchedKeywords = top.Rule.Keywords
-            .Where(k => haystack.Contains(k))
+            .Where(Hit)
             .Take(4) // first few for the rationale string
             .ToList();
 

@@ -3,6 +3,7 @@ using JalnoLia.Core.Capture.Dynamic;
 using JalnoLia.Core.Capture.Profiles;
 using JalnoLia.Core.Dynamic;
 using JalnoLia.Core.Models;
+using Microsoft.Diagnostics.Tracing.Session;
 using static JalnoLia.Tests.EtwReplay;
 
 namespace JalnoLia.Tests.Core;
@@ -62,10 +63,12 @@ public class CaptureReplayTests
             Line(Kernel, "TcpIpConnect", 60, 77, "app", "{\"daddr\":\"10.0.0.1\",\"dport\":443}"),
             Line("2f07e2ee-15db-40f1-90ef-9d7ba282188a", "TcpConnection/Failed", 70, 77, "app", "{\"RemoteAddress\":\"10.0.0.1:443\"}"));
 
+        var crashedRun = new TraceEventSession("JalnoLia_Sidecar_2147483647_0a1b2c_K");
         var result = await SidecarProfileSession.RunAsync(ProfileCatalog.NetworkConnections, TimeSpan.FromSeconds(3), Log);
 
         Assert.Equal(3, result.Breakdown.Sum(b => b.Count));
         Assert.Contains(result.Verdicts, v => v.RuleName == "TcpConnectFailedWithDnsSuccess");
+        Assert.Null(TraceEventSession.GetActiveSession("JalnoLia_Sidecar_2147483647_0a1b2c_K"));
     }
 
     [Fact]

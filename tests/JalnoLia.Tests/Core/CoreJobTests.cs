@@ -170,10 +170,12 @@ public class CoreJobTests
         var keyword = await new StaticKeywordProfileSelector().SelectAsync(context);
         var ai = await new AiProfileSelector(new ScriptedAi("{\"profileName\":\"Disk-IO-Hotspots\",\"confidence\":1.7,\"rationale\":\"disk\"}"), new StaticKeywordProfileSelector()).SelectAsync(context);
         var offline = await new AiProfileSelector(new ScriptedAi(null), new StaticKeywordProfileSelector()).SelectAsync(context);
+        var crash = await new StaticKeywordProfileSelector().SelectAsync(new ProfileSelectionContext { ReportedIssue = "My backup script crashes every night" });
 
         Assert.Equal("network-connections", keyword.ProfileName);
         Assert.Equal(("disk-io-hotspots", 1.0), (ai.ProfileName, ai.Confidence));
         Assert.Equal(keyword.ProfileName, offline.ProfileName);
+        Assert.Equal("service-crashes", crash.ProfileName);
     }
 
     [Fact]
