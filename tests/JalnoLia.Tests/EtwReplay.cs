@@ -31,10 +31,10 @@ public sealed class EtwReplay : IDisposable
     }
 
     /// <summary>The events the comprehensive capture engine turns the recording into, once it has <paramref name="count"/>.</summary>
-    public static async Task<List<SystemEvent>> CaptureAsync(int count)
+    public static async Task<List<SystemEvent>> CaptureAsync(int count, KernelProviderConfig? kernel = null)
     {
         var events = new ConcurrentQueue<SystemEvent>();
-        var engine = new ComprehensiveEtwCaptureEngine(Serilog.Core.Logger.None, new KernelProviderConfig(), new UserModeProviderConfig(),
+        var engine = new ComprehensiveEtwCaptureEngine(Serilog.Core.Logger.None, kernel ?? new KernelProviderConfig(), new UserModeProviderConfig(),
             new EventFilteringConfig { MinimumEventLevel = 5 });
         engine.EventCaptured += (_, e) => events.Enqueue(e);
 

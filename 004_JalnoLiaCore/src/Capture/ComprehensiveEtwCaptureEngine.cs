@@ -869,16 +869,15 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
             kernelParser.TcpIpAccept += (TcpIpConnectTraceData data) => HandleNetworkEvent("TcpAccept", data);
             kernelParser.TcpIpReconnect += (TcpIpTraceData data) => HandleNetworkEvent("TcpReconnect", data);
             kernelParser.TcpIpRetransmit += (TcpIpTraceData data) => HandleNetworkEvent("TcpRetransmit", data);
-
-            // The UDP handlers sit inside the TCP/IP branch, so they are attached only when
-            // EnableNetworkTCPIP is also on.
-            if (_kernelConfig.EnableUDP)
-            {
-                kernelParser.UdpIpSend += (UdpIpTraceData data) => HandleNetworkEvent("UdpSend", data);
-                kernelParser.UdpIpRecv += (UdpIpTraceData data) => HandleNetworkEvent("UdpRecv", data);
-            }
-
             _logger.Debug("Network event handlers registered");
+        }
+
+        // UDP rides on the TCP/IP keyword, so its handlers are attached whether or not
+        // EnableNetworkTCPIP is on.
+        if (_kernelConfig.EnableUDP)
+        {
+            kernelParser.UdpIpSend += (UdpIpTraceData data) => HandleNetworkEvent("UdpSend", data);
+            kernelParser.UdpIpRecv += (UdpIpTraceData data) => HandleNetworkEvent("UdpRecv", data);
         }
 
         if (_kernelConfig.EnableDiskIO)
@@ -909,18 +908,19 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
             _logger.Warning("Context Switch events enabled - expect VERY HIGH volume");
         }
 
-        // Fallback: ALPC, DPC, ISR, Driver, SplitIO, Pool events have no dedicated
+        // Fallback: ALPC, DPC, ISR, Driver, SplitIO, Pool, SystemCall and Dispatcher events have no dedicated
         // TraceEvent handler — subscribe once to the generic All event and dispatch
         // TaskName prefixes appropriately. Only wired when at least one of those
         // keywords is enabled so we don't materialize TraceEvent for every kernel
         // event when none of those features were requested.
         if (_kernelConfig.EnableALPC || _kernelConfig.EnableDPC || _kernelConfig.EnableInterrupt ||
-            _kernelConfig.EnableISR || _kernelConfig.EnableDriver || _kernelConfig.EnableSplitIO)
+            _kernelConfig.EnableISR || _kernelConfig.EnableDriver || _kernelConfig.EnableSplitIO ||
+            _kernelConfig.EnablePool || _kernelConfig.EnableSystemCall || _kernelConfig.EnableDispatcher)
         {
             // kernelParser.All fires for every kernel event, including those that already have a
             // typed handler above. HandledKernelTasks keeps those from being emitted twice.
             kernelParser.All += (TraceEvent data) => HandleUnclassifiedKernelEvent(data);
-            _logger.Debug("Fallback kernel event handler registered for ALPC/DPC/Interrupt/Driver/SplitIO/Pool");
+            _logger.Debug("Fallback kernel event handler registered for ALPC/DPC/Interrupt/Driver/SplitIO/Pool/SystemCall/Dispatcher");
         }
     }
 

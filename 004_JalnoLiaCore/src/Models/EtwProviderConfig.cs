@@ -19,19 +19,19 @@ namespace JalnoLia.Core.Models
         /// Microsoft-Windows-Kernel-File
         /// Provider for file system events
         /// </summary>
-        public static readonly Guid KernelFile = new("{90cbdc39-4a3e-11d1-84f4-0000f80464e6}");
+        public static readonly Guid KernelFile = new("{edd08927-9cc4-4e65-b970-c2560fb5c289}");
 
         /// <summary>
         /// Microsoft-Windows-Kernel-Network
         /// Provider for network events
         /// </summary>
-        public static readonly Guid KernelNetwork = new("{9a280ac0-c8e0-11d1-84e2-00c04fb998a2}");
+        public static readonly Guid KernelNetwork = new("{7dd42a49-5329-4832-8dfd-43d979153a88}");
 
         /// <summary>
         /// Microsoft-Windows-Kernel-Memory
         /// Provider for memory events
         /// </summary>
-        public static readonly Guid KernelMemory = new("{3d6fa8d3-fe05-11d0-9dda-00c04fd7ba7c}");
+        public static readonly Guid KernelMemory = new("{d1d93ef7-e1f2-4f45-9943-03d245fe6c00}");
 
         // ============ WINDOWS USER-MODE PROVIDERS ============
 

@@ -30,6 +30,10 @@ public class CaptureReplayTests
         Assert.Equal(("Create", "ERROR_5"), (file.Operation, file.Result));
         Assert.Equal("ACCESS_DENIED", events.Last(e => e.Type == EventType.FileSystem).Result);
         Assert.Contains(events, e => e.ProviderName == "UserMode:" + DnsClient && e.Operation == "QueryComplete");
+
+        using (new EtwReplay(Line(Kernel, "UdpIpSend", 10, 900, "svchost", "{\"daddr\":\"192.0.2.53\",\"dport\":53}")))
+            events = await CaptureAsync(1, new KernelProviderConfig { EnableNetworkTCPIP = false, EnableUDP = true });
+        Assert.Contains(events, e => e.Operation == "UdpSend");
     }
 
     [Fact]
