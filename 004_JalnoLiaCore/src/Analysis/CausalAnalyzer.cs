@@ -118,9 +118,9 @@ public class PatternCache
 
     public void AddPattern(CorrelationPattern pattern)
     {
-        // When full, the entry with the oldest LastUsed is evicted before inserting. Replacing an
-        // existing PatternId at capacity still evicts one, which may be a different pattern.
-        if (_patterns.Count >= MaxCacheSize)
+        // When full, the entry with the oldest LastUsed is evicted before inserting a new
+        // PatternId; replacing an existing one needs no free slot.
+        if (_patterns.Count >= MaxCacheSize && !_patterns.ContainsKey(pattern.PatternId))
         {
             // A pattern never passed to UpdatePatternSuccess keeps the default LastUsed and so is
             // evicted first.

@@ -90,16 +90,20 @@ public class CorrelationOrchestrator
             _logger.Information("  - Anomaly score: {Score:P0}", semanticAnalysis.AnomalyScore?.OverallScore);
             _logger.Information("  - Investigation areas: {Count}", semanticAnalysis.InvestigationAreas.Count);
 
-            // Step 4: Create AI context
-            _logger.Information("Stage 4: Generating AI context...");
-            // Runs before the quality check, so the natural language summary built here never
-            // includes the data quality notes; QualityCheck is still null at this point.
-            payload.AIContext = GenerateAIContext(payload);
+            // Step 6: Package statistics
+            payload.Statistics = new PayloadStatistics
+            {
+                OriginalEventCount = rawEvents.Count,
+                FilteredEventCount = preprocessed.DetailedEvents.Count,
+                CompressionRatio = (double)rawEvents.Count / Math.Max(1, preprocessed.DetailedEvents.Count),
+                ClusterCount = preprocessed.Clusters.Count,
+                FailureCount = preprocessed.EventSummary.FailureCount,
+                ProcessingTimeMs = (DateTime.UtcNow - payload.CaptureTimestamp).TotalMilliseconds,
+                EstimatedPayloadSizeKB = preprocessed.EstimatedSizeKB
+            };
 
             // Step 5: Quality assurance
             _logger.Information("Stage 5: Running quality check...");
-            // Runs before Statistics is assigned, so the compression ratio test inside always sees
-            // null Statistics and cannot add its issue.
             var qualityCheck = PerformQualityCheck(payload, rawEvents.Count);
             payload.QualityCheck = qualityCheck;
 
@@ -114,17 +118,10 @@ public class CorrelationOrchestrator
                 }
             }
 
-            // Step 6: Package statistics
-            payload.Statistics = new PayloadStatistics
-            {
-                OriginalEventCount = rawEvents.Count,
-                FilteredEventCount = preprocessed.DetailedEvents.Count,
-                CompressionRatio = (double)rawEvents.Count / Math.Max(1, preprocessed.DetailedEvents.Count),
-                ClusterCount = preprocessed.Clusters.Count,
-                FailureCount = preprocessed.EventSummary.FailureCount,
-                ProcessingTimeMs = (DateTime.UtcNow - payload.CaptureTimestamp).TotalMilliseconds,
-                EstimatedPayloadSizeKB = preprocessed.EstimatedSizeKB
-            };
+            // Step 4: Create AI context
+            _logger.Information("Stage 4: Generating AI context...");
+            // Runs after the quality check, so the summary built here includes its notes.
+            payload.AIContext = GenerateAIContext(payload);
 
             payload.Success = true;
             _logger.Information("Orchestration complete. Ready for server transmission.");

@@ -66,7 +66,7 @@ public class DriverFailureStrategy : ICorrelationStrategy
 
         // Check for driver file access errors
         var driverFile = actual.FirstOrDefault(e =>
-            e.Path?.EndsWith(".sys") == true);
+            e.Path?.EndsWith(".sys", StringComparison.OrdinalIgnoreCase) == true);
 
         // Only the first .sys event is checked; a failure on a later driver file still produces
         // the generic message.

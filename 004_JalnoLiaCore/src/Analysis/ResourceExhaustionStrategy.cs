@@ -50,16 +50,16 @@ public class ResourceExhaustionStrategy : ICorrelationStrategy
         // is reported even when several kinds are present.
         if (memoryErrors.Any())
         {
-            // At most five distinct non-empty process names are listed, while the count in the
-            // message still covers every memory failure.
-            var affectedProcesses = memoryErrors
+            // At most five distinct non-empty process names are listed, while the counts in the
+            // message still cover every memory failure and every affected process.
+            var allAffectedProcesses = memoryErrors
                 .Select(e => e.ProcessName)
                 .Where(p => !string.IsNullOrEmpty(p))
                 .Distinct()
-                .Take(5)
                 .ToList();
+            var affectedProcesses = allAffectedProcesses.Take(5).ToList();
 
-            analysis.RootCause = $"Memory exhaustion: {memoryErrors.Count} allocation failure(s) across {affectedProcesses.Count} process(es) ({string.Join(", ", affectedProcesses)}). " +
+            analysis.RootCause = $"Memory exhaustion: {memoryErrors.Count} allocation failure(s) across {allAffectedProcesses.Count} process(es) ({string.Join(", ", affectedProcesses)}). " +
                 $"Close unused applications or investigate for memory leaks.";
             analysis.BreakPoint = "Memory allocation failure";
 

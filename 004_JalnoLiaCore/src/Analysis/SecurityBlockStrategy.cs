@@ -66,8 +66,8 @@ public class SecurityBlockStrategy : ICorrelationStrategy
 
         // Look for security blocks
         var securityBlock = actual.FirstOrDefault(e =>
-            e.Result?.Contains("DENIED") == true ||
-            e.Result?.Contains("BLOCKED") == true);
+            e.Result?.Contains("DENIED", StringComparison.OrdinalIgnoreCase) == true ||
+            e.Result?.Contains("BLOCKED", StringComparison.OrdinalIgnoreCase) == true);
 
         if (securityBlock != null)
         {

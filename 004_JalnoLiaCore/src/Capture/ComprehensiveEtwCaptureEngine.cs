@@ -109,9 +109,13 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
         catch (Exception ex)
         {
             _logger.Error(ex, "Failed to start ETW capture");
-            // Any other start failure is reported the same way and rethrown. A kernel session may
-            // already be running when the user-mode start fails.
+            // Any other start failure is reported the same way and rethrown. A session already
+            // created when the failure came is disposed, so it does not keep running.
             ErrorOccurred?.Invoke(this, $"Failed to start: {ex.Message}");
+            _userModeSession?.Dispose();
+            _userModeSession = null;
+            _kernelSession?.Dispose();
+            _kernelSession = null;
             throw;
         }
     }
@@ -2181,7 +2185,11 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
         _logger.Information("Total events processed: {Count}", _eventsProcessed);
         _logger.Information("Events filtered: {Filtered}", _eventsFiltered);
         _logger.Information("Event type breakdown:");
-        foreach (var kvp in _eventTypeCounters.OrderByDescending(x => x.Value))
+        // A processing task still running past the wait may add to the counters, so they are
+        // copied under the stats lock before logging.
+        List<KeyValuePair<string, long>> typeCounts;
+        lock (_statsLock) typeCounts = _eventTypeCounters.OrderByDescending(x => x.Value).ToList();
+        foreach (var kvp in typeCounts)
         {
             _logger.Information("  {Type}: {Count:N0}", kvp.Key, kvp.Value);
         }

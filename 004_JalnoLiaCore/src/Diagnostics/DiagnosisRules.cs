@@ -115,7 +115,7 @@ internal static class DiagnosisRules
     private static DiagnosisVerdict? TcpConnectFailedWithDnsSuccess(IReadOnlyList<SystemEvent> events)
     {
         // DNS counts as successful when no DNS event in the range reports a failure.
-        var hasDnsFailure = events.Any(e => IsDns(e) && ContainsAny(e, "NXDOMAIN", "SERVFAIL", "Refused"));
+        var hasDnsFailure = events.Any(e => IsDns(e) && ContainsAny(e, "NXDOMAIN", "DNS_ERROR_RCODE_NAME_ERROR", "SERVFAIL", "ServerFailure", "DNS_ERROR_RCODE_SERVER_FAILURE", "Refused"));
         // Any DNS failure anywhere in the range suppresses this verdict, even one for an unrelated
         // host. The DNS rules report that case instead.
         if (hasDnsFailure) return null;

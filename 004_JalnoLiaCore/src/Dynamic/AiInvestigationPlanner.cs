@@ -50,8 +50,8 @@ public sealed class AiInvestigationPlanner : IAiInvestigationPlanner
         AiCompletionResult result;
         try
         {
-            // The catch below also takes OperationCanceledException. A cancelled call ends in the
-            // fallback plan rather than propagating the cancellation to the caller.
+            // The catch below leaves the caller's own cancellation alone, so it reaches the caller;
+            // any other failure, a client timeout included, ends in the fallback plan.
             result = await _ai.CompleteAsync(new AiCompletionRequest
             {
                 SystemPrompt = BuildSystemPrompt(request.AgentOsFamily),
@@ -61,7 +61,7 @@ public sealed class AiInvestigationPlanner : IAiInvestigationPlanner
                 Timeout = TimeSpan.FromSeconds(30),
             }, ct);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
         {
             _logger?.LogWarning(ex, "AiInvestigationPlanner: completion threw — conservative fallback");
             return ConservativeFallback("AI client threw; capturing current state.");

@@ -337,7 +337,8 @@ public class BackupSabotageDetector
                     AlertType = BehaviorAlertType.BackupSabotage,
                     Confidence = ThreatConfidence.Critical,
                     TriggeringProcess = evt.ProcessName ?? "unknown",
-                    TriggeringProcessPath = evt.Path ?? string.Empty,
+                    // A registry event's Path is the key, not the process's executable.
+                    TriggeringProcessPath = string.Empty,
                     TriggeringProcessId = evt.ProcessId,
                     EvidenceSummary =
                     [
