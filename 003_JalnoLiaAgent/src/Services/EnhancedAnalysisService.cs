@@ -115,7 +115,7 @@ public class EnhancedAnalysisService
     {
         var sb = new StringBuilder();
 
-        // ---------- 1. Conversation history (oldest -> newest, last 10 max) ----------
+        // ---------- 1. Conversation history (oldest -> newest, as compressed: last 10 max after any summary) ----------
         if (conversationHistory != null && conversationHistory.Any())
         {
             _logger?.LogInformation("Including {Count} conversation messages in prompt", conversationHistory.Count);
@@ -123,7 +123,7 @@ public class EnhancedAnalysisService
             sb.AppendLine("You are having an ongoing conversation with the user. Use prior context when relevant.");
             sb.AppendLine();
             // History must be passed in chronological order (oldest -> newest)
-            foreach (var msg in conversationHistory.TakeLast(10))
+            foreach (var msg in conversationHistory)
             {
                 // The role label comes only from IsUser, so the inserted summary is labeled as the
                 // assistant.

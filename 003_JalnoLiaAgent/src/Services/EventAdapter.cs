@@ -90,7 +90,7 @@ public static class EventAdapter
     }
 
     /// <summary>
-    /// Every branch except a provider name containing "Security" returns FileOperation, so only
+    /// Every branch except a provider name containing "Security" returns Kernel, so only
     /// that provider check changes the result.
     /// </summary>
     private static EventCategory DetermineCategory(ETWEventData agentEvent)

@@ -266,9 +266,11 @@ public class HealthMetricsCollector : IDisposable
             var totalThreads = processes.Sum(p => p.Threads.Count);
 
             // Get top processes by CPU (sample over 100ms)
+            // A process that denies access to its state or times is left out of the sample.
             var cpuSamples = processes
-                .Where(p => !p.HasExited)
-                .Select(p => new { Process = p, CpuTime = p.TotalProcessorTime })
+                .Select(p => { try { return p.HasExited ? null : new { Process = p, CpuTime = p.TotalProcessorTime }; } catch { return null; } })
+                .Where(x => x != null)
+                .Select(x => x!)
                 .ToList();
 
             // Blocks the calling thread for 100 ms so processor time can be sampled twice; callers
@@ -282,9 +284,9 @@ public class HealthMetricsCollector : IDisposable
                     try
                     {
                         var cpuTimeSpan = x.Process.TotalProcessorTime;
-                        // The 100 ms gap cancels out: 50 ms of CPU time becomes 50 / 100 = 0.5,
-                        // then multiplied by the processor count, 4 cores gives 2.
-                        var cpuPercent = (cpuTimeSpan - x.CpuTime).TotalMilliseconds / 100 * Environment.ProcessorCount;
+                        // CPU time over the 100 ms gap as a share of all cores: 50 ms on 4 cores
+                        // gives 50 / 100 * 100 / 4 = 12.5 percent.
+                        var cpuPercent = (cpuTimeSpan - x.CpuTime).TotalMilliseconds / 100 * 100 / Environment.ProcessorCount;
                         return new TopProcess
                         {
                             Name = x.Process.ProcessName,
@@ -324,6 +326,9 @@ public class HealthMetricsCollector : IDisposable
                 .OrderByDescending(p => p.MemoryMB)
                 .Take(_config.TopProcessCountByMemory)
                 .ToList();
+
+            foreach (var process in processes)
+                process.Dispose();
 
             return Task.FromResult(new ProcessMetrics
             {
@@ -388,6 +393,9 @@ public class HealthMetricsCollector : IDisposable
                 })
                 .ToList();
 
+            foreach (var service in services)
+                service.Dispose();
+
             return await Task.FromResult(new ServiceMetrics
             {
                 TotalServices = services.Length,
@@ -437,7 +445,8 @@ public class HealthMetricsCollector : IDisposable
                         {
                             Timestamp = entry.TimeGenerated,
                             Source = entry.Source,
-                            EventId = (int)entry.InstanceId,
+                            // The event ID is the low 16 bits; the rest are qualifier and severity.
+                            EventId = (int)(entry.InstanceId & 0xFFFF),
                             Message = entry.Message.Length > 200 ? entry.Message.Substring(0, 200) + "..." : entry.Message,
                             EntryType = entry.EntryType.ToString()
                         });
