@@ -219,7 +219,7 @@ public class CorrelationEngine
             context.Domain = QuestionDomain.FileAccessDenied;
             context.TimeWindow = TimeSpan.FromSeconds(1);
         }
-        else if (lowerQuestion.Contains("registry") || lowerQuestion.Contains("reg"))
+        else if (lowerQuestion.Contains("registry") || Regex.IsMatch(lowerQuestion, @"\breg\b"))
         {
             context.Domain = QuestionDomain.RegistryError;
             context.TimeWindow = TimeSpan.FromSeconds(1);
@@ -309,8 +309,8 @@ public class CorrelationEngine
 
         foreach (var app in commonApps)
         {
-            // Check exact match first
-            if (question.ToLower().Contains(app))
+            // Check exact match first, as a whole word
+            if (Regex.IsMatch(question.ToLower(), $@"\b{Regex.Escape(app)}\b"))
             {
                 extractedEntities.Add(new ExtractedEntity
                 {
@@ -323,11 +323,10 @@ public class CorrelationEngine
             // Check fuzzy match
             else
             {
-                // The typo correction is applied to the known app name, not to words of the
-                // question; a match is only taken when that corrected form appears in the
-                // question.
-                var corrected = _entityMatcher.CorrectTypo(app);
-                if (corrected != null && question.ToLower().Contains(corrected))
+                // The typo correction is applied to each word of the question; a match is taken
+                // when a word corrects to this app.
+                var corrected = Regex.Split(question.ToLower(), @"\W+").FirstOrDefault(w => w.Length > 0 && _entityMatcher.CorrectTypo(w) == app);
+                if (corrected != null)
                 {
                     extractedEntities.Add(new ExtractedEntity
                     {
@@ -346,7 +345,7 @@ public class CorrelationEngine
         var appsFromEvents = _entityMatcher.ExtractFromEventData(events);
         foreach (var app in appsFromEvents)
         {
-            if (question.ToLower().Contains(app))
+            if (Regex.IsMatch(question.ToLower(), $@"\b{Regex.Escape(app)}\b"))
             {
                 extractedEntities.Add(new ExtractedEntity
                 {

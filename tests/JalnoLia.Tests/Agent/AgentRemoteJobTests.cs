@@ -129,7 +129,10 @@ public class AgentRemoteJobTests(CloudApiServer cloud) : IClassFixture<CloudApiS
         var service = new EnhancedAnalysisService(new CorrelationEngine(Serilog.Core.Logger.None), new HttpClient { BaseAddress = new Uri(cloud.Endpoint) });
 
         var answer = await service.AnalyzeWithCorrelationAsync("Why can't winword open doc.docx? access denied", events);
+        var launch = await new CorrelationEngine(Serilog.Core.Logger.None).AnalyzeAsync("My password app won't open on a regular basis", events);
 
         Assert.StartsWith("Digest of", answer);
+        Assert.Equal(JalnoLia.Agent.Analysis.QuestionDomain.ApplicationLaunch, launch.Context!.Domain);
+        Assert.DoesNotContain("word", launch.Context.Entities);
     }
 }
