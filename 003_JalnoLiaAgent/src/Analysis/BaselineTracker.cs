@@ -369,7 +369,7 @@ namespace JalnoLia.Agent.Analysis
             foreach (var evt in events)
             {
                 if (!string.IsNullOrEmpty(evt.ProcessName))
-                    entities.Add(evt.ProcessName.Replace(".exe", "").ToLower());
+                    entities.Add(evt.ProcessName.ToLower().Replace(".exe", ""));
 
                 if (!string.IsNullOrEmpty(evt.Path))
                 {

@@ -604,7 +604,8 @@ public class AgentService : BackgroundService
                     _logger.LogInformation(
                         "Sending {Count} remaining correlated summaries before shutdown",
                         summaries.Count);
-                    await _apiClient.SendCorrelatedSummariesAsync(summaries);
+                    if (await _apiClient.SendCorrelatedSummariesAsync(summaries))
+                        await _bufferService.MarkCorrelatedSummariesSentAsync(summaries.Select(s => s.SequenceNumber).ToList());
                 }
             }
 
@@ -613,7 +614,8 @@ public class AgentService : BackgroundService
             if (batches.Any())
             {
                 _logger.LogInformation("Sending {Count} remaining raw batches before shutdown", batches.Count);
-                await _apiClient.SendBatchesAsync(batches);
+                if (await _apiClient.SendBatchesAsync(batches))
+                    await _bufferService.MarkBatchesSentAsync(batches.Select(b => b.SequenceNumber).ToList());
             }
         }
         catch (Exception ex)

@@ -96,7 +96,7 @@ public class InteractiveSessionManager
                     var providers = Strings(addProviders);
                     // AddRange keeps duplicates, and Remove below removes one occurrence per
                     // listed name.
-                    config.ActiveProviders.AddRange(providers);
+                    lock (config) config.ActiveProviders.AddRange(providers);
                     _logger.LogInformation("Added providers: {Providers}", string.Join(", ", providers));
                 }
                 break;
@@ -105,8 +105,9 @@ public class InteractiveSessionManager
                 if (command.Parameters.TryGetValue("providers", out var removeProviders))
                 {
                     var providers = Strings(removeProviders);
-                    foreach (var provider in providers)
-                        config.ActiveProviders.Remove(provider);
+                    lock (config)
+                        foreach (var provider in providers)
+                            config.ActiveProviders.Remove(provider);
                     _logger.LogInformation("Removed providers: {Providers}", string.Join(", ", providers));
                 }
                 break;
@@ -124,12 +125,12 @@ public class InteractiveSessionManager
                 // by ID only.
                 if (command.Parameters.TryGetValue("processId", out var pid))
                 {
-                    config.WatchProcessIds.Add(Convert.ToInt32(Text(pid)));
+                    lock (config) config.WatchProcessIds.Add(Convert.ToInt32(Text(pid)));
                     _logger.LogInformation("Watching process ID {PID}", pid);
                 }
                 else if (command.Parameters.TryGetValue("processName", out var name))
                 {
-                    config.WatchProcessNames.Add(Text(name));
+                    lock (config) config.WatchProcessNames.Add(Text(name));
                     _logger.LogInformation("Watching process name {Name}", name);
                 }
                 break;
@@ -137,7 +138,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.UnwatchProcess:
                 if (command.Parameters.TryGetValue("processId", out var unwatchPid))
                 {
-                    config.WatchProcessIds.Remove(Convert.ToInt32(Text(unwatchPid)));
+                    lock (config) config.WatchProcessIds.Remove(Convert.ToInt32(Text(unwatchPid)));
                     _logger.LogInformation("Stopped watching process ID {PID}", unwatchPid);
                 }
                 break;
@@ -146,7 +147,7 @@ public class InteractiveSessionManager
                 if (command.Parameters.TryGetValue("activityId", out var activityId))
                 {
                     // Guid.Parse throws FormatException for a string that is not a GUID.
-                    config.TrackActivityIds.Add(Guid.Parse(Text(activityId)));
+                    lock (config) config.TrackActivityIds.Add(Guid.Parse(Text(activityId)));
                     _logger.LogInformation("Tracking activity ID {ActivityId}", activityId);
                 }
                 break;
@@ -154,7 +155,7 @@ public class InteractiveSessionManager
             case CollectionCommandType.AddFilter:
                 if (command.Parameters.TryGetValue("keyword", out var keyword))
                 {
-                    config.KeywordFilters.Add(Text(keyword));
+                    lock (config) config.KeywordFilters.Add(Text(keyword));
                     _logger.LogInformation("Added keyword filter: {Keyword}", keyword);
                 }
                 break;
@@ -317,8 +318,10 @@ public class InteractiveSessionManager
         // afterwards.
         allEvents.AddRange(result.Events);
 
-        // Apply dynamic filtering based on current config
-        var filteredEvents = allEvents.Where(evt =>
+        // Apply dynamic filtering based on current config, under the lock that portal commands
+        // take to change its lists
+        List<ETWEventData> filteredEvents;
+        lock (config) filteredEvents = allEvents.Where(evt =>
         {
             // Filter by process IDs if watching specific processes
             if (config.WatchProcessIds.Any())
