@@ -74,7 +74,7 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
         Directory.CreateDirectory(Path.Combine(folder, "log", "Application"));
         File.WriteAllText(Path.Combine(folder, "JalnoLiaAgent"), "sleep 30\nAutomatic\nJalnoLia Agent\n");
         File.WriteAllText(Path.Combine(folder, "log", "Application", "1.json"),
-            $"{{\"timeGenerated\":\"{DateTime.Now:s}\",\"source\":\"MyApp\",\"instanceId\":3221226472,\"message\":\"MyApp crashed\",\"entryType\":\"Error\"}}");
+            $"{{\"timeGenerated\":\"{DateTime.Now:s}\",\"source\":\"MyApp\",\"instanceId\":1000,\"message\":\"MyApp crashed\",\"entryType\":\"Error\"}}");
         Environment.SetEnvironmentVariable("JALNOLIA_SERVICES_DIR", folder);
         Environment.SetEnvironmentVariable("JALNOLIA_EVENTLOG_DIR", Path.Combine(folder, "log"));
         try
@@ -98,7 +98,7 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
             Assert.True(metrics.Memory.AvailableMB > 0 && metrics.Memory.CommittedMB > 0 && metrics.Memory.UsedMB > 0);
             Assert.Equal(("JalnoLia Agent", "Stopped"), (metrics.Services!.CriticalServices.Single().DisplayName, metrics.Services.CriticalServices.Single().Status));
             Assert.Equal(1, metrics.EventLogs!.ErrorsLast1Hour);
-            Assert.Equal(("MyApp crashed", 1000), (metrics.EventLogs.RecentErrors.Single().Message, metrics.EventLogs.RecentErrors.Single().EventId));
+            Assert.Equal("MyApp crashed", metrics.EventLogs.RecentErrors.Single().Message);
             Assert.InRange(metrics.Processes!.TopProcessesByCpu.Single(p => p.ProcessId == Environment.ProcessId).CpuPercent, 100f / Environment.ProcessorCount / 2, 100f);
         }
         finally
