@@ -204,6 +204,12 @@ public class ShortcutLaunchStrategy : ICorrelationStrategy
                                     "Check if the file exists and is not locked by another process.";
                 analysis.BreakPoint = "Executable file access";
             }
+            else if (criticalMissing.Any(m => m.Description.Contains(".lnk")))
+            {
+                analysis.RootCause = "Explorer never read the .lnk file, so the shortcut was not opened through the shell. " +
+                    "Check that the shortcut was clicked in Explorer and that the .lnk file exists.";
+                analysis.BreakPoint = "Shortcut read";
+            }
         }
         else
         {

@@ -27,6 +27,7 @@ public class AgentService : BackgroundService
     private bool _isEtwActive = false;
     public bool IsEtwActive => _isEtwActive;
     private readonly SemaphoreSlim _etwLock = new(1, 1);
+    private CancellationTokenSource? _autoStop;
     private readonly SemaphoreSlim _liveSessionLock = new(1, 1);
     private LiveSessionInfo? _currentLiveSession;
     private DateTime _lastSuccessfulSend = DateTime.MinValue;
@@ -301,6 +302,14 @@ public class AgentService : BackgroundService
                     // collection speed.
                     await Task.Delay(TimeSpan.FromSeconds(10), stoppingToken);
                 }
+            }
+
+            // Events accumulated since the last correlation are not correlated once ETW stops, so
+            // they are counted as dropped.
+            if (eventAccumulator.Count > 0)
+            {
+                _logger.LogWarning("Dropping {Count} accumulated events not yet correlated", eventAccumulator.Count);
+                _totalEventsDropped += eventAccumulator.Count;
             }
 
             _logger.LogInformation("ETW stopped - collection loop paused");
@@ -592,6 +601,10 @@ public class AgentService : BackgroundService
     {
         _logger.LogInformation("ET Ducky Agent stopping gracefully...");
 
+        // Base StopAsync cancels stoppingToken and waits for the background loops, so the send loop
+        // has stopped before the final data is sent below.
+        await base.StopAsync(cancellationToken);
+
         // Send any remaining buffered data
         try
         {
@@ -622,10 +635,6 @@ public class AgentService : BackgroundService
         {
             _logger.LogWarning(ex, "Failed to send remaining data on shutdown");
         }
-
-        // Base StopAsync cancels stoppingToken, so the background loops are still running while
-        // the final data is sent above.
-        await base.StopAsync(cancellationToken);
 
         _logger.LogInformation("ET Ducky Agent stopped");
         _logger.LogInformation("Final stats: Collected={Collected}, Sent={Sent}, Dropped={Dropped}",
@@ -824,12 +833,13 @@ public class AgentService : BackgroundService
                         // Schedule auto-stop if duration specified
                         if (command.DurationMinutes.HasValue && command.DurationMinutes.Value > 0)
                         {
-                            // The auto-stop timer is not tracked or cancelled. A manual stop and
-                            // restart inside the window is still stopped when the old timer fires.
-                            // The token only prevents the task from starting, not the delay.
+                            // A manual stop or a later timed start cancels this auto-stop, so it
+                            // never stops a newer collection.
+                            _autoStop?.Cancel();
+                            var autoStop = (_autoStop = new CancellationTokenSource()).Token;
                             _ = Task.Run(async () =>
                             {
-                                await Task.Delay(TimeSpan.FromMinutes(command.DurationMinutes.Value));
+                                await Task.Delay(TimeSpan.FromMinutes(command.DurationMinutes.Value), autoStop);
                                 _logger.LogInformation(
                                     "Auto-stopping collection after {Duration} minutes",
                                     command.DurationMinutes.Value);
@@ -840,6 +850,7 @@ public class AgentService : BackgroundService
                         break;
 
                     case "StopCollection":
+                        _autoStop?.Cancel();
                         await StopEtwCollectionAsync();
                         _queryProcessingService.ClearActiveSession();
                         _logger.LogInformation("Query processing deactivated");

@@ -71,15 +71,15 @@ public class CoreCaptureWrapper : IDisposable
         if (!sessionsStoppedGracefully)
         {
             // Reached on timeout, on an exception, or when the stop task is null; the sessions are
-            // then stopped through logman by the names EtwMonitor_Kernel and EtwMonitor_User.
+            // then stopped through logman by the engine's names JalnoLia_Kernel and JalnoLia_User.
             _logger.LogWarning("Forcefully stopping ETW sessions via logman");
             try
             {
                 // Stop kernel session
-                var killKernel = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                using var killKernel = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "logman",
-                    Arguments = "stop \"EtwMonitor_Kernel\" -ets",
+                    Arguments = "stop \"JalnoLia_Kernel\" -ets",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
@@ -90,10 +90,10 @@ public class CoreCaptureWrapper : IDisposable
                 killKernel?.WaitForExit(2000);
 
                 // Stop user session
-                var killUser = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                using var killUser = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = "logman",
-                    Arguments = "stop \"EtwMonitor_User\" -ets",
+                    Arguments = "stop \"JalnoLia_User\" -ets",
                     CreateNoWindow = true,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,

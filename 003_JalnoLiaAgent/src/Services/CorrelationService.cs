@@ -25,6 +25,7 @@ public class CorrelationService
     /// them 1, 2, 3...
     /// </summary>
     private long _sequenceNumber = 0;
+    private long _eventsProcessed = 0;
 
     public CorrelationService(
         ILogger<CorrelationService> logger,
@@ -75,6 +76,7 @@ public class CorrelationService
 
             // Increment sequence number
             _sequenceNumber++;
+            _eventsProcessed += events.Count;
 
             // Convert CorrelationResult to CorrelatedEventSummary
             var summary = ConvertToSummary(correlationResult, events, agentId, serverName);
@@ -242,8 +244,7 @@ public class CorrelationService
     /// </summary>
     public (long totalCorrelations, long eventsProcessed) GetStats()
     {
-        // Both tuple values are the sequence counter, so eventsProcessed reports the summary count
-        // rather than the number of events.
-        return (_sequenceNumber, _sequenceNumber);
+        // Summaries made, and the events they were made from.
+        return (_sequenceNumber, _eventsProcessed);
     }
 }

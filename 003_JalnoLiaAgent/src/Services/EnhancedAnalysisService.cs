@@ -68,7 +68,7 @@ public class EnhancedAnalysisService
         try
         {
             // The relative URI only resolves if the injected HttpClient has a BaseAddress set.
-            var request = new HttpRequestMessage(HttpMethod.Post, "/api/chat");
+            using var request = new HttpRequestMessage(HttpMethod.Post, "/api/chat");
             
             // Add auth token if provided
             if (!string.IsNullOrEmpty(authToken))
@@ -82,7 +82,7 @@ public class EnhancedAnalysisService
             // {"message":"# Current User Question..."}.
             request.Content = JsonContent.Create(requestBody);
             
-            var response = await _httpClient.SendAsync(request);
+            using var response = await _httpClient.SendAsync(request);
             
             if (!response.IsSuccessStatusCode)
             {

@@ -32,8 +32,9 @@ public class InteractiveSessionManager
     /// </summary>
     public async Task<bool> StartInteractiveSessionAsync(InteractiveTroubleshootingSession session)
     {
-        // A duplicate start leaves the running session untouched and reports false.
-        if (_activeSessions.ContainsKey(session.SessionId))
+        // A duplicate start leaves the running session untouched and reports false. The check
+        // adds the session, so two concurrent starts cannot both pass it.
+        if (!_activeSessions.TryAdd(session.SessionId, session))
         {
             _logger.LogWarning("Interactive session {SessionId} already active", session.SessionId);
             return false;
@@ -51,7 +52,6 @@ public class InteractiveSessionManager
         });
         // The collection loop is the only writer, which matches SingleWriter above.
         _eventStreams.TryAdd(session.SessionId, eventChannel);
-        _activeSessions.TryAdd(session.SessionId, session);
 
         // Create cancellation token for this session
         var cts = new CancellationTokenSource();

@@ -112,7 +112,7 @@ public class QueryProcessingService : BackgroundService
         // session to another.
         _activeSessionId = sessionId;
         _correlationService = correlationService;
-        _conversationHistory.Clear();
+        lock (_conversationHistory) _conversationHistory.Clear();
 
         _logger.LogInformation(
             "Query processing now active for session {SessionId}",
@@ -132,7 +132,7 @@ public class QueryProcessingService : BackgroundService
         // new id.
         _activeSessionId = null;
         _correlationService = null;
-        _conversationHistory.Clear();
+        lock (_conversationHistory) _conversationHistory.Clear();
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -805,11 +805,14 @@ public class QueryProcessingService : BackgroundService
         promptBuilder.AppendLine();
 
         // Only the last 5 of up to 10 stored turns go into the prompt, so the prompt size stays
-        // bounded however long the session runs.
-        if (_conversationHistory.Count > 0)
+        // bounded however long the session runs. They are copied under the history's lock, which a
+        // session change or a recorded turn also takes.
+        List<ConversationTurn> recentTurns;
+        lock (_conversationHistory) recentTurns = _conversationHistory.TakeLast(5).ToList();
+        if (recentTurns.Count > 0)
         {
             promptBuilder.AppendLine("Recent session context (most recent last):");
-            foreach (var turn in _conversationHistory.TakeLast(5))
+            foreach (var turn in recentTurns)
             {
                 promptBuilder.AppendLine($"- Q: {TrimOneLine(turn.UserQuery, 140)}");
                 if (!string.IsNullOrWhiteSpace(turn.ResponseSummary))
@@ -1378,17 +1381,20 @@ public class QueryProcessingService : BackgroundService
     /// </summary>
     private void AddToConversationHistory(string userQuery, string response)
     {
-        _conversationHistory.Add(new ConversationTurn
+        lock (_conversationHistory)
         {
-            UserQuery = userQuery,
-            ResponseSummary = SummarizeForContext(response),
-            Timestamp = DateTime.UtcNow
-        });
+            _conversationHistory.Add(new ConversationTurn
+            {
+                UserQuery = userQuery,
+                ResponseSummary = SummarizeForContext(response),
+                Timestamp = DateTime.UtcNow
+            });
 
-        // Keep only recent turns to manage memory and API token usage
-        while (_conversationHistory.Count > MaxHistoryTurns)
-        {
-            _conversationHistory.RemoveAt(0); // Remove oldest turn
+            // Keep only recent turns to manage memory and API token usage
+            while (_conversationHistory.Count > MaxHistoryTurns)
+            {
+                _conversationHistory.RemoveAt(0); // Remove oldest turn
+            }
         }
 
         _logger.LogInformation("Conversation history now has {Count} turns", _conversationHistory.Count);

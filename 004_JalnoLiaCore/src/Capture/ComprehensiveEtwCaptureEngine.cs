@@ -1988,14 +1988,14 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
             else if (status.Contains("NT Kernel")) report.KernelNeedNtLogger++;
         }
 
-        void AddUserMode(string name, bool configured)
+        void AddUserMode(string name, bool configured, string? inactiveStatus = null)
         {
             if (!configured) return;
             // User-mode providers are enabled by GUID, so they're "active"
-            // if the config flag is on.
-            report.UserModeProviders.Add((name, "Active (GUID enabled)"));
+            // if the config flag is on, unless the start path enables no provider for the flag.
+            report.UserModeProviders.Add((name, inactiveStatus ?? "Active (GUID enabled)"));
             report.UserModeConfigured++;
-            report.UserModeActive++;
+            if (inactiveStatus == null) report.UserModeActive++;
         }
 
         // ---- Kernel file I/O
@@ -2060,9 +2060,9 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
         AddUserMode(".NET Runtime", _userModeConfig.EnableDotNetRuntime);
         AddUserMode(".NET Exceptions", _userModeConfig.EnableDotNetException);
         AddUserMode(".NET Loader", _userModeConfig.EnableDotNetLoader);
-        AddUserMode(".NET GC", _userModeConfig.EnableDotNetGC);
-        AddUserMode(".NET JIT", _userModeConfig.EnableDotNetJIT);
-        AddUserMode(".NET ThreadPool", _userModeConfig.EnableDotNetThreadPool);
+        AddUserMode(".NET GC", _userModeConfig.EnableDotNetGC, "Inactive (no provider enabled for this flag)");
+        AddUserMode(".NET JIT", _userModeConfig.EnableDotNetJIT, "Inactive (no provider enabled for this flag)");
+        AddUserMode(".NET ThreadPool", _userModeConfig.EnableDotNetThreadPool, "Inactive (no provider enabled for this flag)");
         AddUserMode("DNS Client", _userModeConfig.EnableDNSClient);
         AddUserMode("WinHTTP", _userModeConfig.EnableWinHTTP);
         AddUserMode("WinINet", _userModeConfig.EnableWinINet);
@@ -2094,6 +2094,11 @@ public class ComprehensiveEtwCaptureEngine : ICaptureEngine, IDisposable
         AddUserMode("IIS", _userModeConfig.EnableIIS);
         AddUserMode("PowerShell", _userModeConfig.EnablePowerShell);
         AddUserMode("Task Scheduler", _userModeConfig.EnableTaskScheduler);
+        AddUserMode("Firewall", _userModeConfig.EnableFirewall);
+        AddUserMode("USB", _userModeConfig.EnableUSB);
+        AddUserMode("WiFi", _userModeConfig.EnableWiFi);
+        AddUserMode("Bluetooth", _userModeConfig.EnableBluetooth);
+        AddUserMode("Storage", _userModeConfig.EnableStorage);
 
         return report;
     }

@@ -29,6 +29,19 @@ public class AgentJobTests(CloudApiServer cloud) : IClassFixture<CloudApiServer>
     }
 
     [Fact]
+    public async Task ShutdownSendsWhatIsLeftInTheBufferOnce()
+    {
+        await using var agent = await AgentHost.StartAsync(cloud, c => c.BatchIntervalSeconds = 3600);
+        var buffer = agent.Get<BufferService>();
+        await buffer.StoreBatchAsync(new EventBatch { AgentId = agent.Config.AgentId, Events = [new ETWEventData { ProviderName = "Kernel:Process", Message = "Left over" }] });
+
+        await agent.Host.StopAsync();
+
+        Assert.Equal("Left over", (await AgentHost.ArrivedAsync(cloud, "batch", agent.Config.AgentId))[0]!["Events"]![0]!["Message"]!.ToString());
+        Assert.Empty(await buffer.GetUnsentBatchesAsync());
+    }
+
+    [Fact]
     public async Task FullMonitoringCollectsBuffersAndSendsTheReplayedEvents()
     {
         using var replay = new EtwReplay(File.ReadAllLines(Sample));
