@@ -307,10 +307,16 @@ public class CorrelationEngine
             "notepad", "word", "excel", "powerpoint", "adobe", "steam", "spotify", 
             "vscode", "visual studio", "photoshop", "illustrator", "zoom"};
 
+        var lowerQuestion = question.ToLower();
+        bool Mentions(string name) => Regex.IsMatch(lowerQuestion, $@"\b{Regex.Escape(name)}\b");
+        // Each word of the question is corrected once; a word whose correction is an app names it.
+        var correctedWords = Regex.Split(lowerQuestion, @"\W+").Where(w => w.Length > 0)
+            .Select(w => (Word: w, App: _entityMatcher.CorrectTypo(w))).ToList();
+
         foreach (var app in commonApps)
         {
             // Check exact match first, as a whole word
-            if (Regex.IsMatch(question.ToLower(), $@"\b{Regex.Escape(app)}\b"))
+            if (Mentions(app))
             {
                 extractedEntities.Add(new ExtractedEntity
                 {
@@ -325,7 +331,7 @@ public class CorrelationEngine
             {
                 // The typo correction is applied to each word of the question; a match is taken
                 // when a word corrects to this app.
-                var corrected = Regex.Split(question.ToLower(), @"\W+").FirstOrDefault(w => w.Length > 0 && _entityMatcher.CorrectTypo(w) == app);
+                var corrected = correctedWords.FirstOrDefault(c => c.App == app).Word;
                 if (corrected != null)
                 {
                     extractedEntities.Add(new ExtractedEntity
@@ -345,7 +351,7 @@ public class CorrelationEngine
         var appsFromEvents = _entityMatcher.ExtractFromEventData(events);
         foreach (var app in appsFromEvents)
         {
-            if (Regex.IsMatch(question.ToLower(), $@"\b{Regex.Escape(app)}\b"))
+            if (Mentions(app))
             {
                 extractedEntities.Add(new ExtractedEntity
                 {
