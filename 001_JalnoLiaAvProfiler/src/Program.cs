@@ -1,5 +1,3 @@
-using JalnoLia.AvProfiler;
-
 namespace JalnoLia.AvProfiler;
 
 static class Program
@@ -7,7 +5,7 @@ static class Program
     [STAThread]
     static void Main()
     {
-        // High DPI support.
+        // Visual styles and text rendering, before any window is created.
         ApplicationConfiguration.Initialize();
         // Runs the message loop on this STA thread until the main form closes.
         Application.Run(new MainForm());

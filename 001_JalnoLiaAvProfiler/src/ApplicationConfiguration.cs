@@ -1,3 +1,5 @@
+namespace JalnoLia.AvProfiler;
+
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
