@@ -117,7 +117,6 @@ public static class ExclusionGenerator
 
             // Flagged paths are still recommended; the warning travels with the entry and the user
             // decides.
-            var safety = SafetyCheck(path.Key);
             results.Add(new ExclusionRecommendation(
                 Target: path.Key,
                 PreferProcess: false,
@@ -127,7 +126,7 @@ public static class ExclusionGenerator
                     $"I/O against this directory ran at {path.BaselineMultiplier:F1}x baseline latency " +
                     $"across {path.EventCount} operations during the " +
                     $"capture window.",
-                SafetyNote: safety,
+                SafetyNote: SafetyCheck(path.Key),
                 Commands: BuildCommandsForPath(path.Key, activeVendors)));
 
             // Counts process entries already added, so topN caps the combined list.

@@ -39,7 +39,7 @@ public sealed class IrpLatencyCapture : IDisposable
         _etwSession = new TraceEventSession(_sessionName, TraceEventSessionOptions.Create);
 
         // Larger NT-kernel-logger buffers to survive moderate event bursts.
-        _etwSession.BufferSizeMB =256;
+        _etwSession.BufferSizeMB = 256;
 
         _etwSession.EnableKernelProvider(
             EtwKeywords.Process | EtwKeywords.FileIO | EtwKeywords.FileIOInit,
@@ -91,10 +91,9 @@ public sealed class IrpLatencyCapture : IDisposable
         kernel.FileIOOperationEnd += data =>
         {
             _latestEventMsec = Math.Max(_latestEventMsec, data.TimeStampRelativeMSec);
-            ulong irpPtr = data.IrpPtr;
             // End events without a stashed start (untracked, or started before capture) are
             // ignored here.
-            if (!_pending.TryRemove(irpPtr, out var pending)) return;
+            if (!_pending.TryRemove(data.IrpPtr, out var pending)) return;
 
             // Both timestamps are relative to the same session start, e.g. 1200.5 - 1200.2 gives
             // 0.3 ms, recorded as 300 us.

@@ -86,8 +86,7 @@ public static class MinifilterEnumerator
             if (!double.TryParse(alt, System.Globalization.NumberStyles.Float,
                                  System.Globalization.CultureInfo.InvariantCulture, out double altitude)) continue;
 
-            string? product = VendorMapper.LookupProduct(name);
-            list.Add(new MinifilterInfo(name, inst, altitude, product));
+            list.Add(new MinifilterInfo(name, inst, altitude, VendorMapper.LookupProduct(name)));
         }
 
         // Sort by altitude desc so the table reads top-down the way they

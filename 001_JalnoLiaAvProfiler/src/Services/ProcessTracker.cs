@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Text.RegularExpressions;
 using JalnoLia.AvProfiler.Models;
 using Process = System.Diagnostics.Process;
 namespace JalnoLia.AvProfiler.Services;
@@ -11,7 +12,7 @@ namespace JalnoLia.AvProfiler.Services;
 /// </summary>
 public sealed class ProcessTracker
 {
-    private readonly System.Text.RegularExpressions.Regex? _imageRegex;
+    private readonly Regex? _imageRegex;
     private readonly bool _trackEverything;
     private readonly ConcurrentDictionary<int, string> _tracked = new();
 
@@ -27,9 +28,9 @@ public sealed class ProcessTracker
         {
             // The pattern is a regular expression matched case-insensitively against the basename
             // including ".exe"; an invalid pattern throws here.
-            _imageRegex = new System.Text.RegularExpressions.Regex(
+            _imageRegex = new Regex(
                 imageBasenamePattern,
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+                RegexOptions.IgnoreCase | RegexOptions.Compiled);
         }
 
         // Seed the table with already-running matching processes so we don't
