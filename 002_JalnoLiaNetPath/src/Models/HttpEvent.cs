@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JalnoLia.NetPath.Models;
 
 namespace JalnoLia.NetPath.Models;
 

@@ -97,7 +97,7 @@ public static class ConnectionStoryBuilder
                 steps[^1].TimestampUtc,
                 outcome,
                 steps,
-                System.Array.Empty<DiagnosisVerdict>()
+                Array.Empty<DiagnosisVerdict>()
             ));
         }
         // Failed sorts first, then Partial, then Success, and within each rank the earliest story

@@ -86,15 +86,15 @@ public static class DiagnosisEngine
     {
         // Detail for the failed step is like:
         //   'api.example.com' → FAIL (NXDOMAIN)
-        var step = st.Steps
+        var failedLookups = st.Steps
             .Where(s => s.Source == EventSource.DnsClient && s.Outcome == "Fail")
             .ToList();
         // With no failed DNS step the rule has nothing to say; SERVFAIL-style failures without an
         // explicit Fail outcome are left to DnsServFail.
-        if (step.Count == 0) return null;
+        if (failedLookups.Count == 0) return null;
         // Only the most recent failed lookup is checked, so an earlier NXDOMAIN followed by a
         // later failure of another kind does not match.
-        var last = step[^1];
+        var last = failedLookups[^1];
         // The match is a case-insensitive substring test on the step's Detail text, so this rule
         // depends on the wording the DNS step builder writes.
         if (!last.Detail.Contains("NXDOMAIN", StringComparison.OrdinalIgnoreCase)) return null;
@@ -149,11 +149,11 @@ public static class DiagnosisEngine
 
         // A failed DNS lookup already explains the story; leave it to the
         // DNS rules.
-        var anyLater = st.Steps.Any(s => s.Source == EventSource.DnsClient &&
+        var anyDnsFailure = st.Steps.Any(s => s.Source == EventSource.DnsClient &&
                                          s.Outcome == "Fail");
         // Any failed DNS step anywhere in the story suppresses this rule, so a DNS failure and a
         // TCP failure are never both reported as separate causes.
-        if (anyLater) return null;
+        if (anyDnsFailure) return null;
 
         // Problem rather than Critical: the name resolved, so the cause sits further down the path
         // and is confirmed by the suggested port test.

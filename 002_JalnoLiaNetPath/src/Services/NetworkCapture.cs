@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Microsoft.Diagnostics.Tracing;
 using Microsoft.Diagnostics.Tracing.Parsers;
 using Microsoft.Diagnostics.Tracing.Session;
@@ -106,43 +107,43 @@ public sealed class NetworkCapture : IDisposable
 
         // Process tracking — process start carries ParentID, so we can follow child processes.
         k.ProcessStart += d => _tracker.OnProcessStart(
-            (int)d.ProcessID, (int)d.ParentID, d.ImageFileName);
+            d.ProcessID, d.ParentID, d.ImageFileName);
         // Removing exited PIDs keeps a reused PID from inheriting tracked status, although TCP
         // events already queued for that PID are then dropped.
-        k.ProcessStop += d => _tracker.OnProcessExit((int)d.ProcessID);
+        k.ProcessStop += d => _tracker.OnProcessExit(d.ProcessID);
 
         // Remember the TCP connect start time keyed by (pid, local port, remote) so the disconnect
         // event can compute the connection duration, even for concurrent connections to one remote.
         k.TcpIpConnect += d =>
         {
-            if (!_tracker.IsTracked((int)d.ProcessID)) return;
+            if (!_tracker.IsTracked(d.ProcessID)) return;
             string key = $"{d.ProcessID}|{d.sport}|{d.daddr}:{d.dport}";
-            _pendingTcp[key] = new PendingTcp((int)d.ProcessID, d.daddr.ToString(),
-                (int)d.dport, d.TimeStampRelativeMSec);
+            _pendingTcp[key] = new PendingTcp(d.ProcessID, d.daddr.ToString(),
+                d.dport, d.TimeStampRelativeMSec);
         };
         k.TcpIpAccept += d => { /* inbound — we only track outbound */ };
 
         k.TcpIpConnectIPV6 += d =>
         {
-            if (!_tracker.IsTracked((int)d.ProcessID)) return;
+            if (!_tracker.IsTracked(d.ProcessID)) return;
             // IPv6 addresses are bracketed, as in "42|50001|[::1]:443", so the colons in the address
             // cannot be confused with the port separator. The disconnect handler has to pass the
             // bracketed form to get the same key.
             string key = $"{d.ProcessID}|{d.sport}|[{d.daddr}]:{d.dport}";
-            _pendingTcp[key] = new PendingTcp((int)d.ProcessID, "[" + d.daddr + "]",
-                (int)d.dport, d.TimeStampRelativeMSec);
+            _pendingTcp[key] = new PendingTcp(d.ProcessID, "[" + d.daddr + "]",
+                d.dport, d.TimeStampRelativeMSec);
         };
 
         k.TcpIpDisconnect += d =>
         {
-            if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            CompleteTcp((int)d.ProcessID, d.sport, d.daddr.ToString(), (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
+            if (!_tracker.IsTracked(d.ProcessID)) return;
+            CompleteTcp(d.ProcessID, d.sport, d.daddr.ToString(), d.dport, d.TimeStampRelativeMSec, "Disconnected");
         };
 
         k.TcpIpDisconnectIPV6 += d =>
         {
-            if (!_tracker.IsTracked((int)d.ProcessID)) return;
-            CompleteTcp((int)d.ProcessID, d.sport, "[" + d.daddr + "]", (int)d.dport, d.TimeStampRelativeMSec, "Disconnected");
+            if (!_tracker.IsTracked(d.ProcessID)) return;
+            CompleteTcp(d.ProcessID, d.sport, "[" + d.daddr + "]", d.dport, d.TimeStampRelativeMSec, "Disconnected");
         };
 
         // TCPIP failure event — connection refused / timeout / unreachable.
@@ -229,8 +230,7 @@ public sealed class NetworkCapture : IDisposable
     {
         // The PID filter runs before any payload decoding, so events from untracked processes cost
         // only a lookup.
-        int pid = ev.ProcessID;
-        if (!_tracker.IsTracked(pid))
+        if (!_tracker.IsTracked(ev.ProcessID))
             return;
 
         try
@@ -416,5 +416,5 @@ public sealed class NetworkCapture : IDisposable
     /// This map is concurrent because callbacks from both the kernel thread and the user session
     /// thread can touch it.
     /// </summary>
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PendingTcp> _pendingTcp = new();
+    private readonly ConcurrentDictionary<string, PendingTcp> _pendingTcp = new();
 }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -37,7 +38,7 @@ public sealed class ProcessTracker
 
     private readonly Regex? _imageRegex;
     private readonly bool _trackEverything;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> _tracked = new();
+    private readonly ConcurrentDictionary<int, string> _tracked = new();
 
     public ProcessTracker(string imageBasenamePattern)
     {

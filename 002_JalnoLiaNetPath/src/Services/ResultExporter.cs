@@ -40,7 +40,7 @@ public static class ResultExporter
         // Any version other than 1, including a missing field that reads as 0, is rejected rather
         // than loaded as a partial summary.
         if (envelope.SchemaVersion != SchemaVersion)
-            throw new System.IO.InvalidDataException(
+            throw new InvalidDataException(
                 $"Report schemaVersion {envelope.SchemaVersion} is not supported " +
                 $"by this build (expected {SchemaVersion}).");
         return envelope.Summary;
