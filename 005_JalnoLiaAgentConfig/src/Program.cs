@@ -1,5 +1,5 @@
+using JalnoLia.AgentConfig.Models;
 using JalnoLia.AgentConfig.Services;
-using Newtonsoft.Json;
 using System;
 using System.Security.Principal;
 using System.Threading.Tasks;
@@ -157,7 +157,7 @@ class Program
         // Register agent using token
         Console.WriteLine("\n🔄 Registering agent with ET Ducky Cloud...");
 
-        var tokenRequest = new JalnoLia.AgentConfig.Models.AgentTokenRegistrationRequest
+        var tokenRequest = new AgentTokenRegistrationRequest
         {
             AgentId = agentId,
             ServerName = Environment.MachineName,
@@ -168,7 +168,7 @@ class Program
 
         // A null response means the server rejected the token. Network errors and timeouts arrive
         // here as exceptions instead.
-        JalnoLia.AgentConfig.Models.AgentTokenRegistrationResponse tokenResponse;
+        AgentTokenRegistrationResponse tokenResponse;
         try
         {
             tokenResponse = await apiClient.RegisterAgentWithTokenAsync(tokenRequest);
@@ -189,7 +189,6 @@ class Program
             return 1;
         }
 
-        var selectedOrgId = tokenResponse.OrganizationId;
         // Falls back to the organization ID when the server sends no name.
         Console.WriteLine($"✅ Registered to organization: {tokenResponse.OrganizationName ?? tokenResponse.OrganizationId}");
 
@@ -205,7 +204,7 @@ class Program
         // Create configuration
         var newConfig = configService.CreateConfiguration(
             agentId,
-            selectedOrgId,
+            tokenResponse.OrganizationId,
             options.ApiEndpoint
         );
         // CreateConfiguration takes no token, so it is set afterwards. A null or empty token is
@@ -292,7 +291,7 @@ class Program
         // Generate agent ID
         var agentId = configService.GenerateAgentId();
 
-        var tokenRequest = new JalnoLia.AgentConfig.Models.AgentTokenRegistrationRequest
+        var tokenRequest = new AgentTokenRegistrationRequest
         {
             AgentId = agentId,
             ServerName = Environment.MachineName,
@@ -301,7 +300,7 @@ class Program
             AgentVersion = GetAgentVersion()
         };
 
-        JalnoLia.AgentConfig.Models.AgentTokenRegistrationResponse tokenResponse;
+        AgentTokenRegistrationResponse tokenResponse;
         try
         {
             tokenResponse = await apiClient.RegisterAgentWithTokenAsync(tokenRequest);

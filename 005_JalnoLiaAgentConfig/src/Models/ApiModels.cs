@@ -39,7 +39,7 @@ public class OrganizationInfo
 }
 
 /// <summary>
-/// Response from /api/organizations endpoint
+/// Response from /api/auth/organizations endpoint
 /// </summary>
 public class OrganizationsResponse
 {
@@ -87,7 +87,7 @@ public class AgentTokenRegistrationRequest
 }
 
 /// <summary>
-/// Response from /api/agents/register-token endpoint
+/// Response from /api/agents/register-with-token endpoint
 /// </summary>
 public class AgentTokenRegistrationResponse
 {

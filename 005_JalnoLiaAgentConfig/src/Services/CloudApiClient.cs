@@ -2,6 +2,7 @@ using JalnoLia.AgentConfig.Models;
 using Newtonsoft.Json;
 using System;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using System.Collections.Generic;
@@ -67,7 +68,7 @@ public class CloudApiClient
 
             // Build request
             var request = new HttpRequestMessage(HttpMethod.Get, "/api/auth/organizations");
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             var response = await _httpClient.SendAsync(request);
 
@@ -188,7 +189,7 @@ public class CloudApiClient
 
 			// Add bearer token to headers
 			var request = new HttpRequestMessage(HttpMethod.Get, $"/api/agents/{Uri.EscapeDataString(agentId)}/config");
-			request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearerToken);
+			request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearerToken);
 
 			var response = await _httpClient.SendAsync(request);
 

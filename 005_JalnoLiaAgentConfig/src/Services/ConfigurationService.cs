@@ -126,7 +126,7 @@ public class ConfigurationService
             string configPath = Path.Combine(CONFIG_DIRECTORY, CONFIG_FILE);
 
             // Serialize to JSON
-            string json = JsonConvert.SerializeObject(config, Newtonsoft.Json.Formatting.Indented);
+            string json = JsonConvert.SerializeObject(config, Formatting.Indented);
 
             // Write to file
             File.WriteAllText(configPath, json);
@@ -158,9 +158,7 @@ public class ConfigurationService
             string json = File.ReadAllText(configPath);
             // An empty file or a literal null deserializes to null. Malformed JSON is caught
             // below. In both cases the file is treated as absent and the caller does not prompt.
-            var config = JsonConvert.DeserializeObject<AgentConfiguration>(json);
-
-            return config;
+            return JsonConvert.DeserializeObject<AgentConfiguration>(json);
         }
         catch (Exception ex)
         {

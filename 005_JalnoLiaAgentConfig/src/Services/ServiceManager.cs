@@ -20,7 +20,7 @@ public class ServiceManager
         {
             // Any failure to enumerate services, such as an access error, reports the service as
             // not installed rather than throwing.
-            return System.ServiceProcess.ServiceController.GetServices()
+            return ServiceController.GetServices()
                 .Any(s => s.ServiceName == SERVICE_NAME);
         }
         catch
@@ -38,8 +38,8 @@ public class ServiceManager
         {
             // Constructing the controller does not query the service; reading Status does, and a
             // missing service throws there, which becomes false.
-            using var service = new System.ServiceProcess.ServiceController(SERVICE_NAME);
-            return service.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+            using var service = new ServiceController(SERVICE_NAME);
+            return service.Status == ServiceControllerStatus.Running;
         }
         catch
         {
@@ -64,9 +64,9 @@ public class ServiceManager
 
             Console.WriteLine("\n🚀 Starting JalnoLiaAgent service...");
 
-            using var service = new System.ServiceProcess.ServiceController(SERVICE_NAME);
+            using var service = new ServiceController(SERVICE_NAME);
 
-            if (service.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+            if (service.Status == ServiceControllerStatus.Running)
             {
                 Console.WriteLine("✓ Service is already running");
                 return true;
@@ -74,18 +74,18 @@ public class ServiceManager
 
             // A start already under way is waited on rather than started again, since Start on a
             // service that is not stopped throws.
-            if (service.Status == System.ServiceProcess.ServiceControllerStatus.StartPending)
+            if (service.Status == ServiceControllerStatus.StartPending)
             {
                 Console.WriteLine("⏳ Service is already starting...");
                 // WaitForStatus throws on timeout after 30 seconds, which the catch below turns
                 // into a false result.
-                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(START_TIMEOUT_SECONDS));
+                service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(START_TIMEOUT_SECONDS));
                 Console.WriteLine("✓ Service started successfully");
                 return true;
             }
 
             service.Start();
-            service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(START_TIMEOUT_SECONDS));
+            service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(START_TIMEOUT_SECONDS));
             Console.WriteLine("✓ Service started successfully");
             return true;
         }
@@ -111,9 +111,9 @@ public class ServiceManager
 
             Console.WriteLine("\n🛑 Stopping JalnoLiaAgent service...");
 
-            using var service = new System.ServiceProcess.ServiceController(SERVICE_NAME);
+            using var service = new ServiceController(SERVICE_NAME);
 
-            if (service.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+            if (service.Status == ServiceControllerStatus.Stopped)
             {
                 Console.WriteLine("✓ Service is already stopped");
                 return true;
@@ -121,16 +121,16 @@ public class ServiceManager
 
             // A stop already under way is waited on rather than requested again; the same 30
             // second timeout applies.
-            if (service.Status == System.ServiceProcess.ServiceControllerStatus.StopPending)
+            if (service.Status == ServiceControllerStatus.StopPending)
             {
                 Console.WriteLine("⏳ Service is already stopping...");
-                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(STOP_TIMEOUT_SECONDS));
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(STOP_TIMEOUT_SECONDS));
                 Console.WriteLine("✓ Service stopped successfully");
                 return true;
             }
 
             service.Stop();
-            service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(STOP_TIMEOUT_SECONDS));
+            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(STOP_TIMEOUT_SECONDS));
             Console.WriteLine("✓ Service stopped successfully");
             return true;
         }
@@ -164,18 +164,18 @@ public class ServiceManager
     /// <summary>
     /// Gets the current service status
     /// </summary>
-    public System.ServiceProcess.ServiceControllerStatus GetServiceStatus()
+    public ServiceControllerStatus GetServiceStatus()
     {
         try
         {
-            using var service = new System.ServiceProcess.ServiceController(SERVICE_NAME);
+            using var service = new ServiceController(SERVICE_NAME);
             return service.Status;
         }
         catch
         {
             // Any failure to read the status, including the service being absent, is reported as
             // Stopped, so callers cannot tell a stopped service from a missing one.
-            return System.ServiceProcess.ServiceControllerStatus.Stopped;
+            return ServiceControllerStatus.Stopped;
         }
     }
 
@@ -194,7 +194,7 @@ public class ServiceManager
                 return;
             }
 
-            using var service = new System.ServiceProcess.ServiceController(SERVICE_NAME);
+            using var service = new ServiceController(SERVICE_NAME);
             Console.WriteLine($"\n📊 Service Status: {service.Status}");
             Console.WriteLine($"   Display Name: {service.DisplayName}");
             Console.WriteLine($"   Can Stop: {service.CanStop}");
