@@ -37,8 +37,7 @@ namespace JalnoLia.Core.Analysis
 
             // Windows of nearby anchors overlap, so events are deduplicated by Id before sorting
             // by time.
-            var result = expanded.DistinctBy(e => e.Id).OrderBy(e => e.Timestamp).ToList();
-            return result;
+            return expanded.DistinctBy(e => e.Id).OrderBy(e => e.Timestamp).ToList();
         }
     }
 

@@ -46,13 +46,13 @@ public class SecurityBlockStrategy : ICorrelationStrategy
 
             // An event joins an anchor's window from five seconds before to one second after it,
             // when it shares either the path or the process name.
-            var window_events = allEvents
+            var windowEvents = allEvents
                 .Where(e => e.Timestamp >= windowStart &&
                            e.Timestamp <= windowEnd &&
                            (e.Path == anchor.Path || e.ProcessName == anchor.ProcessName))
                 .ToList();
 
-            results.AddRange(window_events);
+            results.AddRange(windowEvents);
         }
 
         // Overlapping windows can pick the same event twice, so events are deduplicated by Id and

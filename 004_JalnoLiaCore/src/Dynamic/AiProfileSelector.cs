@@ -1,3 +1,4 @@
+using JalnoLia.Core.Capture.Profiles.Definitions;
 using Microsoft.Extensions.Logging;
 
 namespace JalnoLia.Core.Dynamic;
@@ -28,13 +29,13 @@ public sealed class AiProfileSelector : IProfileSelector
     /// </summary>
     private static readonly (string Name, string Description)[] Catalog =
     [
-        ("boot-diagnostics",
+        (BootDiagnosticsProfile.Name,
          "Slow / failed boot investigation. Kernel process and image-load events plus the Microsoft Diagnostics-Performance boot-phase timing provider. Best for: slow boot, slow logon, Wininit/SMSS questions."),
-        ("network-connections",
+        (NetworkConnectionsProfile.Name,
          "DNS, TCP, HTTP, DHCP, Winsock activity, plus kernel TCPIP. Best for: connectivity questions, name resolution failures, intermittent network issues, 'which process is talking to what'."),
-        ("disk-io-hotspots",
+        (DiskIoHotspotsProfile.Name,
          "Kernel disk and file I/O. Best for: high disk activity, hot files, hot processes, IOPS spikes, antimalware-scan storms. Higher event volume than other profiles."),
-        ("service-crashes",
+        (ServiceCrashesProfile.Name,
          "Process exit + image-load + Application Error + WER + SCM + Wininit. Best for: service crashes, app crashes, won't-start questions, reconstructing what was loaded at the time of a fault."),
     ];
 

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using JalnoLia.Core.Capture.Profiles.Definitions;
 
 namespace JalnoLia.Core.Dynamic;
 
@@ -29,19 +30,19 @@ public sealed class StaticKeywordProfileSelector : IProfileSelector
     private static readonly KeywordRule[] Rules = new[]
     {
         new(
-            ProfileName: "boot-diagnostics",
+            ProfileName: BootDiagnosticsProfile.Name,
             Keywords: new[] { "boot", "startup", "logon", "winlogon", "smss", "wininit", "slow start" },
             WeightedScore: 3),
         new(
-            ProfileName: "network-connections",
+            ProfileName: NetworkConnectionsProfile.Name,
             Keywords: new[] { "network", "dns", "tcp", "http", "https", "winhttp", "wininet", "winsock", "dhcp", "ip", "ssl", "tls", "handshake", "ping", "connect", "connection", "intermittent", "internet", "lan", "vpn", "proxy" },
             WeightedScore: 3),
         new KeywordRule(
-            ProfileName: "disk-io-hotspots",
+            ProfileName: DiskIoHotspotsProfile.Name,
             Keywords: new[] { "disk", "io", "iops", "thrash", "thrashing", "writes", "reads", "filesystem", "ntfs", "fragmentation", "hotfile", "ssd", "spinner", "antimalware scan" },
             WeightedScore: 3),
         new(
-            ProfileName: "service-crashes",
+            ProfileName: ServiceCrashesProfile.Name,
             Keywords: new[] { "crash", "crashing", "exit", "exited", "wer", "watson", "exception", "service stopped", "service failed", "won't start", "fails to start", "stack overflow", "access violation", "0xc000", "0x80" },
             WeightedScore: 3),
     };

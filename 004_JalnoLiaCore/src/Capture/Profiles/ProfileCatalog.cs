@@ -69,6 +69,6 @@ public static class ProfileCatalog
 
     /// <summary>Profiles that are valid explicit triggers for <c>jalnolia capture</c> / <c>jalnolia analyze</c>.</summary>
     public static IReadOnlyList<SessionProfile> SidecarInvocable { get; } = All
-        .Where(p => p.Name != "baseline")
+        .Where(p => p.Name != BaselineProfile.Name)
         .ToList();
 }
