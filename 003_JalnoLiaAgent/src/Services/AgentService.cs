@@ -78,9 +78,7 @@ public class AgentService : BackgroundService
         }
 
         // Mode-based startup behavior
-        var shouldStartEtw = ShouldStartEtwOnStartup();
-        
-        if (shouldStartEtw)
+        if (ShouldStartEtwOnStartup())
         {
             _logger.LogInformation("Starting ETW collection on startup (Mode: {Mode})", _config.Mode);
             await StartEtwCollectionAsync(stoppingToken);
@@ -357,10 +355,9 @@ public class AgentService : BackgroundService
                             await _bufferService.MarkCorrelatedSummariesSentAsync(sequenceNumbers);
 
                             _lastSuccessfulSend = DateTime.UtcNow;
-                            var summariesSummary = unsentSummaries.Sum(s => s.TotalEventsAnalyzed);
                             // For summaries the sent counter grows by events analyzed, not by key
                             // events uploaded, so it stays comparable with the raw-batch count.
-                            _totalEventsSent += summariesSummary;
+                            _totalEventsSent += unsentSummaries.Sum(s => s.TotalEventsAnalyzed);
                         }
                     }
                 }
@@ -381,8 +378,7 @@ public class AgentService : BackgroundService
                         await _bufferService.MarkBatchesSentAsync(sequenceNumbers);
 
                         _lastSuccessfulSend = DateTime.UtcNow;
-                        var eventsSent = unsentBatches.Sum(b => b.Events.Count);
-                        _totalEventsSent += eventsSent;
+                        _totalEventsSent += unsentBatches.Sum(b => b.Events.Count);
                     }
                 }
             }
@@ -422,7 +418,7 @@ public class AgentService : BackgroundService
                     AgentId = _config.AgentId,
                     ServerName = _config.ServerName,
                     Timestamp = DateTime.UtcNow,
-                    AgentVersion = "1.3.0", // Phase 3
+                    AgentVersion = "1.3.0",
                     Health = new AgentHealth
                     {
                         IsHealthy = true,

@@ -52,7 +52,7 @@ public class BufferService : IDisposable
             CREATE INDEX IF NOT EXISTS idx_sent ON Events(Sent);
             CREATE INDEX IF NOT EXISTS idx_created ON Events(CreatedAt);
             
-            -- NEW: Correlated summaries table (Phase 2)
+            -- Correlated summaries table
             CREATE TABLE IF NOT EXISTS CorrelatedSummaries (
                 Id INTEGER PRIMARY KEY AUTOINCREMENT,
                 SequenceNumber INTEGER NOT NULL,

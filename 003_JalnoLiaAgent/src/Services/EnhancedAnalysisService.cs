@@ -342,8 +342,7 @@ public class EnhancedAnalysisService
             sb.AppendLine();
         }
 
-        var result = sb.ToString();
-        return result;
+        return sb.ToString();
     }
     
     private class ChatResponse

@@ -509,15 +509,13 @@ public class QueryProcessingService : BackgroundService
         // FILTER OUT common words and short words (articles, prepositions, pronouns)
         // REASON: These don't help distinguish relevant events
         
-        var words = query
+        return query
             .ToLowerInvariant()
             .Split(new[] { ' ', ',', '?', '!', '.', ';', ':', '-', '_', '/', '\\', '\t', '\r', '\n', '(', ')', '[', ']', '{', '}', '"' }, StringSplitOptions.RemoveEmptyEntries)
             .Where(w => w.Length > 2 && !StopWords.Contains(w))
             .Distinct()
             .Take(12)
             .ToList();
-
-        return words;
     }
 
     private bool IsErrorEvent(SystemEvent evt)
@@ -982,7 +980,7 @@ public class QueryProcessingService : BackgroundService
                         Timestamp = x.Event.Timestamp,
                         ProcessName = TrimOneLine(x.Event.ProcessName ?? "Unknown", 80),
                         Operation = TrimOneLine(x.Event.Operation ?? "", 60),
-                        Target = TrimOneLine(x.Event.Path ?? x.Event.Details ?? "", 120),
+                        Target = TrimOneLine(x.Event.Path ?? x.Event.Details ?? "", MaxFieldCharsShort),
                         Result = TrimOneLine(x.Event.Result ?? "", 80)
                     })
                     .ToList()
@@ -1035,10 +1033,10 @@ public class QueryProcessingService : BackgroundService
 
         void AddDeduped(List<RepresentativeEvent> list, SystemEvent k)
         {
-            var target = TrimOneLineStatic(k.Path ?? k.Details ?? "", MaxFieldCharsLong);
-            var result = TrimOneLineStatic(k.Result ?? "", 120);
-            var op = TrimOneLineStatic(k.Operation ?? "", 60);
-            var proc = TrimOneLineStatic(k.ProcessName ?? "Unknown", 80);
+            var target = TrimOneLine(k.Path ?? k.Details ?? "", MaxFieldCharsLong);
+            var result = TrimOneLine(k.Result ?? "", MaxFieldCharsShort);
+            var op = TrimOneLine(k.Operation ?? "", 60);
+            var proc = TrimOneLine(k.ProcessName ?? "Unknown", 80);
 
             var key = $"{proc}|{k.Type}|{op}|{target}|{result}";
             // The key is built from trimmed fields, so two events that differ only after the trim
@@ -1168,14 +1166,6 @@ public class QueryProcessingService : BackgroundService
         if (oneLine.Length <= maxChars) return oneLine;
         // The cut-off text gets a one-character ellipsis, so the result can be maxChars + 1
         // characters long. Whitespace-only input becomes empty.
-        return oneLine.Substring(0, maxChars) + "…";
-    }
-
-    private static string TrimOneLineStatic(string s, int maxChars)
-    {
-        if (string.IsNullOrWhiteSpace(s)) return "";
-        var oneLine = s.Replace("\r", " ").Replace("\n", " ").Trim();
-        if (oneLine.Length <= maxChars) return oneLine;
         return oneLine.Substring(0, maxChars) + "…";
     }
 
@@ -1418,9 +1408,7 @@ public class QueryProcessingService : BackgroundService
             .Take(8)
             .ToList();
 
-        var compact = string.Join(" | ", lines);
-        compact = TrimOneLineStatic(compact, 220);
-        return compact;
+        return TrimOneLine(string.Join(" | ", lines), 220);
     }
 
     /// <summary>
