@@ -642,9 +642,9 @@ public class ApiClientService
             try
             {
                 // The wrapped shape is tried first; a JSON array in the body goes to the direct list.
-                var wrappedResponse = content.TrimStart().StartsWith('[') ? null : System.Text.Json.JsonSerializer.Deserialize<PendingLiveSessionsResponse>(
+                var wrappedResponse = content.TrimStart().StartsWith('[') ? null : JsonSerializer.Deserialize<PendingLiveSessionsResponse>(
                     content,
-                    new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 if (wrappedResponse?.Sessions != null)
                 {
@@ -652,9 +652,9 @@ public class ApiClientService
                 }
 
                 // Fallback: try direct list format
-                var directList = System.Text.Json.JsonSerializer.Deserialize<List<PendingLiveSession>>(
+                var directList = JsonSerializer.Deserialize<List<PendingLiveSession>>(
                     content,
-                    new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
                 return directList?.Where(s => s.Type == SessionType.LiveQuery).ToList() ?? new List<PendingLiveSession>();
             }
@@ -699,8 +699,8 @@ public class ApiClientService
             }
 
             var content = await response.Content.ReadAsStringAsync();
-            var queriesResponse = System.Text.Json.JsonSerializer.Deserialize<PendingQueriesResponse>(content,
-                new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var queriesResponse = JsonSerializer.Deserialize<PendingQueriesResponse>(content,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             // An empty queries array comes back as an empty list, not null.
             return queriesResponse?.Queries;
@@ -754,7 +754,7 @@ public class ApiClientService
                 correlationEventsAnalyzed = answer.CorrelationEventsAnalyzed
             };
 
-            var json = System.Text.Json.JsonSerializer.Serialize(payload);
+            var json = JsonSerializer.Serialize(payload);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
             var response = await _httpClient.SendAsync(request);
@@ -788,7 +788,7 @@ public class ApiClientService
             // This serialises as {"errorMessage": ...}, with the name taken from the local
             // variable.
             var payload = new { errorMessage };
-            var json = System.Text.Json.JsonSerializer.Serialize(payload);
+            var json = JsonSerializer.Serialize(payload);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
             var response = await _httpClient.SendAsync(request);
@@ -817,7 +817,7 @@ public class ApiClientService
             request.Headers.Add("X-Agent-Id", _config.AgentId);
 
             var payload = new { messages = messages };
-            var json = System.Text.Json.JsonSerializer.Serialize(payload);
+            var json = JsonSerializer.Serialize(payload);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
             var response = await _httpClient.SendAsync(request);
@@ -827,8 +827,8 @@ public class ApiClientService
 
             var content = await response.Content.ReadAsStringAsync();
             // The result is null if the body is the JSON literal null.
-            var aiResponse = System.Text.Json.JsonSerializer.Deserialize<AIAnalysisResponse>(content,
-                new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            var aiResponse = JsonSerializer.Deserialize<AIAnalysisResponse>(content,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             return aiResponse;
         }

@@ -23,7 +23,7 @@ public class CoreCaptureWrapper : IDisposable
     /// Unbounded queue filled by the engine's EventCaptured callback; only CollectEventsAsync and
     /// StopAsync remove items, so it grows while no batches are collected.
     /// </summary>
-    private readonly ConcurrentQueue<JalnoLia.Core.Models.SystemEvent> _eventQueue = new();
+    private readonly ConcurrentQueue<SystemEvent> _eventQueue = new();
     /// <summary>
     /// Single-slot gate so two concurrent CollectEventsAsync calls never split or interleave one
     /// drain of the queue.
@@ -245,7 +245,7 @@ public class CoreCaptureWrapper : IDisposable
             semaphoreAcquired = true;
 
             // Dequeue events from Core engine queue
-            var events = new List<JalnoLia.Core.Models.SystemEvent>();
+            var events = new List<SystemEvent>();
             int maxEvents = 1000; // Collect up to 1000 events per batch
 
             // Drains at most 1000 events per call; anything beyond stays queued for the next
@@ -283,7 +283,7 @@ public class CoreCaptureWrapper : IDisposable
     /// <summary>
     /// Get recent events from Core engine queue (last N seconds)
     /// </summary>
-    public List<JalnoLia.Core.Models.SystemEvent> GetRecentEvents(int sinceSeconds = 30)
+    public List<SystemEvent> GetRecentEvents(int sinceSeconds = 30)
     {
         try
         {
@@ -313,7 +313,7 @@ public class CoreCaptureWrapper : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error retrieving recent events");
-            return new List<JalnoLia.Core.Models.SystemEvent>();
+            return new List<SystemEvent>();
         }
     }
 
@@ -321,7 +321,7 @@ public class CoreCaptureWrapper : IDisposable
     /// Get all currently available events (real-time + collected)
     /// Enhanced version that merges multiple event sources
     /// </summary>
-    public List<JalnoLia.Core.Models.SystemEvent> GetAvailableEvents()
+    public List<SystemEvent> GetAvailableEvents()
     {
         // Try to get extended time window for better event collection
         var recentEvents = GetRecentEvents(30);
@@ -351,9 +351,9 @@ public class CoreCaptureWrapper : IDisposable
     /// <summary>
     /// Get all collected events currently in the queue (for live queries)
     /// </summary>
-    public List<JalnoLia.Core.Models.SystemEvent> GetCollectedEvents()
+    public List<SystemEvent> GetCollectedEvents()
     {
-        var allEvents = new List<JalnoLia.Core.Models.SystemEvent>();
+        var allEvents = new List<SystemEvent>();
 
         // Take a snapshot of the queue without dequeuing
         var queueSnapshot = _eventQueue.ToArray();

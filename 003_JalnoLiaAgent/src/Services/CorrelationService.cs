@@ -41,7 +41,7 @@ public class CorrelationService
     /// Correlate raw ETW events into a concise summary
     /// </summary>
     public async Task<CorrelatedEventSummary?> CorrelateEventsAsync(
-        List<JalnoLia.Core.Models.SystemEvent> events,
+        List<SystemEvent> events,
         string agentId,
         string serverName)
     {
@@ -109,7 +109,7 @@ public class CorrelationService
     /// </summary>
     private CorrelatedEventSummary ConvertToSummary(
         JalnoLia.Agent.Analysis.CorrelationResult result,
-        List<JalnoLia.Core.Models.SystemEvent> allEvents,
+        List<SystemEvent> allEvents,
         string agentId,
         string serverName)
     {
@@ -203,7 +203,7 @@ public class CorrelationService
     /// <summary>
     /// Calculate importance score for an event (1-10 scale)
     /// </summary>
-    private int CalculateImportanceScore(JalnoLia.Core.Models.SystemEvent evt, int index, List<JalnoLia.Core.Models.SystemEvent> anchorEvents)
+    private int CalculateImportanceScore(SystemEvent evt, int index, List<SystemEvent> anchorEvents)
     {
         // Anchor events get highest score
         if (anchorEvents.Contains(evt))
