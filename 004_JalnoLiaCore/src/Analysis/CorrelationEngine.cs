@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Serilog;
 
 namespace JalnoLia.Core.Analysis;
@@ -389,8 +390,8 @@ public class CorrelationEngine
 
         // Extract file paths
         var pathPattern = @"[A-Z]:\\[^\s""]+";
-        var pathMatches = System.Text.RegularExpressions.Regex.Matches(question, pathPattern);
-        foreach (System.Text.RegularExpressions.Match match in pathMatches)
+        var pathMatches = Regex.Matches(question, pathPattern);
+        foreach (Match match in pathMatches)
         {
             entities.Add(new ExtractedEntity
             {
@@ -403,8 +404,8 @@ public class CorrelationEngine
 
         // Extract quoted strings (might be app names or paths)
         var quotedPattern = @"""([^""]+)""";
-        var quotedMatches = System.Text.RegularExpressions.Regex.Matches(question, quotedPattern);
-        foreach (System.Text.RegularExpressions.Match match in quotedMatches)
+        var quotedMatches = Regex.Matches(question, quotedPattern);
+        foreach (Match match in quotedMatches)
         {
             var value = match.Groups[1].Value;
             entities.Add(new ExtractedEntity
@@ -418,8 +419,8 @@ public class CorrelationEngine
 
         // Extract error codes
         var errorPattern = @"0x[0-9A-Fa-f]+";
-        var errorMatches = System.Text.RegularExpressions.Regex.Matches(question, errorPattern);
-        foreach (System.Text.RegularExpressions.Match match in errorMatches)
+        var errorMatches = Regex.Matches(question, errorPattern);
+        foreach (Match match in errorMatches)
         {
             entities.Add(new ExtractedEntity
             {
@@ -704,12 +705,12 @@ public class CorrelationEngine
     private string NormalizeQuestion(string question)
     {
         // Remove punctuation, extra spaces, convert to lowercase
-        var normalized = System.Text.RegularExpressions.Regex.Replace(
+        var normalized = Regex.Replace(
             question.ToLower(), 
             @"[^\w\s]", 
             " ");
         
-        normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"\s+", " ");
+        normalized = Regex.Replace(normalized, @"\s+", " ");
         
         return normalized.Trim();
     }
